@@ -265,7 +265,7 @@ namespace ProjectHub.App
             }
 
             string id = string.IsNullOrWhiteSpace(_progId) ? DetectProgId() : _progId.Trim();
-            Type tip = Type.GetTypeFromProgID(id)
+            Type tip = Type.GetType(id) ?? Type.GetTypeFromProgID(id) // a .NET type name (the stand-in) before a ProgID
                 ?? throw new PhException(L.F("PH.Exp.NoSolidWorks", id));
 
             Log.Info("ProjectHub SOLIDWORKS başlatılıyor: " + id);

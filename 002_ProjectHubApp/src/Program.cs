@@ -134,7 +134,7 @@ namespace ProjectHub.App
                 // opens the settings.
                 if (ctx.Access.IsAdmin || PdmVault.IsAdmin(kasa))
                 {
-                    PhCommands.OpenSettings(ctx);
+                    PhCommands.OpenSettings(ctx, 0);
                 }
                 else
                 {
@@ -146,7 +146,7 @@ namespace ProjectHub.App
             // The generator is disposed only after the modal dashboard closes.
             using (PhGenerator gen = new PhGenerator())
             {
-                PhDashboardWindow pencere = new PhDashboardWindow(ctx, args.FolderId, gen, directOpen: true);
+                PhDashboardWindow pencere = new PhDashboardWindow(ctx, args.FolderId, gen, standalone: true);
                 // During the grace period the licence message stays visible in the window title.
                 if (lic.State == Sofa.Core.Licensing.LicenseState.Grace)
                 {

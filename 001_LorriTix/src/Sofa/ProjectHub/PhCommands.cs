@@ -110,7 +110,7 @@ namespace Sofa.ProjectHub
                 PhVault.UserNames(ctx.Vault));
             if (!dlg.ShowDialogOwned(owner).GetValueOrDefault()) return null;
 
-            var warnings = PhProjects.Save(ctx, dlg.Project);
+            var warnings = PhProjects.Save(ctx, dlg.Project, false);
             ShowWarnings(L.T("PH.Msg.Saved"), warnings);
             return dlg.Project;
         }

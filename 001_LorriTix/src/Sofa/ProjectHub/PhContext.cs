@@ -1,5 +1,6 @@
 using System;
 using EPDM.Interop.epdm;
+using LorriTix.Host;
 using Sofa.Core.Logging;
 using Sofa.Core.Localization;
 using Sofa.Pdm;
@@ -34,7 +35,7 @@ namespace Sofa.ProjectHub
         {
             Vault = vault;
             ParentWnd = parentWnd;
-            Settings = settings ?? PhSettings.Load(new PhVaultSettings(vault));
+            Settings = settings ?? PhSettings.Load(new VaultSettingsBackend(vault));
             UserName = PhVault.UserName(vault);
             Access = PhVault.ResolveAccess(vault, Settings);
             AskPassphrase = () => PhPassphraseDialog.Ask(VaultName);
@@ -42,14 +43,14 @@ namespace Sofa.ProjectHub
 
         public void ReloadSettings()
         {
-            Settings = PhSettings.Load(new PhVaultSettings(Vault));
+            Settings = PhSettings.Load(new VaultSettingsBackend(Vault));
             Access = PhVault.ResolveAccess(Vault, Settings);
             ResetRepository();
         }
 
         public void SaveSettings(PhSettings s)
         {
-            s.Save(new PhVaultSettings(Vault));
+            s.Save(new VaultSettingsBackend(Vault));
             // The settings are saved as given but kept in memory in normalized form, then access
             // and the repository are rebuilt from them.
             Settings = PhSettings.Normalize(s);

@@ -18,7 +18,7 @@ namespace Sofa.ProjectHub
             Info = info;
             // A null info is treated as NotApplicable, so the brushes are chosen before the early
             // return and every cell gets colours.
-            var (fg, bg) = PhUi.StateBrushes(info?.State ?? PhOutputState.NotApplicable);
+            var (bg, fg) = PhUi.StateBrushes(info?.State ?? PhOutputState.NotApplicable);
             Foreground = fg;
             Background = bg;
 

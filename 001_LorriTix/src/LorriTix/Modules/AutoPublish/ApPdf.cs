@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 
@@ -43,6 +44,7 @@ namespace LorriTix.Modules.AutoPublish
                 : (render?.Invoke(stamp.WatermarkText) ?? stamp.WatermarkText);
             if (items.Count == 0 && string.IsNullOrWhiteSpace(wmText))
                 return 0;
+            EnsureFonts();
 
             // Resolve variables once per text item (project metadata is
             // document-wide, not page-specific).
@@ -77,7 +79,7 @@ namespace LorriTix.Modules.AutoPublish
                         // Font size is clamped to at least 1 so a zero or negative setting still
                         // yields a valid font.
                         var font = new XFont(fontName, Math.Max(1, it.FontSize),
-                            it.Bold ? XFontStyle.Bold : XFontStyle.Regular, opts);
+                            it.Bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, opts);
                         var brush = new XSolidBrush(ParseColor(it.Color, it.Opacity));
                         // Offsets are configured in millimetres; 10 mm becomes about 28.35 pt (10
                         // × 72 / 25.4).
@@ -89,7 +91,7 @@ namespace LorriTix.Modules.AutoPublish
                     if (!string.IsNullOrWhiteSpace(wmText))
                     {
                         var font = new XFont(fontName, Math.Max(1, stamp.WatermarkFontSize),
-                            XFontStyle.Bold, opts);
+                            XFontStyleEx.Bold, opts);
                         var brush = new XSolidBrush(ParseColor(stamp.WatermarkColor, stamp.WatermarkOpacity));
                         // Save and Restore keep the watermark rotation from leaking into later
                         // drawing on this page.
@@ -161,6 +163,17 @@ namespace LorriTix.Modules.AutoPublish
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             output.Save(outputPath);
             return output.PageCount;
+        }
+
+        /// <summary>
+        /// PDFsharp 6 resolves no font by itself: set once, before the first XFont, Windows fonts
+        /// under Windows and the package's failsafe fonts elsewhere.
+        /// </summary>
+        internal static void EnsureFonts()
+        {
+            if (GlobalFontSettings.FallbackFontResolver != null) return;
+            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
         }
 
         // ---------------------------------------------------------------

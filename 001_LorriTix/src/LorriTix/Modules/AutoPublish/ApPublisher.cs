@@ -245,7 +245,7 @@ namespace LorriTix.Modules.AutoPublish
 
             string ext = ApFormats.Extension(output.Format, src.Kind, output);
             bool isPdf = string.Equals(output.Format, "PDF", StringComparison.OrdinalIgnoreCase);
-            bool isFlat = output.Format == "FLATDXF" || output.Format == "FLATDWG";
+            bool isFlat = new[] { "FLATDXF", "FLATDWG" }.Contains((output.Format ?? "").ToUpperInvariant());
 
             foreach (var cfg in configs)
             {

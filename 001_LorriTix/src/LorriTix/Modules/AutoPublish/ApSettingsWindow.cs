@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using EPDM.Interop.epdm;
-using LorriTix.Modules.AutoPublish.Runtime;
 using Sofa.Core.Localization;
 using Sofa.Core.Settings;
 using Sofa.Core.UI;
@@ -421,6 +420,7 @@ namespace LorriTix.Modules.AutoPublish
             // two previews within the same second share the name and the second overwrites the
             // first.
             string tmp = Path.Combine(Path.GetTempPath(), "AutoPublish-stamp-test-" + DateTime.Now.ToString("HHmmss") + ".pdf");
+            ApPdf.EnsureFonts();
             var doc = new PdfSharp.Pdf.PdfDocument();
             var page = doc.AddPage();
             page.Size = PdfSharp.PageSize.A4; page.Orientation = PdfSharp.PageOrientation.Landscape;

@@ -134,7 +134,7 @@ namespace LorriTix.Modules.AutoPublish
                 try { _app.RevisionNumber(); return; } catch (COMException) { _app = null; } // düşmüş oturum; yeniden kurulur
             }
             var progId = string.IsNullOrWhiteSpace(_g.SwProgId) ? DetectProgId() : _g.SwProgId.Trim();
-            var t = Type.GetTypeFromProgID(progId);
+            var t = Type.GetType(progId) ?? Type.GetTypeFromProgID(progId); // a .NET type name (the stand-in) before a ProgID
             if (t == null) throw new ApException("SOLIDWORKS not found (" + progId + ")");
             _app = (ISldWorks)Activator.CreateInstance(t);
             // An invisible application after CreateInstance means a new process was launched; a
@@ -327,7 +327,7 @@ namespace LorriTix.Modules.AutoPublish
 
         private void ExportModel(ApExportRequest r, int stepProtocol = 0)
         {
-            if (_type == swDocumentTypes_e.swDocDRAWING && r.Format != "EDRAWINGS") throw new ApException(r.Format + " output is defined for parts/assemblies");
+            if (_type == swDocumentTypes_e.swDocDRAWING && !string.Equals(r.Format, "EDRAWINGS", StringComparison.OrdinalIgnoreCase)) throw new ApException(r.Format + " output is defined for parts/assemblies");
             Activate(r.Config);
             const int PrefStepProtocol = 75;
             var old = stepProtocol > 0 ? App.GetUserPreferenceIntegerValue(PrefStepProtocol) : 0;

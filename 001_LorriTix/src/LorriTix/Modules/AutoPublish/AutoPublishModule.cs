@@ -35,12 +35,12 @@ namespace LorriTix.Modules.AutoPublish
             Menus.Clear();
             Hooks.Clear();
 
-            Menu(1, "AP.Menu.Publish", EdmMenuFlags.EdmMnu_OnlyFiles, PublishNow);
-            Menu(2, "AP.Menu.Preview", EdmMenuFlags.EdmMnu_OnlyFiles, Preview);
-            Menu(3, "AP.Menu.Logs", EdmMenuFlags.EdmMnu_Nothing, OpenLogs);
+            Menu(1, "AP.Menu.Publish", EdmMenuFlags.EdmMenu_OnlyFiles, PublishNow);
+            Menu(2, "AP.Menu.Preview", EdmMenuFlags.EdmMenu_OnlyFiles, Preview);
+            Menu(3, "AP.Menu.Logs", EdmMenuFlags.EdmMenu_Nothing, OpenLogs);
             // There is a gap between 3 and 9, and the settings entry is added with an extra true
             // flag, unlike the other menus.
-            Menu(9, "AP.Menu.Settings", EdmMenuFlags.EdmMnu_Nothing, EditSettings, true);
+            Menu(9, "AP.Menu.Settings", EdmMenuFlags.EdmMenu_Nothing, EditSettings, true);
 
             Hook(EdmCmdType.EdmCmd_PostState);
             // Zamanlanmış görev komutları (ApTask)

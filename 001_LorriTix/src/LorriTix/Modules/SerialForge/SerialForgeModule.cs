@@ -48,8 +48,8 @@ namespace LorriTix.Modules.SerialForge
             }
             catch (Exception ex) { Log.Warn("SerialForge şablon menüleri kaydedilemedi: " + ex.Message); }
 
-            Hook(EdmCmdType.EdmCmd_PreUnlock);
-            Hook(EdmCmdType.EdmCmd_PostUnlock);
+            Hook(EdmCmdType.EdmCmd_PreState);
+            Hook(EdmCmdType.EdmCmd_PostState);
             Hook(EdmCmdType.EdmCmd_PostAdd);
         }
 

@@ -104,7 +104,7 @@ namespace LorriTix.Modules.SerialForge
             var result = new List<(string Name, string Path, SfContext Ctx)>();
             IEdmFolder5 root = ((IEdmVault7)V).GetFolderFromPath(localFolder.TrimEnd('\\'));
             if (root == null) throw new InvalidOperationException(L.T("Pdm.NotInVault"));
-            var engine = new SfNamingEngine(s) { User = User };
+            var engine = new SfNamingEngine(s, null) { User = User };
             Action<IEdmFolder5> walk = null;
             walk = (f) =>
             {
@@ -116,7 +116,7 @@ namespace LorriTix.Modules.SerialForge
                 {
                     foreach (IEdmFile5 ef in PdmFolders.Files(f))
                         result.Add((System.IO.Path.GetFileNameWithoutExtension(ef.Name),
-                                    pf.RelativePath + "\\" + ef.Name, ctx));
+                                    string.IsNullOrEmpty(pf.RelativePath) ? ef.Name : pf.RelativePath + "\\" + ef.Name, ctx));
                 }
                 foreach (IEdmFolder5 sub in PdmFolders.SubFolders(f))
                 {

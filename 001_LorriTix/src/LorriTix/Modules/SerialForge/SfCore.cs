@@ -100,7 +100,7 @@ namespace LorriTix.Modules.SerialForge
         /// <summary>Ayarlar ekranı için sayaç deposu (test bağlantısı + sayaç listesi).</summary>
         ISfCounterStore CreateStore(SfSettings s);
         void Save(SfSettings s);
-        List<(string Path, string Local, SfContext Ctx)> Scan(SfSettings s,
+        List<(string Name, string Path, SfContext Ctx)> Scan(SfSettings s,
             string localFolder, bool folders, bool files, bool recursive, Sofa.Core.UI.JobContext job);
         string User { get; }
     }

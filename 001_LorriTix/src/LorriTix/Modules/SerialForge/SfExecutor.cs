@@ -62,7 +62,7 @@ namespace LorriTix.Modules.SerialForge
                 {
                     drawings = PdmRefs.Drawings(f, folderId);
 
-                    if (plan.Drawings == SfDrawingMode.Exact)
+                    if (plan.Drawings == SfDrawingMode.SameNameOnly)
                         drawings = drawings
                             .Where(d => string.Equals(Path.GetFileNameWithoutExtension(d.Name ?? ""),
                                                       oldBase, StringComparison.OrdinalIgnoreCase))

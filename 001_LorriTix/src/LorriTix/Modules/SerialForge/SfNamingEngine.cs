@@ -117,11 +117,11 @@ internal sealed class SfNamingEngine
             // الفحص المسبق: هل الاسم معروف أصلاً؟
             if (!string.IsNullOrWhiteSpace(rule.SkipRegex))
             {
-                // The skip check renders with counterMode false and no allocation, so deciding
+                // The skip check renders with strict false and no allocation, so deciding
                 // that a file is already named never takes a number.
                 string basis = SfTemplate.Parse(string.IsNullOrWhiteSpace(rule.SkipSource)
                                                 ? "{FileName}" : rule.SkipSource)
-                               .Render(ctx, null, counterMode: false);
+                               .Render(ctx, null, strict: false);
                 if (SfRegex.IsMatch(rule.SkipRegex, basis))
                 {
                     plan.AlreadyNamed = true;
@@ -146,7 +146,7 @@ internal sealed class SfNamingEngine
                 if (tpl.HasCounter)
                 {
                     plan.Scope = SfTemplate.Parse(scheme.CounterScope ?? "")
-                                           .Render(ctx, null, counterMode: true);
+                                           .Render(ctx, null, strict: true);
                     var store = StoreFor(scheme);
                     var req = SfAllocRequest.For(scheme, plan.Scope,
                                   $"{file.Folder?.RelativePath}\\{file.Name}", User);
@@ -163,7 +163,7 @@ internal sealed class SfNamingEngine
                         // A number allocated for a name that cannot be rendered is returned to the
                         // store before the exception reaches the outer handlers, because
                         // plan.Allocated is not set yet and the handlers would not release it.
-                        try { cand = tpl.Render(ctx, alloc, counterMode: true); }
+                        try { cand = tpl.Render(ctx, alloc, strict: true); }
                         catch { ReleaseQuiet(store, alloc); throw; }
                         // The extension is appended before the check because folders and the vault
                         // hold full file names, while the pattern renders only the base name.
@@ -177,7 +177,7 @@ internal sealed class SfNamingEngine
                 }
                 else
                 {
-                    newBase = tpl.Render(ctx, null, counterMode: true);
+                    newBase = tpl.Render(ctx, null, strict: true);
                     if (Collides(rule.Collision, file, newBase + ext))
                     { plan.Error = "SF.Err.NameExists|" + newBase + ext; return plan; }
                 }
@@ -262,10 +262,10 @@ internal sealed class SfNamingEngine
             // FileAndEachConfig writes one value at file level ("@") and one for each
             // configuration; a file with no configurations gets only the file-level write.
             if (a.Scope == SfVarScope.File || a.Scope == SfVarScope.FileAndEachConfig)
-                plan.Vars.Add(new SfVarWrite { Variable = a.Variable.Trim(), Value = tpl.Render(local, plan.Allocated, counterMode: false), Config = "@" });
+                plan.Vars.Add(new SfVarWrite { Variable = a.Variable.Trim(), Value = tpl.Render(local, plan.Allocated, strict: false), Config = "@" });
 
             if (a.Scope == SfVarScope.AllConfigs)
-                plan.Vars.Add(new SfVarWrite { Variable = a.Variable.Trim(), Value = tpl.Render(local, plan.Allocated, counterMode: false), Config = "@", AllConfigs = true });
+                plan.Vars.Add(new SfVarWrite { Variable = a.Variable.Trim(), Value = tpl.Render(local, plan.Allocated, strict: false), Config = "@", AllConfigs = true });
 
             if (a.Scope == SfVarScope.EachConfig || a.Scope == SfVarScope.FileAndEachConfig)
             {
@@ -274,7 +274,7 @@ internal sealed class SfNamingEngine
                     var lc = local.Clone(); lc.Config = cfg;
                     plan.Vars.Add(new SfVarWrite {
                         Variable = a.Variable.Trim(),
-                        Value = tpl.Render(lc, plan.Allocated, counterMode: false),
+                        Value = tpl.Render(lc, plan.Allocated, strict: false),
                         Config = cfg });
                 }
             }
@@ -301,6 +301,12 @@ internal sealed class SfNamingEngine
     {
         // The private overload releases whatever the option says, and swallows store errors so
         // that a failure while cleaning up cannot hide the original error.
+        if (plan?.Allocated == null || plan.Scheme == null) return;
+        try { ReleaseQuiet(StoreFor(plan.Scheme), plan.Allocated); } catch { }
+        plan.Allocated = null;
+    }
+    private void ReleaseQuiet(SfFolderPlan plan)
+    {
         if (plan?.Allocated == null || plan.Scheme == null) return;
         try { ReleaseQuiet(StoreFor(plan.Scheme), plan.Allocated); } catch { }
         plan.Allocated = null;
@@ -373,7 +379,7 @@ internal sealed class SfNamingEngine
             }
 
             string? invalid = InvalidNameReason(name);
-            if (invalid != null) { Release(plan); plan.Error = invalid; return plan; }
+            if (invalid != null) { ReleaseQuiet(plan); plan.Error = invalid; return plan; }
 
             plan.Name = name;
             var subCtx = ctx.Clone();
@@ -391,7 +397,7 @@ internal sealed class SfNamingEngine
                 string path = SfTemplate.Parse(raw.Trim()).Render(subCtx, plan.Allocated, false).Trim().Trim('\\', '/');
                 if (path.Length == 0) continue;
                 if (path.Split('\\', '/').Any(p => InvalidNameReason(p.Trim()) != null))
-                { plan.Error = "SF.Err.InvalidChars|" + path; Release(plan); return plan; }
+                { plan.Error = "SF.Err.InvalidChars|" + path; ReleaseQuiet(plan); return plan; }
                 plan.SubFolders.Add(path);
             }
 
@@ -405,11 +411,11 @@ internal sealed class SfNamingEngine
             }
         }
         catch (SfMissingValueException mv)
-        { Release(plan); plan.Error = "SF.Err.MissingValue|" + mv.Token; }
+        { ReleaseQuiet(plan); plan.Error = "SF.Err.MissingValue|" + mv.Token; }
         catch (FormatException fe)
-        { Release(plan); plan.Error = "SF.Err.BadTemplate|" + fe.Message; }
+        { ReleaseQuiet(plan); plan.Error = "SF.Err.BadTemplate|" + fe.Message; }
         catch (Exception ex)
-        { Release(plan); plan.Error = "SF.Err.Unexpected|" + ex.GetBaseException().Message; }
+        { ReleaseQuiet(plan); plan.Error = "SF.Err.Unexpected|" + ex.GetBaseException().Message; }
         return plan;
     }
 }

@@ -166,6 +166,9 @@ namespace LorriTix.Modules.SerialForge
                     try { f = PdmVault.Folder(v, d.mlObjectID1); } catch { }
                     if (f != null) return f;
                 }
+                // A folder selected in the file list comes with ID1 = 0 and its own ID in ID2.
+                if (d.mlObjectID1 == 0 && d.mlObjectID2 > 0)
+                    try { var f = PdmVault.Folder(v, d.mlObjectID2); if (f != null) return f; } catch { }
             }
             // Used only when no argument resolves; returns null if the current folder ID cannot be
             // read either.

@@ -41,7 +41,7 @@ namespace LorriTix.Modules.SerialForge
 
             // Only vault-sourced schemes whose pattern has a counter are offered, because seeding
             // registers counter values and a scheme without a counter has none to continue.
-            var numbered = _s.Schemes.Where(x => x.Source == SfSchemeSource.Vault && SafeHasCounter(x)).ToList();
+            var numbered = _s.Schemes.Where(x => x.Source == SfCounterSource.Store && SafeHasCounter(x)).ToList();
             _scheme = new ComboBox { ItemsSource = numbered, DisplayMemberPath = "Name", MinWidth = 260, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, SelectedIndex = numbered.Count > 0 ? 0 : -1 };
             _folder = new TextBox { Text = startFolder ?? "" };
             var pick = new Button { Content = L.T("Common.Browse"), Margin = new Thickness(6, 0, 0, 0) };

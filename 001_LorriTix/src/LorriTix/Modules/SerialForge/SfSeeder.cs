@@ -80,7 +80,7 @@ internal static class SfSeeder
             foreach (var kv in map) if (m.Groups[kv.Key].Success) ctx2.Captures[kv.Value] = m.Groups[kv.Key].Value;
             // A scope that cannot be rendered leaves the item unmatched, and it is never
             // registered.
-            try { it.Scope = scopeTpl.Render(ctx2, null, counterMode: true); }
+            try { it.Scope = scopeTpl.Render(ctx2, null, strict: true); }
             catch (SfMissingValueException mv) { it.Note = "SF.Err.MissingValue|" + mv.Token; continue; }
             it.Number = n;
             it.Matched = true;

@@ -222,7 +222,7 @@ SELECT @n;";
                         // @s. Otherwise two scopes could share a lock, or one scope could get two
                         // locks.
                         cmd.Parameters.AddWithValue("@lock", LockName(r.Counter, r.Scope));
-                        cmd.Parameters.AddWithValue("@mode", r.Mode == SfAssignMode.Gap ? 0 : 1);
+                        cmd.Parameters.AddWithValue("@mode", r.Mode == SfAllocMode.FirstFree ? 0 : 1);
                         cmd.Parameters.AddWithValue("@start", r.Start);
                         // A step of zero or less is sent as 1. Zero would also make the modulo in
                         // the query divide by zero.
@@ -266,7 +266,7 @@ SELECT @n;";
         {
             // This is the same candidate logic as Allocate, but with no lock or transaction. The
             // value is only a preview, and a concurrent allocation can take it first.
-            string sql = r.Mode == SfAssignMode.Gap
+            string sql = r.Mode == SfAllocMode.FirstFree
                 ? @"SELECT MIN(c.N) FROM (SELECT @start AS N UNION ALL SELECT Number + @step FROM " + T + @"
                      WHERE CounterName = @c AND ScopeKey = @s AND Number >= @start AND (Number - @start) % @step = 0) c
                      WHERE NOT EXISTS (SELECT 1 FROM " + T + @" x WHERE x.CounterName = @c AND x.ScopeKey = @s AND x.Number = c.N)"

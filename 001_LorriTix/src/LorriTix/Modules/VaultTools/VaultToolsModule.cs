@@ -108,7 +108,14 @@ namespace LorriTix.Modules.VaultTools
             // VaultTools_Audit_20240131.xlsx.
             string file = FormDialog.PickSave("VaultTools_Audit_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx", L.T("Common.ExcelFilter") + "|*.xlsx");
             if (file == null) return;
+            WriteAudit(rows, file);
 
+            if (Msg.Confirm(L.T("VT.Bulk.OpenNow")))
+                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+        }
+
+        internal static void WriteAudit(System.Collections.Generic.List<VtAuditEntry> rows, string file)
+        {
             var book = new XlsxWriter();
             var sheet = book.AddSheet(L.T("VT.Audit.Sheet"));
             // The headers must stay in the same order as the values in AppendRow below.
@@ -119,9 +126,6 @@ namespace LorriTix.Modules.VaultTools
             // Columns are auto-sized, with 70 passed as the width limit.
             sheet.AutoFit(70);
             book.Save(file);
-
-            if (Msg.Confirm(L.T("VT.Bulk.OpenNow")))
-                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
         }
     }
 }

@@ -1,7 +1,7 @@
 using System.Windows;
 using EPDM.Interop.epdm;
 using Sofa.Core;
-using Sofa.Core.Ui;
+using Sofa.Core.UI;
 using Sofa.Pdm;
 
 namespace LorriTix.Modules.VaultTools

@@ -238,7 +238,7 @@ namespace LorriTix.Modules.VaultTools
             var info = new TextBlock { Foreground = (System.Windows.Media.Brush)Theme["TextMuted"], TextWrapping = TextWrapping.Wrap };
             loadSets.Click += (s, e) => Msg.Guard(() =>
             {
-                var names = VtColumnSets.Names(_vault, out var warn);
+                var names = VtColumnSets.Names(_vault, out var current);
                 // A null list means column sets cannot be read in this vault; the previously
                 // loaded names stay in the picker.
                 if (names == null)
@@ -251,7 +251,7 @@ namespace LorriTix.Modules.VaultTools
                 // The column gets a copy, so later Clear or AddRange calls on _setNames do not
                 // change a list the grid is already showing.
                 _setColumn.ItemsSource = _setNames.ToList();
-                info.Text = L.F("VT.Set.SetsLoaded", names.Count, warn ?? "-") + "\n" + string.Join(", ", names);
+                info.Text = L.F("VT.Set.SetsLoaded", names.Count, current ?? "-") + "\n" + string.Join(", ", names);
             });
             panel.Children.Add(loadSets);
             panel.Children.Add(info);

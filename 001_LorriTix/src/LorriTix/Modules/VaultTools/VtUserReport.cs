@@ -24,7 +24,7 @@ namespace LorriTix.Modules.VaultTools
                 new FormField { Key = "explicit", Label = L.T("VT.Users.Explicit"), Kind = FieldKind.Check, Checked = s.OnlyExplicitPermissions },
                 new FormField { Key = "sp", Label = L.T("VT.Users.StatePerms"), Kind = FieldKind.Check, Checked = s.StatePermissions },
                 new FormField { Key = "tp", Label = L.T("VT.Users.TransitionPerms"), Kind = FieldKind.Check, Checked = s.TransitionPermissions },
-                new FormField { Key = "out", Label = L.T("VT.Bulk.SaveAs"), Kind = FieldKind.SaveFile,
+                new FormField { Key = "out", Label = L.T("VT.Bulk.SaveAs"), Kind = FieldKind.Save,
                                 Filter = L.T("Common.ExcelFilter") + "|*.xlsx", Required = true,
                                 Value = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "VaultUsers_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".xlsx") });
             if (form == null) return;
