@@ -211,13 +211,12 @@ namespace EPDM.Interop.epdm
             var hits = new List<object>();
             foreach (int id in folders)
             {
-                string dir = _v.FolderPath(db, id);
                 if (FindFolders)
                     hits.AddRange(db.Folders.Where(f => f.ParentId == id && re.IsMatch(f.Name))
-                        .Select(f => new EdmSearchResult(f.Id, f.Name, _v.FolderPath(db, f.Id), id, EdmObjectType.EdmObject_Folder)));
+                        .Select(f => new EdmSearchResult(f.Id, f.Name)));
                 if (FindFiles)
                     hits.AddRange(db.Files.Where(f => f.FolderId == id && re.IsMatch(f.Name))
-                        .Select(f => new EdmSearchResult(f.Id, f.Name, System.IO.Path.Combine(dir, f.Name), id, EdmObjectType.EdmObject_File)));
+                        .Select(f => new EdmSearchResult(f.Id, f.Name)));
             }
             _results = new EdmPos(hits);
             return GetNextResult();
@@ -231,16 +230,10 @@ namespace EPDM.Interop.epdm
 
     internal sealed class EdmSearchResult : IEdmSearchResult5
     {
-        public EdmSearchResult(int id, string name, string path, int parent, EdmObjectType type)
-        {
-            ID = id; Name = name; Path = path; ParentFolderID = parent; ObjectType = type;
-        }
+        public EdmSearchResult(int id, string name) { ID = id; Name = name; }
 
         public int ID { get; }
         public string Name { get; }
-        public string Path { get; }
-        public int ParentFolderID { get; }
-        public EdmObjectType ObjectType { get; }
     }
 
     internal sealed class EdmSerNoGen : IEdmSerNoGen7
@@ -317,7 +310,7 @@ namespace EPDM.Interop.epdm
         {
             ppoRetHistory = _v.Db.History.Where(h => _files.Contains(h.FileId) && (h.Type & lEdmHistoryType) != 0)
                 .OrderBy(h => h.Date)
-                .Select(h => new EdmHistoryItem { mlObjectID = h.FileId, meType = h.Type, moDate = h.Date, mbsComment = h.Comment, mbsUserName = h.User })
+                .Select(h => new EdmHistoryItem { moDate = h.Date })
                 .ToArray();
         }
     }

@@ -270,9 +270,6 @@ namespace EPDM.Interop.epdm
     {
         int ID { get; }
         string Name { get; }
-        string Path { get; }
-        int ParentFolderID { get; }
-        EdmObjectType ObjectType { get; }
     }
 
     public interface IEdmSerNoGen7

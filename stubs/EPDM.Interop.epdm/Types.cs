@@ -5,14 +5,12 @@ namespace EPDM.Interop.epdm
 {
     public enum EdmObjectType
     {
-        EdmObject_Invalid = 0,
         EdmObject_File = 1,
         EdmObject_Folder = 2,
         EdmObject_State = 8,
         EdmObject_Transition = 9,
         EdmObject_User = 12,
         EdmObject_UserGroup = 13,
-        EdmObject_Workflow = 14,
     }
 
     public enum EdmCmdType
@@ -67,7 +65,6 @@ namespace EPDM.Interop.epdm
     [Flags]
     public enum EdmUnlockFlag
     {
-        EdmUnlock_Simple = 0,
         EdmUnlock_OverwriteLatestVersion = 64,
         EdmUnlock_IgnoreReferences = 128,
     }
@@ -202,11 +199,7 @@ namespace EPDM.Interop.epdm
 
     public struct EdmHistoryItem
     {
-        public int mlObjectID;
-        public int meType;
         public DateTime moDate;
-        public string mbsComment;
-        public string mbsUserName;
     }
 
     public struct EdmViewInfo

@@ -37,7 +37,8 @@ namespace Sofa.ProjectHub
         /// </summary>
         internal static ProcessStartInfo StartInfo(string exePath, PhArgs args, Assembly caller)
         {
-            var dir = Path.GetDirectoryName(caller?.Location ?? "") ?? "";
+            // CodeBase is where the assembly was loaded from, also when it runs from a shadow copy.
+            var dir = caller == null ? "" : Path.GetDirectoryName(new Uri(caller.CodeBase).LocalPath) ?? "";
             var exe = string.IsNullOrWhiteSpace(exePath) ? Path.Combine(dir, ExeName)
                     : Path.IsPathRooted(exePath.Trim()) ? exePath.Trim() : Path.Combine(dir, exePath.Trim());
             if (!File.Exists(exe)) return null;

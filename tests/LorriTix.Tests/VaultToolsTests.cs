@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Xml.Linq;
+using EPDM.Interop.epdm;
+using LorriTix.Host;
+using LorriTix.Modules.VaultTools;
+using Sofa.Core.Settings;
+using Sofa.Core.UI;
+using Sofa.Pdm;
+using Xunit;
+
+namespace LorriTix.Tests
+{
+    /// <summary>
+    /// VaultTools jobs on a stand-in vault, behind the licence gate: the module is registered as PdmHost does, and the
+    /// logic each menu runs after its dialogs is called with the context PdmHost would build.
+    /// </summary>
+    public class VaultToolsTests
+    {
+        private static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+
+        private static PdmContext Ctx(EdmVault5 v, EdmCmdType type, params EdmCmdData[] data)
+        {
+            return new PdmContext
+            {
+                Vault = v, Cmd = new EdmCmd { meCmdType = type, mpoVault = v }, Data = data,
+                Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost))
+            };
+        }
+
+        private static VaultToolsModule Registered(EdmVault5 v)
+        {
+            var m = new VaultToolsModule();
+            m.Register(v);
+            return m;
+        }
+
+        private static VtSettings Saved(PdmContext ctx, VtSettings s)
+        {
+            SettingsStore.Save(ctx.Settings, "VaultTools", s);
+            return VaultToolsModule.Load(ctx);
+        }
+
+        /// <summary>A checked-in file (version 1) with its file-level card values.</summary>
+        private static IEdmFile5 Card(EdmVault5 v, IEdmFolder5 folder, string name, params string[] nameValue)
+        {
+            IEdmFile5 f = TestVault.AddFile(v, folder, name);
+            var e = f.GetEnumeratorVariable("");
+            for (int i = 0; i < nameValue.Length; i += 2)
+            {
+                object x = nameValue[i + 1];
+                e.SetVar(nameValue[i], "@", ref x, false);
+            }
+            ((IEdmEnumeratorVariable8)e).CloseFile(true);
+            f.UnlockFile(0, "init", 0, null);
+            return f;
+        }
+
+        private static EdmCmdData Sel(IEdmFile5 f, IEdmFolder5 folder)
+        {
+            return new EdmCmdData { mlObjectID1 = f.ID, mlObjectID3 = folder.ID };
+        }
+
+        private static string Temp()
+        {
+            return Path.Combine(Path.GetTempPath(), "vt-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        }
+
+        /// <summary>The cell texts of sheet <paramref name="n"/> (1-based), row by row.</summary>
+        private static List<string[]> Sheet(string xlsx, int n)
+        {
+            using (var p = Package.Open(xlsx, FileMode.Open, FileAccess.Read))
+            using (var s = p.GetPart(new Uri("/xl/worksheets/sheet" + n + ".xml", UriKind.Relative)).GetStream())
+                return XDocument.Load(s).Descendants(S + "row").Select(r => r.Elements(S + "c").Select(c => c.Value).ToArray()).ToList();
+        }
+
+        private static IEdmFile5 LockedByBob(EdmVault5 v, IEdmFile5 f, IEdmFolder5 folder)
+        {
+            v.AddUser("bob", "pw", EdmSysRightFlags.EdmSysRight_None, "Bob Builder", "bob@example.com");
+            var bv = new EdmVault5();
+            bv.Login("bob", "pw", v.Name);
+            ((IEdmFile5)bv.GetObject(EdmObjectType.EdmObject_File, f.ID)).LockFile(folder.ID, 0);
+            return f;
+        }
+
+        [Fact]
+        public void BulkExportThenImportWritesOnlyTheChangedValue()
+        {
+            var v = TestVault.Open();
+            var m = Registered(v);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 9 }, m.Menus.Select(x => x.Id));
+            IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
+            IEdmFile5 a = Card(v, folder, "a.sldprt", "Description", "Bolt", "Number", "1");
+            IEdmFile5 b = Card(v, folder, "b.sldprt", "Description", "Nut", "Number", "2");
+            Card(v, folder, "c.pdf", "Description", "skipped by extension");
+            var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu, Sel(a, folder), Sel(b, folder), new EdmCmdData { mlObjectID2 = folder.ID });
+            VtSettings s = Saved(ctx, new VtSettings { Bulk = { Variables = { "Description", "Number" }, Extensions = "sldprt", Comment = "bulk" } });
+
+            string xlsx = Temp();
+            VtBulkUpdate.Write(VtBulkUpdate.Files(v, ctx.Data, s.Bulk), s.Bulk, xlsx, new JobContext());
+            List<List<string>> rows = VtBulkSheet.Read(xlsx);
+            Assert.Equal(new[] { "Description", "Number" }, rows[0].Skip(2));
+            Assert.Equal(new[] { "@,Bolt,1", "@,Nut,2" }, rows.Skip(1).Select(r => string.Join(",", r.Skip(1))));
+            Assert.Equal(a.GetLocalPath(folder.ID), rows[1][0]);
+
+            rows[1][2] = "Hex bolt";
+            VtBulkSheet.Write(xlsx, rows[0].Skip(2).ToList(), rows.Skip(1).Select(r => r.Cast<object>().ToArray()).ToList());
+            var j = new JobContext();
+            VtBulkUpdate.Apply(v, xlsx, s.Bulk, 0, j);
+
+            Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status));
+            a.Refresh();
+            b.Refresh();
+            Assert.Equal("Hex bolt", PdmVars.ReadFile(a, "Description"));
+            Assert.Equal("1", PdmVars.ReadFile(a, "Number"));
+            Assert.False(a.IsLocked);
+            Assert.Equal(2, a.CurrentVersion);
+            Assert.Equal(1, b.CurrentVersion);
+        }
+
+        [Fact]
+        public void BulkImportLeavesFilesLockedByOthersAndUnknownPathsUnwritten()
+        {
+            var v = TestVault.Open();
+            IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
+            IEdmFile5 a = LockedByBob(v, Card(v, folder, "a.sldprt", "Description", "Bolt"), folder);
+            string xlsx = Temp();
+            VtBulkSheet.Write(xlsx, new List<string> { "Description" }, new List<object[]>
+            {
+                new object[] { a.GetLocalPath(folder.ID), "", "Changed" },
+                new object[] { Path.Combine(folder.LocalPath, "gone.sldprt"), "@", "x" }
+            });
+            var j = new JobContext();
+            VtBulkUpdate.Apply(v, xlsx, new VtBulkSettings(), 0, j);
+
+            Assert.Equal(2, j.Count(ResultStatus.Error));
+            Assert.StartsWith("Checked out by bob@", j.Results[0].Message);
+            a.Refresh();
+            Assert.Equal("Bolt", PdmVars.ReadFile(a, "Description"));
+            Assert.Equal(1, a.CurrentVersion);
+        }
+
+        [Fact]
+        public void BulkSheetSavedByExcelIsReadWithSharedStringsAndSkippedCells()
+        {
+            string xlsx = Temp();
+            using (var p = Package.Open(xlsx, FileMode.Create))
+            {
+                XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+                Func<string, string, XElement, PackagePart> part = (uri, type, xml) =>
+                {
+                    var pp = p.CreatePart(new Uri(uri, UriKind.Relative), type);
+                    using (var st = pp.GetStream()) xml.Save(st);
+                    return pp;
+                };
+                const string ct = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
+                var book = part("/xl/workbook.xml", ct + "sheet.main+xml", new XElement(S + "workbook",
+                    new XElement(S + "sheets", new XElement(S + "sheet", new XAttribute("name", "Bulk"), new XAttribute(r + "id", "rId9")))));
+                book.CreateRelationship(new Uri("worksheets/data.xml", UriKind.Relative), TargetMode.Internal, r.NamespaceName + "/worksheet", "rId9");
+                book.CreateRelationship(new Uri("sharedStrings.xml", UriKind.Relative), TargetMode.Internal, r.NamespaceName + "/sharedStrings", "rId8");
+                part("/xl/sharedStrings.xml", ct + "sharedStrings+xml", new XElement(S + "sst",
+                    new[] { "Path", "Config", "Description", "Number", "C:\\V\\a.sldprt" }.Select(t => new XElement(S + "si", new XElement(S + "t", t))),
+                    new XElement(S + "si", new XElement(S + "r", new XElement(S + "t", "Hex ")), new XElement(S + "r", new XElement(S + "t", "bolt")))));
+                Func<string, string, string, XElement> c = (at, t, val) => new XElement(S + "c", new XAttribute("r", at),
+                    t == null ? null : new XAttribute("t", t), new XElement(S + "v", val));
+                part("/xl/worksheets/data.xml", ct + "worksheet+xml", new XElement(S + "worksheet", new XElement(S + "sheetData",
+                    new XElement(S + "row", c("A1", "s", "0"), c("B1", "s", "1"), c("C1", "s", "2"), c("D1", "s", "3")),
+                    new XElement(S + "row", c("A2", "s", "4"), c("D2", null, "12")),
+                    new XElement(S + "row", c("A3", "s", "4"), c("B3", "str", "Default"), c("C3", "s", "5")))));
+            }
+
+            var values = VtBulkSheet.ReadValues(xlsx);
+            var cfgs = values["C:\\V\\a.sldprt"];
+            Assert.Equal(new[] { "@", "Default" }, cfgs.Keys);
+            Assert.Equal("", cfgs["@"]["Description"]);
+            Assert.Equal("12", cfgs["@"]["Number"]);
+            Assert.Equal("Hex bolt", cfgs["Default"]["Description"]);
+            Assert.Equal("", cfgs["Default"]["Number"]);
+        }
+
+        [Fact]
+        public void AdminTransitionMovesFilesThroughTheAdminSessionAndAudits()
+        {
+            var v = TestVault.Open();
+            Registered(v);
+            IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
+            IEdmFile5 a = Card(v, folder, "a.sldprt");
+            IEdmFile5 b = LockedByBob(v, Card(v, folder, "b.sldprt"), folder);
+            var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu, Sel(a, folder), Sel(b, folder));
+            VtSettings s = Saved(ctx, new VtSettings());
+            Assert.True(VtAdminTransition.IsAllowed(v, s.Admin));
+
+            IEdmVault5 av = VtAdminTransition.OpenAdminSession(v.Name, "Admin", "");
+            var j = new JobContext();
+            VtAdminTransition.Execute(v, av, "Admin", "Admin", VtPdm.ResolveFiles(v, ctx.Data, true), "Approved", "release", false, s.Admin, 0, j);
+
+            a.Refresh();
+            b.Refresh();
+            Assert.Equal("Approved", a.CurrentState.Name);
+            Assert.Equal("Work in Progress", b.CurrentState.Name);
+            Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status));
+            var audit = VtPdm.ReadAudit(v).OrderBy(e => e.Path).ToList();
+            Assert.Equal(new[] { a.ID, b.ID }, audit.Select(e => e.FileId));
+            Assert.Equal("OK", audit[0].Result);
+            Assert.Equal("Work in Progress", audit[0].FromState);
+            Assert.Equal("Approved", audit[0].ToState);
+            Assert.Equal("Skipped: locked by bob@" + Environment.MachineName, audit[1].Result);
+        }
+
+        [Fact]
+        public void AdminTransitionNeedsTheListedUserOrGroup()
+        {
+            var v = TestVault.Open();
+            v.AddUser("bob", "pw");
+            var admin = new VtAdminSettings();
+            Assert.True(VtAdminTransition.IsAllowed(v, admin));
+            admin.AllowedUsers.Add("bob");
+            Assert.False(VtAdminTransition.IsAllowed(v, admin));
+            v.AddGroup("Leads", "Admin");
+            admin.AllowedGroups.Add("Leads");
+            Assert.True(VtAdminTransition.IsAllowed(v, admin));
+        }
+
+        [Fact]
+        public void StoredCredentialsOpenOnlyForTheirVault()
+        {
+            var v = TestVault.Open();
+            var a = new VtAdminSettings { User = VtCrypto.Protect("Admin", v.Name), Password = VtCrypto.Protect("", v.Name) };
+            Assert.True(VtAdminTransition.TryCredentials(v, a, out string user, out string pwd));
+            Assert.Equal("Admin", user);
+            Assert.False(VtCrypto.TryUnprotect(a.User, "Other", out _));
+            Assert.False(VtCrypto.TryUnprotect("garbage", v.Name, out _));
+            Assert.False(VtAdminTransition.TryCredentials(v, new VtAdminSettings(), out _, out _));
+        }
+
+        [Fact]
+        public void AuditExportWritesTheEntriesNewestFirst()
+        {
+            var v = TestVault.Open();
+            Registered(v);
+            foreach (var t in new[] { "2026-01-02 10:00:00", "2026-03-01 09:00:00", "2026-02-01 08:00:00" })
+                VtPdm.Audit(v, true, false, new VtAuditEntry { Time = t, Vault = v.Name, FileId = 7, Path = t, Result = "OK" });
+            string xlsx = Temp();
+            VaultToolsModule.WriteAudit(VtPdm.ReadAudit(v, 2), xlsx);
+
+            var rows = Sheet(xlsx, 1);
+            Assert.Equal(11, rows[0].Length);
+            Assert.Equal(new[] { "2026-03-01 09:00:00", "2026-02-01 08:00:00" }, rows.Skip(1).Select(r => r[0]));
+            Assert.Equal(v.Name, rows[1][1]);
+        }
+
+        [Fact]
+        public void HealthReportListsLocksBrokenReferencesAndMissingVariables()
+        {
+            var v = TestVault.Open();
+            IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Asm", null);
+            IEdmFolder5 empty = v.RootFolder.AddFolder(0, "Empty", null);
+            IEdmFile5 top = Card(v, folder, "top.sldasm", "Description", "Top");
+            IEdmFile5 part = Card(v, folder, "p.sldprt", "Description", " ");
+            v.AddReference(top.ID, part.ID);
+            v.AddReference(top.ID, 0, "gone.sldprt");
+            LockedByBob(v, part, folder);
+            Card(v, v.RootFolder.AddFolder(0, "Copy", null), "p.sldprt", "Description", "Copy");
+            var h = new VtHealthSettings { MissingVariables = true, RequiredVariables = { "Description" } };
+            string xlsx = Temp();
+            var j = new JobContext();
+            VtHealthReport.Generate(v, v.RootFolder, h, new VtHealthOptions { MissingVars = true }, xlsx, j);
+
+            Assert.Equal(0, j.Count(ResultStatus.Error) + j.Count(ResultStatus.Warning));
+            string p = Path.Combine(folder.LocalPath, "p.sldprt");
+            var locks = Sheet(xlsx, 2).Skip(1).ToList();
+            Assert.Equal(new[] { p, "bob", Environment.MachineName }, locks.Single().Take(3));
+            Assert.Equal(new[] { Path.Combine(folder.LocalPath, "top.sldasm"), "gone.sldprt" }, Sheet(xlsx, 3).Skip(1).Single().Take(2));
+            Assert.Equal(2, Sheet(xlsx, 4).Count(r => r[0] == "p.sldprt"));
+            Assert.Equal(empty.LocalPath, Sheet(xlsx, 5).Skip(1).Single()[0]);
+            Assert.Equal(new[] { p, "Description", "Work in Progress" }, Sheet(xlsx, 6).Skip(1).Single());
+        }
+
+        [Fact]
+        public void UserReportListsUsersGroupsAndFolderPermissions()
+        {
+            var v = TestVault.Open();
+            IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Secret", null);
+            int bob = v.AddUser("bob", "pw", EdmSysRightFlags.EdmSysRight_None, "Bob Builder", "bob@example.com");
+            v.AddGroup("Leads", "bob");
+            v.SetPermission(EdmObjectType.EdmObject_Folder, folder.ID, bob, EdmObjectType.EdmObject_User, (int)(EdmRightFlags.EdmRight_Read | EdmRightFlags.EdmRight_Lock));
+            string xlsx = Temp();
+            var j = new JobContext();
+            VtUserReport.Generate(v, v.RootFolder, true, 1, true, true, true, xlsx, j);
+
+            var users = Sheet(xlsx, 1);
+            Assert.Equal(new[] { "Admin", "bob" }, users.Skip(1).Select(r => r[1]));
+            Assert.Equal(new[] { "Bob Builder", "BB", "bob@example.com" }, users[2].Skip(2).Take(3));
+            Assert.Equal("Leads", users[2].Last());
+            Assert.Contains(Sheet(xlsx, 3), r => r.SequenceEqual(new[] { "Leads", "bob" }));
+            var perms = Sheet(xlsx, 5).Skip(1).Single();
+            Assert.Equal(new[] { folder.LocalPath, "bob", "Read, Lock", "3" }, new[] { perms[0], perms[2], perms[3], perms[4] });
+            Assert.Equal(7, Package.Open(xlsx, FileMode.Open, FileAccess.Read).GetParts().Count(x => x.Uri.ToString().Contains("/worksheets/")));
+        }
+
+        [Fact]
+        public void BrowseHookPicksTheColumnSetTheFirstMatchingRuleNames()
+        {
+            var v = TestVault.Open();
+            var m = Registered(v);
+            Assert.Contains(EdmCmdType.EdmCmd_FolderBrowse, m.Hooks);
+            v.AddColumnSet("Standard");
+            int projects = v.AddColumnSet("Projects");
+            IEdmFolder5 parts = PdmFolders.EnsurePath(v.RootFolder, "Projects\\P1\\Parts", 0);
+            var ctx = Ctx(v, EdmCmdType.EdmCmd_FolderBrowse, new EdmCmdData { mlObjectID1 = parts.ID });
+            Saved(ctx, new VtSettings { Columns = { Enabled = true, Rules =
+            {
+                new VtColumnRule { Pattern = "\\Projects\\*", IncludeSubfolders = false, ColumnSet = "Standard" },
+                new VtColumnRule { Pattern = "/projects/*", ColumnSet = "Projects" }
+            } } });
+
+            m.OnHook(ctx);
+            var cur = new EdmColumnSet();
+            v.GetCurrentColumnSet(ref cur);
+            Assert.Equal(projects, cur.mlColumnSetID);
+        }
+
+        [Fact]
+        public void RulesMatchWithinOneFolderLevelUnlessSubfoldersAreIncluded()
+        {
+            var rules = new List<VtColumnRule>
+            {
+                new VtColumnRule { Enabled = false, Pattern = "\\Projects\\*", ColumnSet = "Off" },
+                new VtColumnRule { Pattern = "\\Projects\\P?", IncludeSubfolders = false, ColumnSet = "Level" },
+                new VtColumnRule { Pattern = "Projects", ColumnSet = "Tree" },
+                new VtColumnRule { Pattern = "\\", IncludeSubfolders = false, ColumnSet = "Root" }
+            };
+            Assert.Equal("Level", VtRules.Match(rules, "\\projects\\p1\\")?.ColumnSet);
+            Assert.Equal("Tree", VtRules.Match(rules, "\\Projects\\P1\\Parts")?.ColumnSet);
+            Assert.Equal("Tree", VtRules.Match(rules, "Projects\\P12")?.ColumnSet);
+            Assert.Equal("Root", VtRules.Match(rules, "")?.ColumnSet);
+            Assert.Null(VtRules.Match(rules, "\\Projects2"));
+        }
+
+        [Fact]
+        public void ExtensionListsAndDuplicateNames()
+        {
+            HashSet<string> ext = VtRules.Extensions("sldasm; .SLDDRW, *.pdf");
+            Assert.True(VtRules.ExtensionAllowed(ext, "a.SldAsm") && VtRules.ExtensionAllowed(ext, "b.slddrw") && VtRules.ExtensionAllowed(ext, "c.pdf"));
+            Assert.False(VtRules.ExtensionAllowed(ext, "d.sldprt"));
+            Assert.True(VtRules.ExtensionAllowed(VtRules.Extensions(" "), "d.sldprt"));
+            var dup = VtRules.Duplicates(new List<(string, string)> { ("b.sldprt", "1"), ("A.sldprt", "2"), ("a.SLDPRT", "3"), ("B.sldprt", "4"), ("c", "5") });
+            Assert.Equal(new[] { "A.sldprt:2,3", "b.sldprt:1,4" }, dup.Select(d => d.Key + ":" + string.Join(",", d.Value)));
+        }
+
+        [Fact]
+        public void SettingsLoadFilledInAndCloneIsDeep()
+        {
+            var v = TestVault.Open();
+            var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu);
+            new VaultSettingsBackend(v).Write("VaultTools", "{\"Bulk\":{\"Variables\":null,\"ConfigMode\":\"?\"},\"Admin\":null,\"Columns\":{\"Rules\":[null]},\"Health\":null}");
+            VtSettings s = VaultToolsModule.Load(ctx);
+            Assert.Equal("File", s.Bulk.ConfigMode);
+            Assert.Empty(s.Bulk.Variables);
+            Assert.Empty(s.Columns.Rules);
+            Assert.Empty(s.Admin.AllowedUsers);
+            Assert.Empty(s.Health.RequiredVariables);
+            Assert.NotNull(s.Users);
+
+            VtSettings c = s.Clone();
+            c.Columns.Rules.Add(new VtColumnRule());
+            c.Admin.AllowedUsers.Add("x");
+            Assert.Empty(s.Columns.Rules);
+            Assert.Empty(s.Admin.AllowedUsers);
+        }
+    }
+}
