@@ -284,7 +284,7 @@ namespace EPDM.Interop.epdm
                     NamedRec var = db.Variables.FirstOrDefault(x => x.Id == q.Item2);
                     if (f == null || var == null)
                     {
-                        errors.Add(new EdmBatchError2 { mlObjectID1 = q.Item1, mlVariableID = q.Item2, mlErrorCode = EdmErr.InvalidId });
+                        errors.Add(new EdmBatchError2 { mlVariableID = q.Item2, mlErrorCode = EdmErr.InvalidId });
                         continue;
                     }
                     if (EdmVars.OnCard(db, "", var.Name)) EdmVars.Set(f.Vars, var.Name, q.Item3);

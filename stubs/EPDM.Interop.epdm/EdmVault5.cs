@@ -220,13 +220,13 @@ namespace EPDM.Interop.epdm
         public void GetStatePermissions(int lOwnerID, EdmObjectType eOwnerType, int lStateID, out EdmStatePermission[] ppoPermissions)
         {
             ppoPermissions = Perms(EdmObjectType.EdmObject_State, lStateID, lOwnerID, eOwnerType)
-                .Select(p => new EdmStatePermission { mlOwnerID = p.OwnerId, mlStateID = p.ObjectId, mlEdmRightFlag = p.Rights }).ToArray();
+                .Select(p => new EdmStatePermission { mlEdmRightFlag = p.Rights }).ToArray();
         }
 
         public void GetTransitionPermissions(int lOwnerID, EdmObjectType eOwnerType, int lTransitionID, out EdmTransitionPermission[] ppoPermissions)
         {
             ppoPermissions = Perms(EdmObjectType.EdmObject_Transition, lTransitionID, lOwnerID, eOwnerType)
-                .Select(p => new EdmTransitionPermission { mlOwnerID = p.OwnerId, mlTransitionID = p.ObjectId, mlEdmRightFlag = p.Rights }).ToArray();
+                .Select(p => new EdmTransitionPermission { mlEdmRightFlag = p.Rights }).ToArray();
         }
 
         private IEnumerable<PermRec> Perms(EdmObjectType type, int objectId, int ownerId, EdmObjectType ownerType)

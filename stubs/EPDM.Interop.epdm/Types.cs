@@ -172,15 +172,11 @@ namespace EPDM.Interop.epdm
 
     public struct EdmStatePermission
     {
-        public int mlOwnerID;
-        public int mlStateID;
         public int mlEdmRightFlag;
     }
 
     public struct EdmTransitionPermission
     {
-        public int mlOwnerID;
-        public int mlTransitionID;
         public int mlEdmRightFlag;
     }
 
@@ -192,7 +188,6 @@ namespace EPDM.Interop.epdm
 
     public struct EdmBatchError2
     {
-        public int mlObjectID1;
         public int mlVariableID;
         public int mlErrorCode;
     }

@@ -244,7 +244,14 @@ namespace EPDM.Interop.epdm
                 using (WithRetry(() => new FileStream(_lock, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)))
                 {
                     _db = System.IO.File.Exists(_file) ? Load() : VaultDb.Create(Path.GetFileName(Root));
-                    T result = change(_db);
+                    T result;
+                    try { result = change(_db); }
+                    catch
+                    {
+                        // A change that fails is not saved; the records are read again on the next call.
+                        _db = null;
+                        throw;
+                    }
                     string tmp = _file + ".tmp";
                     using (var s = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                         Serializer.WriteObject(s, _db);

@@ -204,6 +204,16 @@ namespace LorriTix.Tests
         }
 
         [Fact]
+        public void SqlPassword_OpensOnlyUnderTheVaultItWasSealedFor()
+        {
+            var sql = new SfSqlSettings { WindowsAuth = false, PasswordEnc = SfCrypto.Encrypt("s3cret", "Main") };
+            Assert.Equal("s3cret", SfPdm.DecryptPassword(sql, "MAIN"));
+            Assert.Throws<System.Security.Cryptography.CryptographicException>(() => SfPdm.DecryptPassword(sql, "Other"));
+            sql.WindowsAuth = true;
+            Assert.Equal("", SfPdm.DecryptPassword(sql, "Other"));
+        }
+
+        [Fact]
         public void Validate_ReportsTriggersWithoutStatesAndDuplicateIds()
         {
             var s = new SfSettings();

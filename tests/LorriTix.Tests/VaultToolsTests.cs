@@ -45,7 +45,7 @@ namespace LorriTix.Tests
             return VaultToolsModule.Load(ctx);
         }
 
-        /// <summary>A checked-in file (version 1) with its file-level card values.</summary>
+        /// <summary>A checked-in file (version 1) with card values; "Var|Cfg" names a configuration, else file level.</summary>
         private static IEdmFile5 Card(EdmVault5 v, IEdmFolder5 folder, string name, params string[] nameValue)
         {
             IEdmFile5 f = TestVault.AddFile(v, folder, name);
@@ -53,7 +53,8 @@ namespace LorriTix.Tests
             for (int i = 0; i < nameValue.Length; i += 2)
             {
                 object x = nameValue[i + 1];
-                e.SetVar(nameValue[i], "@", ref x, false);
+                string[] nc = nameValue[i].Split('|');
+                e.SetVar(nc[0], nc.Length > 1 ? nc[1] : "@", ref x, false);
             }
             ((IEdmEnumeratorVariable8)e).CloseFile(true);
             f.UnlockFile(0, "init", 0, null);
@@ -95,31 +96,31 @@ namespace LorriTix.Tests
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 9 }, m.Menus.Select(x => x.Id));
             IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
             IEdmFile5 a = Card(v, folder, "a.sldprt", "Description", "Bolt", "Number", "1");
-            IEdmFile5 b = Card(v, folder, "b.sldprt", "Description", "Nut", "Number", "2");
+            IEdmFile5 b = Card(v, folder, "b.sldprt", "Description", "Nut", "Number", "2", "Number|Default", "2-D");
             Card(v, folder, "c.pdf", "Description", "skipped by extension");
             var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu, Sel(a, folder), Sel(b, folder), new EdmCmdData { mlObjectID2 = folder.ID });
-            VtSettings s = Saved(ctx, new VtSettings { Bulk = { Variables = { "Description", "Number" }, Extensions = "sldprt", Comment = "bulk" } });
+            VtSettings s = Saved(ctx, new VtSettings { Bulk = { Variables = { "Description", "Number" }, ConfigMode = "Both", Extensions = "sldprt", Comment = "bulk" } });
 
             string xlsx = Temp();
             VtBulkUpdate.Write(VtBulkUpdate.Files(v, ctx.Data, s.Bulk), s.Bulk, xlsx, new JobContext());
             List<List<string>> rows = VtBulkSheet.Read(xlsx);
             Assert.Equal(new[] { "Description", "Number" }, rows[0].Skip(2));
-            Assert.Equal(new[] { "@,Bolt,1", "@,Nut,2" }, rows.Skip(1).Select(r => string.Join(",", r.Skip(1))));
-            Assert.Equal(a.GetLocalPath(folder.ID), rows[1][0]);
+            Assert.Equal(new[] { "@,Bolt,1", "@,Nut,2", "Default,,2-D" }, rows.Skip(1).Select(r => string.Join(",", r.Skip(1))));
+            Assert.Equal(b.GetLocalPath(folder.ID), rows[3][0]);
 
-            rows[1][2] = "Hex bolt";
+            rows[3][3] = "2-E";
             VtBulkSheet.Write(xlsx, rows[0].Skip(2).ToList(), rows.Skip(1).Select(r => r.Cast<object>().ToArray()).ToList());
             var j = new JobContext();
             VtBulkUpdate.Apply(v, xlsx, s.Bulk, 0, j);
 
-            Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status));
+            Assert.Equal(new[] { ResultStatus.Skipped, ResultStatus.Ok }, j.Results.Select(r => r.Status).ToArray());
             a.Refresh();
             b.Refresh();
-            Assert.Equal("Hex bolt", PdmVars.ReadFile(a, "Description"));
-            Assert.Equal("1", PdmVars.ReadFile(a, "Number"));
-            Assert.False(a.IsLocked);
-            Assert.Equal(2, a.CurrentVersion);
-            Assert.Equal(1, b.CurrentVersion);
+            Assert.Equal("2-E", PdmVars.ReadFile(b, "Number", "Default"));
+            Assert.Equal("2", PdmVars.ReadFile(b, "Number"));
+            Assert.False(b.IsLocked);
+            Assert.Equal(2, b.CurrentVersion);
+            Assert.Equal(1, a.CurrentVersion);
         }
 
         [Fact]
@@ -202,7 +203,7 @@ namespace LorriTix.Tests
             b.Refresh();
             Assert.Equal("Approved", a.CurrentState.Name);
             Assert.Equal("Work in Progress", b.CurrentState.Name);
-            Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status));
+            Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status).ToArray());
             var audit = VtPdm.ReadAudit(v).OrderBy(e => e.Path).ToList();
             Assert.Equal(new[] { a.ID, b.ID }, audit.Select(e => e.FileId));
             Assert.Equal("OK", audit[0].Result);
@@ -308,6 +309,8 @@ namespace LorriTix.Tests
             var v = TestVault.Open();
             var m = Registered(v);
             Assert.Contains(EdmCmdType.EdmCmd_FolderBrowse, m.Hooks);
+            // Unlicensed here, PdmHost skips the hook; what follows is what it runs once the licence allows.
+            Assert.False(PdmHost.License(v).IsEnabled(m.ProductCode));
             v.AddColumnSet("Standard");
             int projects = v.AddColumnSet("Projects");
             IEdmFolder5 parts = PdmFolders.EnsurePath(v.RootFolder, "Projects\\P1\\Parts", 0);

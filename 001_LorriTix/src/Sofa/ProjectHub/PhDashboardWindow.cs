@@ -431,6 +431,7 @@ namespace Sofa.ProjectHub
             // The refreshed object replaces the stale one in _all by reference. ReplaceCurrent
             // does the same kind of swap, but it matches on FolderId.
             if (i >= 0) _all[i] = _project;
+            ApplyFilter(_project);
             _root = null;
             _rootRow = null;
             _visible.Clear();

@@ -42,7 +42,7 @@ namespace Sofa.ProjectHub
             };
             var ok = new Button { Content = L.T("Common.Ok"), IsDefault = true, Style = (Style)Theme["PrimaryButton"] };
             // An empty passphrase leaves the dialog open; OK only closes it with text in the box.
-            ok.Click += delegate { DialogResult = _box.Password.Length > 0; };
+            ok.Click += delegate { if (_box.Password.Length > 0) DialogResult = true; };
             var cancel = new Button { Content = L.T("Common.Cancel"), IsCancel = true, Margin = new Thickness(8, 0, 0, 0) };
             buttons.Children.Add(ok);
             buttons.Children.Add(cancel);

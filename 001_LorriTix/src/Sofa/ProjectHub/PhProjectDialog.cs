@@ -78,7 +78,7 @@ namespace Sofa.ProjectHub
                     return date;
                 case PhFieldKind.User:
                 case PhFieldKind.List:
-                    var combo = new ComboBox { IsEditable = true, Width = 300, Text = value,
+                    var combo = new ComboBox { IsEditable = true, Width = 300,
                         ItemsSource = f.KindEnum == PhFieldKind.User ? (IEnumerable<string>)(users ?? new List<string>()) : f.Values };
                     combo.Text = value;
                     _readers[f] = () => combo.Text;

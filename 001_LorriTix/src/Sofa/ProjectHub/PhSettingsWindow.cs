@@ -210,8 +210,8 @@ namespace Sofa.ProjectHub
             }));
             ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddUser"), delegate { AddRuleOwner(_env.Users); }));
             ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddGroup"), delegate { AddRuleOwner(_env.Groups); }));
-            ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddManager"), delegate { _rules.Add(new PhPermissionRule { Owner = "{Manager}", Level = "Admin" }); }));
-            ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddCreator"), delegate { _rules.Add(new PhPermissionRule { Owner = "{Creator}", Level = "Work" }); }));
+            ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddManager"), delegate { if (_presetList.SelectedItem is PhPermissionPreset) _rules.Add(new PhPermissionRule { Owner = "{Manager}", Level = "Admin" }); else Msg.Info(L.T("PH.Set.SelectPreset")); }));
+            ruleBar.Children.Add(PhUi.Tool(L.T("PH.Set.AddCreator"), delegate { if (_presetList.SelectedItem is PhPermissionPreset) _rules.Add(new PhPermissionRule { Owner = "{Creator}", Level = "Work" }); else Msg.Info(L.T("PH.Set.SelectPreset")); }));
             DockPanel.SetDock(ruleBar, Dock.Top);
             right.Children.Add(ruleBar);
             right.Children.Add(_rulesGrid);
@@ -473,7 +473,7 @@ namespace Sofa.ProjectHub
             Mouse(delegate
             {
                 var generated = PhRepository.Install(PhSql.ConnectionString(admin, ask["password"], "master"),
-                    sql.Database, ask["login"], ask.Checked("reset"));
+                    sql.Database, ask["login"].Trim(), ask.Checked("reset"));
 
                 if (!string.IsNullOrEmpty(generated))
                 {
@@ -529,7 +529,7 @@ namespace Sofa.ProjectHub
             }
 
             CommitRules();
-            var s = _s;
+            var s = validateSecrets ? _s : _s.Clone();
             s.ProjectRoots = Lines(T("ProjectRoots"));
             s.RootChildrenAreProjects = B("RootChildrenAreProjects");
             s.RestrictCreateToRoots = B("RestrictCreateToRoots");

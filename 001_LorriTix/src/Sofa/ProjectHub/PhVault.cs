@@ -75,7 +75,8 @@ namespace Sofa.ProjectHub
             if (string.IsNullOrWhiteSpace(path)) return "";
             var p = path.Trim();
             var root = vault.RootFolderPath.TrimEnd('\\', '/');
-            if (p.StartsWith(root, StringComparison.OrdinalIgnoreCase) || (p.Length > 1 && p[1] == ':') || p.StartsWith("\\\\", StringComparison.Ordinal)
+            // A drive letter, a UNC path or (off Windows) a leading slash marks a full path.
+            if ((p.Length > 1 && p[1] == ':') || p.StartsWith("\\\\", StringComparison.Ordinal)
                 || (Path.DirectorySeparatorChar == '/' && p.StartsWith("/", StringComparison.Ordinal)))
             {
                 return p;
@@ -168,12 +169,11 @@ namespace Sofa.ProjectHub
                 .OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
-        /// <summary>Kasaya Windows oturumuyla bağlanır; olmazsa hata fırlatır.</summary>
+        /// <summary>Kasaya Windows oturumuyla bağlanır; olmazsa kasanın hatası fırlar.</summary>
         public static IEdmVault5 Connect(string vaultName)
         {
             var v = new EdmVault5();
             v.LoginAuto(vaultName, 0);
-            if (!v.IsLoggedIn) throw new PhException(Sofa.Core.Localization.L.F("PH.Err.Login", vaultName));
             Log.Info("ProjectHub kasaya bağlandı: " + vaultName);
             return v;
         }

@@ -161,8 +161,10 @@ namespace LorriTix.Modules.AutoPublish
             string dir = Path.GetDirectoryName(outputPath);
             // A bare file name has no directory part, so directory creation is skipped for it.
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            // A saved PDFsharp 6 document can no longer be used, so the count is taken first.
+            int pages = output.PageCount;
             output.Save(outputPath);
-            return output.PageCount;
+            return pages;
         }
 
         /// <summary>
