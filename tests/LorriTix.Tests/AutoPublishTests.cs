@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Threading;
 using System.Windows.Forms;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
@@ -202,19 +200,10 @@ namespace LorriTix.Tests
             Assert.Null(s.V.GetFolderFromPath(s.Local("Other")));
         }
 
-        /// <summary>WinForms under Mono needs an X display: without one, an Xvfb that ends with its last client.</summary>
-        private static void EnsureDisplay()
-        {
-            if (Environment.OSVersion.Platform != PlatformID.Unix || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-            Process.Start(new ProcessStartInfo("Xvfb", ":73 -terminate -nolisten tcp") { UseShellExecute = false });
-            Thread.Sleep(1000);
-            Environment.SetEnvironmentVariable("DISPLAY", ":73");
-        }
-
+        /// <summary>WinForms under Mono needs an X display: run the tests under xvfb-run.</summary>
         [Fact]
         public void Task_setup_page_shows_the_task_profiles_and_its_choice_drives_the_run()
         {
-            EnsureDisplay();
             var s = new Setup();
             var settings = s.Settings();
             settings.Profiles.Add(new ApProfile { Name = "MenuOnly", RunInTask = false });
