@@ -50,10 +50,6 @@ namespace SolidWorks.Interop.sldworks
             bool isXDirFlipped, bool isYDirFlipped, int sheetMetalOptions, object views);
     }
 
-    public interface IAssemblyDoc
-    {
-    }
-
     public interface IDrawingDoc
     {
         object GetSheetNames();
@@ -210,7 +206,7 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    public class AssemblyDoc : ModelDoc, IAssemblyDoc
+    public class AssemblyDoc : ModelDoc
     {
         public AssemblyDoc(SldWorks app, string path) : base(app, path) { }
     }

@@ -200,8 +200,7 @@ namespace LorriTix.Tests
             Assert.Null(s.V.GetFolderFromPath(s.Local("Other")));
         }
 
-        /// <summary>WinForms under Mono needs an X display: run the tests under xvfb-run.</summary>
-        [Fact]
+        [DisplayFact]
         public void Task_setup_page_shows_the_task_profiles_and_its_choice_drives_the_run()
         {
             var s = new Setup();
@@ -232,6 +231,16 @@ namespace LorriTix.Tests
             m.OnHook(s.Ctx(EdmCmdType.EdmCmd_TaskRun, task));
             Assert.Equal(EdmTaskStatus.EdmTaskStat_DoneOK, task.Status);
             Assert.NotNull(s.Out("PDF", "Set_2.pdf"));
+        }
+    }
+
+    /// <summary>A fact that needs an X display under Mono (run the tests under xvfb-run); skipped without one.</summary>
+    public sealed class DisplayFactAttribute : FactAttribute
+    {
+        public DisplayFactAttribute()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+                Skip = "WinForms under Mono needs an X display: run under xvfb-run";
         }
     }
 }
