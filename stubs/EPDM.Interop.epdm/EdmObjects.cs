@@ -87,7 +87,7 @@ namespace EPDM.Interop.epdm
                     LockedBy = _v.UserId, LockedOn = _v.ComputerName, LockPath = local
                 };
                 db.Files.Add(rec);
-                db.Log(rec.Id, EdmHist.Add, db.User(_v.UserId)?.Name, "");
+                db.Log(rec.Id, EdmHist.Add);
                 return rec.Id;
             });
         }
@@ -107,6 +107,24 @@ namespace EPDM.Interop.epdm
             return new EdmFolder(_v, id);
         }
 
+        /// <summary>Deletes the subfolder with its subfolders and files.</summary>
+        public void DeleteFolder(int lParentWnd, int lFolderID, bool bAskUserForConfirmation = true)
+        {
+            _v.Live.Write(db =>
+            {
+                _v.Require(db, ID, EdmRightFlags.EdmRight_DeleteFolder);
+                var rec = db.Folders.FirstOrDefault(x => x.Id == lFolderID && x.ParentId == ID)
+                          ?? throw EdmErr.Raise(EdmErr.InvalidId, "No subfolder " + lFolderID + ".");
+                string path = _v.FolderPath(db, rec.Id);
+                var gone = new HashSet<int> { rec.Id };
+                while (db.Folders.RemoveAll(x => gone.Contains(x.Id)) > 0)
+                    foreach (var child in db.Folders.Where(x => gone.Contains(x.ParentId)).ToList()) gone.Add(child.Id);
+                db.Files.RemoveAll(x => gone.Contains(x.FolderId));
+                if (Directory.Exists(path)) Directory.Delete(path, true);
+                return 0;
+            });
+        }
+
         public IEdmCard5 GetCard(string bsExtension)
         {
             string key = (bsExtension ?? "").TrimStart('.').ToLowerInvariant();
@@ -120,15 +138,10 @@ namespace EPDM.Interop.epdm
             return EdmVars.TryGet(Rec.Vars, bsVarName, out poRetValue);
         }
 
+        /// <summary>The code writes folder cards through IEdmBatchUpdate2 only.</summary>
         public void SetVar(string bsVarName, string bsCfgName, ref object poValue, bool bOnlyIfPartOfCard = false)
         {
-            object value = poValue;
-            _v.Live.Write(db =>
-            {
-                if (bOnlyIfPartOfCard && !EdmVars.OnCard(db, "", bsVarName)) return;
-                EdmVault5.DefineVariable(db, bsVarName);
-                EdmVars.Set(db.Folder(ID).Vars, bsVarName, value);
-            });
+            throw new NotImplementedException("Folder SetVar is not part of the stand-in.");
         }
 
         public void Flush()
@@ -195,7 +208,7 @@ namespace EPDM.Interop.epdm
         private FileRec Rec { get { return _v.Db.File(ID) ?? throw EdmErr.Raise(EdmErr.InvalidId, "File " + ID + " no longer exists."); } }
         private string Blob { get { return Path.Combine(_v.Live.ContentDir, ID.ToString()); } }
         public string Name { get { return Rec.Name; } }
-        public string CurrentRevision { get { return Rec.Revision; } }
+        public string CurrentRevision { get { return ""; } }
         public int CurrentVersion { get { return Rec.Version; } }
         public bool IsLocked { get { return Rec.LockedBy != 0; } }
         public int LockedByUserID { get { return Rec.LockedBy; } }
@@ -238,15 +251,10 @@ namespace EPDM.Interop.epdm
             return new EdmReference(_v, new RefRec { FileId = ID, FolderId = f.FolderId, Name = f.Name });
         }
 
-        /// <summary>Writes the latest checked-in content to the local copy (or to a given folder path).</summary>
+        /// <summary>Writes the latest checked-in content to the local copy.</summary>
         public void GetFileCopy(int lParentWnd, ref object poVersionNoOrRevisionName, ref object poPathOrFolderID, int lEdmGetFlags = 0, string bsNewName = "")
         {
-            if (!File.Exists(Blob)) return;
-            string target = poPathOrFolderID is string dir && dir.Length > 0
-                ? Path.Combine(EdmVault5.Norm(dir), string.IsNullOrEmpty(bsNewName) ? Name : bsNewName)
-                : GetLocalPath(0);
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            File.Copy(Blob, target, true);
+            if (File.Exists(Blob)) File.Copy(Blob, GetLocalPath(0), true);
         }
 
         public void Refresh()
@@ -267,7 +275,7 @@ namespace EPDM.Interop.epdm
                 f.LockedBy = _v.UserId;
                 f.LockedOn = _v.ComputerName;
                 f.LockPath = Path.Combine(_v.FolderPath(db, f.FolderId), f.Name);
-                db.Log(ID, EdmHist.Lock, db.User(_v.UserId)?.Name, "");
+                db.Log(ID, EdmHist.Lock);
             });
         }
 
@@ -290,7 +298,7 @@ namespace EPDM.Interop.epdm
                 f.LockedBy = 0;
                 f.LockedOn = null;
                 f.LockPath = null;
-                db.Log(ID, EdmHist.CheckIn, db.User(_v.UserId)?.Name, bsComment);
+                db.Log(ID, EdmHist.CheckIn);
             });
         }
 
@@ -306,7 +314,7 @@ namespace EPDM.Interop.epdm
                 f.LockedBy = 0;
                 f.LockedOn = null;
                 f.LockPath = null;
-                db.Log(ID, EdmHist.UndoLock, db.User(_v.UserId)?.Name, "");
+                db.Log(ID, EdmHist.UndoLock);
             });
             if (bGetLatestVersion && File.Exists(Blob)) File.Copy(Blob, GetLocalPath(0), true);
         }
@@ -318,7 +326,7 @@ namespace EPDM.Interop.epdm
 
         public IEdmFolder5 GetNextFolder(IEdmPos5 poPos) { return (IEdmFolder5)EdmPos.Next(poPos); }
 
-        /// <summary>Moves the file along a transition of its workflow to the named (or given ID) state.</summary>
+        /// <summary>Moves the file along a transition of its workflow to the named state.</summary>
         public void ChangeState(ref object poNewState, int lFolderID, string bsComment, int lParentWnd, int lEdmStateFlags = 0)
         {
             object target = poNewState;
@@ -327,13 +335,13 @@ namespace EPDM.Interop.epdm
                 FileRec f = db.File(ID);
                 if (f.LockedBy != 0) throw EdmErr.Raise(EdmErr.FileLocked, f.Name + " is checked out.");
                 TransRec t = db.Transitions.FirstOrDefault(x => x.From == f.StateId
-                    && (target is int id ? x.To == id : VaultDb.Same(db.States.First(s => s.Id == x.To).Name, Convert.ToString(target))));
+                    && VaultDb.Same(db.States.First(s => s.Id == x.To).Name, Convert.ToString(target)));
                 if (t == null) throw EdmErr.Raise(EdmErr.NoTransition, "No transition of " + f.Name + " to " + target + ".");
                 var perms = db.Permissions.Where(p => p.ObjectType == EdmObjectType.EdmObject_Transition && p.ObjectId == t.Id).ToList();
                 if (perms.Count > 0 && !perms.Any(p => p.Rights != 0 && _v.Owns(db, p)))
                     throw EdmErr.Raise(EdmErr.PermissionDenied, "Permission denied: transition " + t.Name + ".");
                 f.StateId = t.To;
-                db.Log(ID, EdmHist.State, db.User(_v.UserId)?.Name, bsComment);
+                db.Log(ID, EdmHist.State);
             });
         }
 
@@ -348,7 +356,7 @@ namespace EPDM.Interop.epdm
                     throw EdmErr.Raise(EdmErr.NameExists, "A file named " + bsNewName + " already exists.");
                 string dir = _v.FolderPath(db, f.FolderId), from = Path.Combine(dir, f.Name), to = Path.Combine(dir, bsNewName);
                 if (File.Exists(from) && !string.Equals(from, to, StringComparison.Ordinal)) File.Move(from, to);
-                db.Log(ID, EdmHist.Rename, db.User(_v.UserId)?.Name, f.Name + " -> " + bsNewName);
+                db.Log(ID, EdmHist.Rename);
                 f.Name = bsNewName;
                 if (f.LockPath != null) f.LockPath = to;
             });
@@ -387,7 +395,7 @@ namespace EPDM.Interop.epdm
             _v.Live.Write(db =>
             {
                 FileRec target = db.File(lFileID) ?? throw EdmErr.Raise(EdmErr.InvalidId, "No file with ID " + lFileID + ".");
-                db.File(ID).Refs.Add(new RefRec { FileId = lFileID, FolderId = lFolderID, Name = target.Name, Custom = true, Quantity = lQuantity });
+                db.File(ID).Refs.Add(new RefRec { FileId = lFileID, FolderId = lFolderID, Name = target.Name, Custom = true });
             });
         }
     }
@@ -456,7 +464,6 @@ namespace EPDM.Interop.epdm
 
         public EdmStrLst(List<string> items) { _items = items; }
 
-        public int Count { get { return _items.Count; } }
         public IEdmPos5 GetHeadPosition() { return new EdmPos(_items); }
         public string GetNext(IEdmPos5 poPos) { return (string)EdmPos.Next(poPos); }
     }

@@ -182,7 +182,7 @@ namespace EPDM.Interop.epdm
         }
     }
 
-    /// <summary>Search by name pattern ('%' or '*' for any text), from a folder, files and/or folders.</summary>
+    /// <summary>Search for files by name pattern ('%' or '*' for any text), from a folder.</summary>
     internal sealed class EdmSearch : IEdmSearch5
     {
         private readonly EdmVault5 _v;
@@ -211,9 +211,6 @@ namespace EPDM.Interop.epdm
             var hits = new List<object>();
             foreach (int id in folders)
             {
-                if (FindFolders)
-                    hits.AddRange(db.Folders.Where(f => f.ParentId == id && re.IsMatch(f.Name))
-                        .Select(f => new EdmSearchResult(f.Id, f.Name)));
                 if (FindFiles)
                     hits.AddRange(db.Files.Where(f => f.FolderId == id && re.IsMatch(f.Name))
                         .Select(f => new EdmSearchResult(f.Id, f.Name)));
@@ -321,34 +318,24 @@ namespace EPDM.Interop.epdm
     /// </summary>
     public class EdmTaskInstance : IEdmTaskInstance, IEdmTaskProperties
     {
-        public Dictionary<string, object> Values { get; } = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public string TaskName { get; set; } = "Task";
         public int TaskFlags { get; set; }
-        public EdmTaskMenuCmd[] MenuCmds { get; private set; }
         public EdmTaskSetupPage[] SetupPages { get; private set; }
         /// <summary>Set to EdmTaskStat_CancelPending to ask a running task to stop.</summary>
         public EdmTaskStatus Status { get; set; }
-        public int StatusHResult { get; private set; }
-        public string StatusMessage { get; private set; }
-        public string StatusDetails { get; private set; }
-        public int ProgressMax { get; private set; }
-        public int ProgressPos { get; private set; }
-        public string ProgressText { get; private set; }
 
-        public void SetMenuCmds(EdmTaskMenuCmd[] ppoCmds) { MenuCmds = ppoCmds; }
+        public void SetMenuCmds(EdmTaskMenuCmd[] ppoCmds) { }
         public void SetSetupPages(EdmTaskSetupPage[] ppoPages) { SetupPages = ppoPages; }
-        public object GetValEx(string bsValName) { return Values.TryGetValue(bsValName, out object v) ? v : null; }
-        public void SetValEx(string bsValName, object poValue) { Values[bsValName] = poValue; }
+        public object GetValEx(string bsValName) { return _values.TryGetValue(bsValName, out object v) ? v : null; }
+        public void SetValEx(string bsValName, object poValue) { _values[bsValName] = poValue; }
         public EdmTaskStatus GetStatus() { return Status; }
-        public void SetProgressRange(int lMax, int lPos, string bsDocStr) { ProgressMax = lMax; ProgressPos = lPos; ProgressText = bsDocStr; }
-        public void SetProgressPos(int lPos, string bsDocStr) { ProgressPos = lPos; ProgressText = bsDocStr; }
+        public void SetProgressRange(int lMax, int lPos, string bsDocStr) { }
+        public void SetProgressPos(int lPos, string bsDocStr) { }
 
         public void SetStatus(EdmTaskStatus eStatus, int lHRESULT = 0, string bsCustomMsg = null, object poNotificationAttachments = null, string bsExtraNotificationMsg = "")
         {
             Status = eStatus;
-            StatusHResult = lHRESULT;
-            StatusMessage = bsCustomMsg;
-            StatusDetails = bsExtraNotificationMsg;
         }
     }
 

@@ -86,12 +86,6 @@ namespace EPDM.Interop.epdm
                 case EdmObjectType.EdmObject_Folder:
                     if (db.Folder(lObjectID) != null) return new EdmFolder(this, lObjectID);
                     break;
-                case EdmObjectType.EdmObject_User:
-                    if (db.User(lObjectID) != null) return new EdmUser(this, lObjectID);
-                    break;
-                case EdmObjectType.EdmObject_UserGroup:
-                    if (db.Groups.Any(g => g.Id == lObjectID)) return new EdmUserGroup(this, lObjectID);
-                    break;
             }
             throw EdmErr.Raise(EdmErr.InvalidId, "No " + eType + " with ID " + lObjectID + ".");
         }

@@ -56,6 +56,7 @@ namespace EPDM.Interop.epdm
         IEdmFolder5 GetSubFolder(string bsFolderName);
         int AddFile(int lParentWnd, string bsSrcPath, string bsNewFileName = "", int lEdmAddFlags = 0);
         IEdmFolder5 AddFolder(int lParentWnd, string bsFolderName, object poData = null);
+        void DeleteFolder(int lParentWnd, int lFolderID, bool bAskUserForConfirmation = true);
     }
 
     public interface IEdmFolder6 : IEdmFolder5
@@ -101,7 +102,6 @@ namespace EPDM.Interop.epdm
 
     public interface IEdmStrLst5
     {
-        int Count { get; }
         IEdmPos5 GetHeadPosition();
         string GetNext(IEdmPos5 poPos);
     }
@@ -168,7 +168,6 @@ namespace EPDM.Interop.epdm
 
     public interface IEdmWorkflow6
     {
-        int ID { get; }
         string Name { get; }
         IEdmPos5 GetFirstStatePosition();
         IEdmState6 GetNextState(IEdmPos5 poPos);

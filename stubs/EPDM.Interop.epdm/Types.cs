@@ -16,8 +16,6 @@ namespace EPDM.Interop.epdm
     public enum EdmCmdType
     {
         EdmCmd_Menu = 1,
-        EdmCmd_PreUnlock = 5,
-        EdmCmd_PostUnlock = 6,
         EdmCmd_PreState = 9,
         EdmCmd_PostState = 10,
         EdmCmd_PostAdd = 12,
@@ -40,9 +38,6 @@ namespace EPDM.Interop.epdm
         EdmMenu_OnlyFiles = 2,
         EdmMenu_OnlyFolders = 4,
         EdmMenu_OnlySingleSelection = 8,
-        // Named as the code calls them.
-        EdmMnu_Nothing = 0,
-        EdmMnu_OnlyFiles = 2,
     }
 
     public enum EdmUtility
@@ -66,7 +61,6 @@ namespace EPDM.Interop.epdm
     public enum EdmUnlockFlag
     {
         EdmUnlock_OverwriteLatestVersion = 64,
-        EdmUnlock_IgnoreReferences = 128,
     }
 
     [Flags]

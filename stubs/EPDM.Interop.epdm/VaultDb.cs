@@ -52,9 +52,9 @@ namespace EPDM.Interop.epdm
             return db;
         }
 
-        public void Log(int fileId, int type, string user, string comment)
+        public void Log(int fileId, int type)
         {
-            History.Add(new HistRec { FileId = fileId, Type = type, Date = DateTime.Now, User = user, Comment = comment ?? "" });
+            History.Add(new HistRec { FileId = fileId, Type = type, Date = DateTime.Now });
         }
     }
 
@@ -74,7 +74,6 @@ namespace EPDM.Interop.epdm
         [DataMember] public int FolderId;
         [DataMember] public string Name;
         [DataMember] public int Version;
-        [DataMember] public string Revision = "";
         [DataMember] public int StateId;
         [DataMember] public int LockedBy;
         [DataMember] public string LockedOn;
@@ -91,7 +90,6 @@ namespace EPDM.Interop.epdm
         [DataMember] public int FolderId;
         [DataMember] public string Name;
         [DataMember] public bool Custom;
-        [DataMember] public int Quantity = 1;
     }
 
     [DataContract(Namespace = "")]
@@ -171,8 +169,6 @@ namespace EPDM.Interop.epdm
         [DataMember] public int FileId;
         [DataMember] public int Type;
         [DataMember] public DateTime Date;
-        [DataMember] public string User;
-        [DataMember] public string Comment;
     }
 
     /// <summary>

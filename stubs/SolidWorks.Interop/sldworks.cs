@@ -13,9 +13,9 @@ namespace SolidWorks.Interop.sldworks
     {
         string RevisionNumber();
         bool Visible { get; set; }
-        bool UserControl { get; set; }
-        int FrameState { get; set; }
-        bool CommandInProgress { get; set; }
+        bool UserControl { set; }
+        int FrameState { set; }
+        bool CommandInProgress { set; }
         int GetProcessID();
         object GetOpenDocumentByName(string documentName);
         IModelDoc2 OpenDoc6(string fileName, int type, int options, string configuration, ref int errors, ref int warnings);
@@ -58,7 +58,7 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IConfiguration
     {
-        string Name { get; set; }
+        string Name { get; }
     }
 
     public interface IFeature
@@ -70,13 +70,13 @@ namespace SolidWorks.Interop.sldworks
     public interface IExportPdfData
     {
         bool SetSheets(int which, object sheets);
-        bool ViewPdfAfterSaving { get; set; }
+        bool ViewPdfAfterSaving { set; }
     }
 
     /// <summary>
     /// The application PDM+ creates (named by the ProgID setting as
     /// "SolidWorks.Interop.sldworks.SldWorks, SolidWorks.Interop"). It starts hidden, keeps the
-    /// integer user preferences, records Visible and ExitApp, and has no process of its own.
+    /// integer user preferences, records Visible, and has no process of its own.
     /// </summary>
     public class SldWorks : ISldWorks
     {
@@ -87,12 +87,6 @@ namespace SolidWorks.Interop.sldworks
         public bool UserControl { get; set; } = true;
         public int FrameState { get; set; }
         public bool CommandInProgress { get; set; }
-
-        /// <summary>Set by ExitApp.</summary>
-        public bool Exited { get; private set; }
-
-        /// <summary>Paths of the documents closed so far, in order.</summary>
-        public List<string> Closed { get; } = new List<string>();
 
         public string RevisionNumber() { return "32.1.0"; }
 
@@ -134,12 +128,11 @@ namespace SolidWorks.Interop.sldworks
 
         public void CloseDoc(string name)
         {
-            foreach (var d in _open.Where(d => Matches(d, name)).ToList()) { _open.Remove(d); Closed.Add(d.GetPathName()); }
+            _open.RemoveAll(d => Matches(d, name));
         }
 
         public bool CloseAllDocuments(bool includeUnsaved)
         {
-            Closed.AddRange(_open.Select(d => d.GetPathName()));
             _open.Clear();
             return true;
         }
@@ -147,7 +140,6 @@ namespace SolidWorks.Interop.sldworks
         public void ExitApp()
         {
             CloseAllDocuments(true);
-            Exited = true;
             Visible = false;
         }
 
@@ -159,17 +151,17 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A configuration of a part or assembly.</summary>
-    public class Configuration : IConfiguration
+    internal class Configuration : IConfiguration
     {
         public string Name { get; set; }
     }
 
     /// <summary>A feature of the tree; the file's "Features=" line names them in order.</summary>
-    public class Feature : IFeature
+    internal class Feature : IFeature
     {
         internal Feature Next;
 
-        public string TypeName { get; set; }
+        internal string TypeName;
 
         public object GetNextFeature() { return Next; }
 
@@ -177,7 +169,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The PDF export options SaveAs honours: which sheets go into the file.</summary>
-    public class ExportPdfData : IExportPdfData
+    internal class ExportPdfData : IExportPdfData
     {
         internal string[] Sheets;
 
@@ -191,7 +183,7 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    public class PartDoc : ModelDoc, IPartDoc
+    internal class PartDoc : ModelDoc, IPartDoc
     {
         public PartDoc(SldWorks app, string path) : base(app, path) { }
 
@@ -206,12 +198,12 @@ namespace SolidWorks.Interop.sldworks
         }
     }
 
-    public class AssemblyDoc : ModelDoc
+    internal class AssemblyDoc : ModelDoc
     {
         public AssemblyDoc(SldWorks app, string path) : base(app, path) { }
     }
 
-    public class DrawingDoc : ModelDoc, IDrawingDoc
+    internal class DrawingDoc : ModelDoc, IDrawingDoc
     {
         public DrawingDoc(SldWorks app, string path) : base(app, path) { ActiveSheet = SheetNames.FirstOrDefault(); }
 
@@ -233,7 +225,7 @@ namespace SolidWorks.Interop.sldworks
     /// "Features=SheetMetal;FlatPattern" describe it; without them a part or assembly has the
     /// configuration "Default" and a drawing the sheet "Sheet1".
     /// </summary>
-    public abstract class ModelDoc : IModelDoc2, IModelDocExtension
+    internal abstract class ModelDoc : IModelDoc2, IModelDocExtension
     {
         protected readonly SldWorks App;
         private readonly string _path;

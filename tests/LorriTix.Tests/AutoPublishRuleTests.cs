@@ -94,6 +94,20 @@ namespace LorriTix.Tests
         }
 
         [Fact]
+        public void Format_names_match_in_any_case()
+        {
+            var s = new AutoPublishTests.Setup();
+            var plain = TestVault.AddFile(s.V, s.Parts, "Q-400.sldprt", "");
+            var settings = s.Settings();
+            settings.Profiles[0].Outputs = new List<ApOutput> { new ApOutput { Format = "flatdxf" }, new ApOutput { Format = "edrawings", TargetFolder = @"..\E" } };
+
+            var run = s.Publish(settings, new ApRunOptions { Trigger = "Menu" }, plain, s.DrawA);
+
+            Assert.Equal((2, 0), (run.Produced, run.Failed));
+            Assert.Contains(run.Entries, e => e.Level == ApLogLevel.Skipped && e.Message.Contains("not sheet metal"));
+        }
+
+        [Fact]
         public void Stamp_places_items_by_position_offset_in_millimetres_on_the_chosen_pages()
         {
             string path = Path.GetTempFileName();

@@ -125,12 +125,14 @@ namespace LorriTix.Tests
         }
 
         [Fact]
-        public void Task_run_publishes_two_drawings_and_a_part()
+        public void Task_launch_and_run_publish_two_drawings_and_a_part()
         {
             var s = new Setup();
             var inst = new EdmTaskInstance { TaskName = "Nightly" };
-            var ctx = s.Ctx(EdmCmdType.EdmCmd_TaskRun, inst, s.DrawB, s.DrawA, s.Part);
-            s.Module(s.Settings()).OnHook(ctx);
+            var m = s.Module(s.Settings());
+            m.OnHook(s.Ctx(EdmCmdType.EdmCmd_TaskLaunch, inst));
+            Assert.Equal("Admin", inst.GetValEx(ApTask.VarLaunchedBy));
+            m.OnHook(s.Ctx(EdmCmdType.EdmCmd_TaskRun, inst, s.DrawB, s.DrawA, s.Part));
 
             Assert.Equal(EdmTaskStatus.EdmTaskStat_DoneOK, inst.Status);
             foreach (var (name, pages) in new[] { ("A-100.pdf", 1), ("B-200.pdf", 2) })

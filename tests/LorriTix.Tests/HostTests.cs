@@ -1,4 +1,6 @@
+using EPDM.Interop.epdm;
 using LorriTix.Host;
+using Sofa.Core.Catalog;
 using Sofa.Core.Licensing;
 using Sofa.Core.Settings;
 using Sofa.Pdm;
@@ -13,28 +15,31 @@ namespace LorriTix.Tests
         {
             var v = TestVault.Open();
             SettingsStore.Save(new VaultSettingsBackend(v), "Dashboard", new[] { 1, 2 });
-            Assert.Equal("[1,2]", PdmVault.DictGet(v, "SofaLorriTix.Settings", "Dashboard").Replace(" ", "").Replace("\n", "").Replace("\r", ""));
-
-            var licence = new VaultLicenseStorage(v);
-            licence.Save("text");
+            Assert.Equal("[1,2]", PdmVault.DictGet(v, "SofaLorriTix.Settings", "Dashboard"));
+            new VaultLicenseStorage(v).Save("text");
             Assert.Equal("text", PdmVault.DictGet(v, "SofaLorriTix", "license"));
             new VaultTrialStorage(v).Write("start", "x");
             Assert.Equal("x", PdmVault.DictGet(v, "SofaLorriTix", "trial.start"));
-            licence.Delete();
-            Assert.True(string.IsNullOrEmpty(new VaultLicenseStorage(TestVault.Open(v.RootFolderPath)).Load()));
         }
 
         [Fact]
-        public void AVaultWithAHandMadeLicenceEnablesNoModule()
+        public void AFreshVaultEnablesNoProductStartsNoTrialAndKeepsOneManagerPerVaultName()
         {
             var v = TestVault.Open();
-            PdmVault.DictSet(v, "SofaLorriTix", "license", "eyJDdXN0b21lciI6IlgifQ==.c2lnbmF0dXJl");
-            var manager = PdmHost.License(v);
-            Assert.NotEqual(LicenseState.Licensed, manager.State);
-            foreach (var product in new[] { "PROJECTHUB", "SERIALFORGE", "AUTOPUBLISH", "VAULTTOOLS" })
-                Assert.False(manager.IsEnabled(product));
-            // One manager per vault name, kept for the process.
-            Assert.Same(manager, PdmHost.License(v));
+            var m = PdmHost.License(v);
+            Assert.Equal(LicenseState.NotLicensed, m.State);
+            foreach (var p in ProductCatalog.Instance.Products)
+            {
+                Assert.False(m.IsEnabled(p.Code));
+                Assert.False(LicenseGate.Require(m, p.Code));
+            }
+            Assert.Null(v.GetDictionary("SofaLorriTix", false));
+
+            // The same vault name in another case shares the manager; another vault has its own.
+            var same = new EdmVault5();
+            same.LoginAuto(v.Name.ToLowerInvariant(), 0);
+            Assert.Same(m, PdmHost.License(same));
+            Assert.NotSame(m, PdmHost.License(TestVault.Open()));
         }
     }
 }

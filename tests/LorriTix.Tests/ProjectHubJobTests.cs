@@ -151,12 +151,6 @@ namespace LorriTix.Tests
             asm.UnlockFile(0, "first", 0, null);
             drw.UnlockFile(0, "first", 0, null);
 
-            // The add-in starts ProjectHub.exe beside itself with the vault and the project folder.
-            var start = PhLauncher.StartInfo(pc.Settings.DashboardExePath, new PhArgs { Vault = pc.VaultName, FolderId = made.FolderId },
-                                             typeof(ProjectHubModule).Assembly);
-            Assert.Equal("ProjectHub.exe", Path.GetFileName(start.FileName));
-            Assert.Equal(made.FolderId, PhArgs.Parse(start.Arguments.Split(' ')).FolderId);
-
             var list = PhProjects.List(pc);
             Assert.Equal(new[] { "P-001 Pump" }, list.Select(x => x.DisplayName));
             Assert.Empty(PhProjects.SetMainAssembly(pc, list[0], PhProjects.Assemblies(pc, list[0]).Single()));

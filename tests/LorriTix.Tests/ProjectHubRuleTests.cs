@@ -97,11 +97,11 @@ namespace LorriTix.Tests
                     new PhRoleAssignment { Owner = "Staff", IsGroup = true, Role = "Designer" },
                 }
             });
-            Func<PhAccess, (PhRole, PhRoleSource, bool, bool, bool)> shape = a => (a.Role, a.Source, a.CanGenerate, a.CanManage, a.IsAdmin);
-            Assert.Equal((PhRole.Admin, PhRoleSource.VaultAdmin, true, true, true), shape(PhRoles.Resolve(s, "root", true, null)));
-            Assert.Equal((PhRole.Designer, PhRoleSource.User, true, false, false), shape(PhRoles.Resolve(s, "BOB", false, new[] { "Leads" })));
-            Assert.Equal((PhRole.ProjectManager, PhRoleSource.Group, true, true, false), shape(PhRoles.Resolve(s, "carol", false, new[] { "staff", "leads" })));
-            Assert.Equal((PhRole.Viewer, PhRoleSource.Default, false, false, false), shape(PhRoles.Resolve(s, "dave", false, null)));
+            Func<PhAccess, (string, string, bool, bool, bool)> shape = a => (a.RoleText, a.SourceText, a.CanGenerate, a.CanManage, a.IsAdmin);
+            Assert.Equal((L.T("PH.Role.Admin"), L.F("PH.Access.Source.VaultAdmin", "root"), true, true, true), shape(PhRoles.Resolve(s, "root", true, null)));
+            Assert.Equal((L.T("PH.Role.Designer"), L.F("PH.Access.Source.User", "BOB"), true, false, false), shape(PhRoles.Resolve(s, "BOB", false, new[] { "Leads" })));
+            Assert.Equal((L.T("PH.Role.ProjectManager"), L.F("PH.Access.Source.Group", "Leads"), true, true, false), shape(PhRoles.Resolve(s, "carol", false, new[] { "staff", "leads" })));
+            Assert.Equal((L.T("PH.Role.Viewer"), L.F("PH.Access.Source.Default", "dave"), false, false, false), shape(PhRoles.Resolve(s, "dave", false, null)));
             s.VaultAdminsAreAdmins = false;
             s.DefaultRole = "None";
             Assert.False(PhRoles.Resolve(s, "root", true, null).CanView);
@@ -112,7 +112,7 @@ namespace LorriTix.Tests
             v.AddGroup("Leads", "carol");
             var carol = new EdmVault5();
             carol.Login("carol", "", v.Name);
-            Assert.Equal((PhRole.ProjectManager, PhRoleSource.Group), (PhVault.ResolveAccess(carol, s).Role, PhVault.ResolveAccess(carol, s).Source));
+            Assert.Equal(L.F("PH.Access.Source.Group", "Leads"), PhVault.ResolveAccess(carol, s).SourceText);
         }
 
         [Fact]

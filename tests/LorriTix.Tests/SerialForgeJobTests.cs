@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
 using LorriTix.Modules.SerialForge;
+using Sofa.Core.Licensing;
+using Sofa.Core.Localization;
 using Sofa.Pdm;
 using Xunit;
 
@@ -27,6 +29,7 @@ namespace LorriTix.Tests
             SfCommands.Invalidate();
             var m = new SerialForgeModule();
             m.Register(v);
+            Assert.False(LicenseGate.Require(PdmHost.License(v), m.ProductCode));
             return (v, m);
         }
 
@@ -99,7 +102,8 @@ namespace LorriTix.Tests
         public void NameFilesAndPreview_PlanWithoutTakingNumbersThenRenameTheModelWithItsDrawing()
         {
             var (v, m) = Setup(s => s.Triggers.PostAdd.Enabled = false);
-            Assert.Equal(new[] { "NameFiles", "Preview" }, m.Menus.Where(x => x.Id <= 2).Select(x => x.Execute.Method.Name));
+            // Menu texts come from the module's neutral table.
+            Assert.Equal(new[] { "Name files:NameFiles", "Naming preview:Preview" }, m.Menus.Where(x => x.Id <= 2).Select(x => L.T(x.TextKey) + ":" + x.Execute.Method.Name));
             var prod = v.RootFolder.EnsurePath("PRJ-001\\PRJ-001.001", 0);
             var part = TestVault.AddFile(v, prod, "bracket.sldprt");
             var dwg = TestVault.AddFile(v, prod, "bracket.slddrw");

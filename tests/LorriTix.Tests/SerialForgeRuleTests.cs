@@ -102,6 +102,21 @@ namespace LorriTix.Tests
         }
 
         [Fact]
+        public void Plan_TakesPdmSerialSchemesFromTheVaultsSerialNumbers()
+        {
+            var v = TestVault.Open();
+            v.AddSerialNumber("PartNo", "P-{0:0000}", 7);
+            var s = SfDefaults.Example(false);
+            var part = s.Schemes.First(x => x.Id == "part");
+            part.Source = SfCounterSource.PdmSerial;
+            part.PdmSerialName = "PartNo";
+            var a = new Folder("PRJ-001.001", new Folder("PRJ-001", Root));
+
+            Assert.Equal("PRJ-001.001.P-0007.sldprt", SfPdm.CreateEngine(s, v, 0, false).Plan(new File("x.sldprt", a)).NewName);
+            Assert.Equal("PRJ-001.001.P-0008.sldprt", SfPdm.CreateEngine(s, v, 0, false).Plan(new File("y.sldprt", a)).NewName);
+        }
+
+        [Fact]
         public void Plan_CollisionsPassNumbersOverUntilAFreeNameOrTheLimit()
         {
             var s = SfDefaults.Example(false);

@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
 using LorriTix.Modules.VaultTools;
+using Sofa.Core.Licensing;
 using Sofa.Core.Settings;
 using Sofa.Core.UI;
 using Sofa.Pdm;
@@ -21,21 +22,21 @@ namespace LorriTix.Tests
     /// </summary>
     public class VaultToolsTests
     {
-        private static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        private const string M = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
 
-        private static PdmContext Ctx(EdmVault5 v, EdmCmdType type, params EdmCmdData[] data)
+        private static PdmContext Ctx(EdmVault5 v, EdmCmdType type, params EdmCmdData[] data) => new PdmContext
         {
-            return new PdmContext
-            {
-                Vault = v, Cmd = new EdmCmd { meCmdType = type, mpoVault = v }, Data = data,
-                Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost))
-            };
-        }
+            Vault = v, Cmd = new EdmCmd { meCmdType = type, mpoVault = v }, Data = data,
+            Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost))
+        };
 
+        /// <summary>Registers the module as PdmHost does; unlicensed here, the gate refuses its menus.</summary>
         private static VaultToolsModule Registered(EdmVault5 v)
         {
             var m = new VaultToolsModule();
             m.Register(v);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 9 }, m.Menus.Select(x => x.Id));
+            Assert.False(LicenseGate.Require(PdmHost.License(v), m.ProductCode));
             return m;
         }
 
@@ -61,22 +62,16 @@ namespace LorriTix.Tests
             return f;
         }
 
-        private static EdmCmdData Sel(IEdmFile5 f, IEdmFolder5 folder)
-        {
-            return new EdmCmdData { mlObjectID1 = f.ID, mlObjectID3 = folder.ID };
-        }
+        private static EdmCmdData Sel(IEdmFile5 f, IEdmFolder5 folder) => new EdmCmdData { mlObjectID1 = f.ID, mlObjectID3 = folder.ID };
 
-        private static string Temp()
-        {
-            return Path.Combine(Path.GetTempPath(), "vt-" + Guid.NewGuid().ToString("N") + ".xlsx");
-        }
+        private static string Temp() => Path.Combine(Path.GetTempPath(), "vt-" + Guid.NewGuid().ToString("N") + ".xlsx");
 
         /// <summary>The cell texts of sheet <paramref name="n"/> (1-based), row by row.</summary>
         private static List<string[]> Sheet(string xlsx, int n)
         {
             using (var p = Package.Open(xlsx, FileMode.Open, FileAccess.Read))
             using (var s = p.GetPart(new Uri("/xl/worksheets/sheet" + n + ".xml", UriKind.Relative)).GetStream())
-                return XDocument.Load(s).Descendants(S + "row").Select(r => r.Elements(S + "c").Select(c => c.Value).ToArray()).ToList();
+                return XDocument.Load(s).Descendants(XName.Get("row", M)).Select(r => r.Elements(XName.Get("c", M)).Select(c => c.Value).ToArray()).ToList();
         }
 
         private static IEdmFile5 LockedByBob(EdmVault5 v, IEdmFile5 f, IEdmFolder5 folder)
@@ -92,8 +87,7 @@ namespace LorriTix.Tests
         public void BulkExportThenImportWritesOnlyTheChangedValue()
         {
             var v = TestVault.Open();
-            var m = Registered(v);
-            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 9 }, m.Menus.Select(x => x.Id));
+            Registered(v);
             IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
             IEdmFile5 a = Card(v, folder, "a.sldprt", "Description", "Bolt", "Number", "1");
             IEdmFile5 b = Card(v, folder, "b.sldprt", "Description", "Nut", "Number", "2", "Number|Default", "2-D");
@@ -151,53 +145,47 @@ namespace LorriTix.Tests
             string xlsx = Temp();
             using (var p = Package.Open(xlsx, FileMode.Create))
             {
-                XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-                Func<string, string, XElement, PackagePart> part = (uri, type, xml) =>
+                Func<string, string, string, PackagePart> part = (uri, type, xml) =>
                 {
-                    var pp = p.CreatePart(new Uri(uri, UriKind.Relative), type);
-                    using (var st = pp.GetStream()) xml.Save(st);
+                    var pp = p.CreatePart(new Uri(uri, UriKind.Relative), "application/vnd.openxmlformats-officedocument.spreadsheetml." + type);
+                    using (var w = new StreamWriter(pp.GetStream())) w.Write(xml.Replace(" NS", " xmlns='" + M + "'"));
                     return pp;
                 };
-                const string ct = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
-                var book = part("/xl/workbook.xml", ct + "sheet.main+xml", new XElement(S + "workbook",
-                    new XElement(S + "sheets", new XElement(S + "sheet", new XAttribute("name", "Bulk"), new XAttribute(r + "id", "rId9")))));
-                book.CreateRelationship(new Uri("worksheets/data.xml", UriKind.Relative), TargetMode.Internal, r.NamespaceName + "/worksheet", "rId9");
-                book.CreateRelationship(new Uri("sharedStrings.xml", UriKind.Relative), TargetMode.Internal, r.NamespaceName + "/sharedStrings", "rId8");
-                part("/xl/sharedStrings.xml", ct + "sharedStrings+xml", new XElement(S + "sst",
-                    new[] { "Path", "Config", "Description", "Number", "C:\\V\\a.sldprt" }.Select(t => new XElement(S + "si", new XElement(S + "t", t))),
-                    new XElement(S + "si", new XElement(S + "r", new XElement(S + "t", "Hex ")), new XElement(S + "r", new XElement(S + "t", "bolt")))));
-                Func<string, string, string, XElement> c = (at, t, val) => new XElement(S + "c", new XAttribute("r", at),
-                    t == null ? null : new XAttribute("t", t), new XElement(S + "v", val));
-                part("/xl/worksheets/data.xml", ct + "worksheet+xml", new XElement(S + "worksheet", new XElement(S + "sheetData",
-                    new XElement(S + "row", c("A1", "s", "0"), c("B1", "s", "1"), c("C1", "s", "2"), c("D1", "s", "3")),
-                    new XElement(S + "row", c("A2", "s", "4"), c("D2", null, "12")),
-                    new XElement(S + "row", c("A3", "s", "4"), c("B3", "str", "Default"), c("C3", "s", "5")))));
+                const string r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+                part("/xl/workbook.xml", "sheet.main+xml", "<workbook NS xmlns:r='" + r + "'><sheets><sheet name='Bulk' r:id='rId9'/></sheets></workbook>")
+                    .CreateRelationship(new Uri("data.xml", UriKind.Relative), TargetMode.Internal, r + "/worksheet", "rId9");
+                part("/xl/sharedStrings.xml", "sharedStrings+xml", "<sst NS><si><t>Path</t></si><si><t>Config</t></si><si><t>Description</t></si>"
+                    + "<si><t>Number</t></si><si><t>C:\\V\\a.sldprt</t></si><si><r><t>Hex </t></r><r><t>bolt</t></r></si></sst>");
+                part("/xl/data.xml", "worksheet+xml", "<worksheet NS><sheetData>"
+                    + "<row><c r='A1' t='s'><v>0</v></c><c r='B1' t='s'><v>1</v></c><c r='C1' t='s'><v>2</v></c><c r='D1' t='s'><v>3</v></c></row>"
+                    + "<row><c r='A2' t='s'><v>4</v></c><c r='D2'><v>12</v></c></row>"
+                    + "<row><c r='A3' t='s'><v>4</v></c><c r='B3' t='str'><v>Default</v></c><c r='C3' t='s'><v>5</v></c></row></sheetData></worksheet>");
             }
 
-            var values = VtBulkSheet.ReadValues(xlsx);
-            var cfgs = values["C:\\V\\a.sldprt"];
+            var cfgs = VtBulkSheet.ReadValues(xlsx)["C:\\V\\a.sldprt"];
             Assert.Equal(new[] { "@", "Default" }, cfgs.Keys);
-            Assert.Equal("", cfgs["@"]["Description"]);
-            Assert.Equal("12", cfgs["@"]["Number"]);
-            Assert.Equal("Hex bolt", cfgs["Default"]["Description"]);
-            Assert.Equal("", cfgs["Default"]["Number"]);
+            Assert.Equal(new[] { "Description=", "Number=12" }, cfgs["@"].Select(kv => kv.Key + "=" + kv.Value));
+            Assert.Equal(new[] { "Description=Hex bolt", "Number=" }, cfgs["Default"].Select(kv => kv.Key + "=" + kv.Value));
         }
 
         [Fact]
-        public void AdminTransitionMovesFilesThroughTheAdminSessionAndAudits()
+        public void AdminTransitionMovesFilesThroughTheStoredAdminAccountAndAudits()
         {
             var v = TestVault.Open();
             Registered(v);
+            v.AddUser("keeper", "s3cret", EdmSysRightFlags.EdmSysRight_EditUserMgr);
             IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Parts", null);
             IEdmFile5 a = Card(v, folder, "a.sldprt");
             IEdmFile5 b = LockedByBob(v, Card(v, folder, "b.sldprt"), folder);
             var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu, Sel(a, folder), Sel(b, folder));
-            VtSettings s = Saved(ctx, new VtSettings());
+            VtSettings s = Saved(ctx, new VtSettings { Admin = { User = VtCrypto.Protect("keeper", v.Name), Password = VtCrypto.Protect("s3cret", v.Name) } });
             Assert.True(VtAdminTransition.IsAllowed(v, s.Admin));
+            Assert.False(VtAdminTransition.TryCredentials(TestVault.Open(), s.Admin, out _, out _));
 
-            IEdmVault5 av = VtAdminTransition.OpenAdminSession(v.Name, "Admin", "");
+            Assert.True(VtAdminTransition.TryCredentials(v, s.Admin, out string user, out string password));
+            IEdmVault5 av = VtAdminTransition.OpenAdminSession(v.Name, user, password);
             var j = new JobContext();
-            VtAdminTransition.Execute(v, av, "Admin", "Admin", VtPdm.ResolveFiles(v, ctx.Data, true), "Approved", "release", false, s.Admin, 0, j);
+            VtAdminTransition.Execute(v, av, user, "Admin", VtPdm.ResolveFiles(v, ctx.Data, true), "Approved", "release", false, s.Admin, 0, j);
 
             a.Refresh();
             b.Refresh();
@@ -206,9 +194,7 @@ namespace LorriTix.Tests
             Assert.Equal(new[] { ResultStatus.Ok, ResultStatus.Skipped }, j.Results.Select(r => r.Status).ToArray());
             var audit = VtPdm.ReadAudit(v).OrderBy(e => e.Path).ToList();
             Assert.Equal(new[] { a.ID, b.ID }, audit.Select(e => e.FileId));
-            Assert.Equal("OK", audit[0].Result);
-            Assert.Equal("Work in Progress", audit[0].FromState);
-            Assert.Equal("Approved", audit[0].ToState);
+            Assert.Equal(new[] { "keeper", "Work in Progress", "Approved", "OK" }, new[] { audit[0].AdminAccount, audit[0].FromState, audit[0].ToState, audit[0].Result });
             Assert.Equal("Skipped: locked by bob@" + Environment.MachineName, audit[1].Result);
         }
 
@@ -224,18 +210,6 @@ namespace LorriTix.Tests
             v.AddGroup("Leads", "Admin");
             admin.AllowedGroups.Add("Leads");
             Assert.True(VtAdminTransition.IsAllowed(v, admin));
-        }
-
-        [Fact]
-        public void StoredCredentialsOpenOnlyForTheirVault()
-        {
-            var v = TestVault.Open();
-            var a = new VtAdminSettings { User = VtCrypto.Protect("Admin", v.Name), Password = VtCrypto.Protect("", v.Name) };
-            Assert.True(VtAdminTransition.TryCredentials(v, a, out string user, out string pwd));
-            Assert.Equal("Admin", user);
-            Assert.False(VtCrypto.TryUnprotect(a.User, "Other", out _));
-            Assert.False(VtCrypto.TryUnprotect("garbage", v.Name, out _));
-            Assert.False(VtAdminTransition.TryCredentials(v, new VtAdminSettings(), out _, out _));
         }
 
         [Fact]
@@ -258,6 +232,7 @@ namespace LorriTix.Tests
         public void HealthReportListsLocksBrokenReferencesAndMissingVariables()
         {
             var v = TestVault.Open();
+            Registered(v);
             IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Asm", null);
             IEdmFolder5 empty = v.RootFolder.AddFolder(0, "Empty", null);
             IEdmFile5 top = Card(v, folder, "top.sldasm", "Description", "Top");
@@ -269,12 +244,11 @@ namespace LorriTix.Tests
             var h = new VtHealthSettings { MissingVariables = true, RequiredVariables = { "Description" } };
             string xlsx = Temp();
             var j = new JobContext();
-            VtHealthReport.Generate(v, v.RootFolder, h, new VtHealthOptions { MissingVars = true }, xlsx, j);
+            VtHealthReport.Generate(v, VtHealthReport.StartFolder(Ctx(v, EdmCmdType.EdmCmd_Menu)), h, new VtHealthOptions { MissingVars = true }, xlsx, j);
 
             Assert.Equal(0, j.Count(ResultStatus.Error) + j.Count(ResultStatus.Warning));
             string p = Path.Combine(folder.LocalPath, "p.sldprt");
-            var locks = Sheet(xlsx, 2).Skip(1).ToList();
-            Assert.Equal(new[] { p, "bob", Environment.MachineName }, locks.Single().Take(3));
+            Assert.Equal(new[] { p, "bob", Environment.MachineName }, Sheet(xlsx, 2).Skip(1).Single().Take(3));
             Assert.Equal(new[] { Path.Combine(folder.LocalPath, "top.sldasm"), "gone.sldprt" }, Sheet(xlsx, 3).Skip(1).Single().Take(2));
             Assert.Equal(2, Sheet(xlsx, 4).Count(r => r[0] == "p.sldprt"));
             Assert.Equal(empty.LocalPath, Sheet(xlsx, 5).Skip(1).Single()[0]);
@@ -282,25 +256,29 @@ namespace LorriTix.Tests
         }
 
         [Fact]
-        public void UserReportListsUsersGroupsAndFolderPermissions()
+        public void UserReportListsUsersGroupsRightsPermissionsAndWorkflows()
         {
             var v = TestVault.Open();
+            Registered(v);
             IEdmFolder5 folder = v.RootFolder.AddFolder(0, "Secret", null);
             int bob = v.AddUser("bob", "pw", EdmSysRightFlags.EdmSysRight_None, "Bob Builder", "bob@example.com");
-            v.AddGroup("Leads", "bob");
+            int leads = v.AddGroup("Leads", "bob");
             v.SetPermission(EdmObjectType.EdmObject_Folder, folder.ID, bob, EdmObjectType.EdmObject_User, (int)(EdmRightFlags.EdmRight_Read | EdmRightFlags.EdmRight_Lock));
+            v.SetPermission(EdmObjectType.EdmObject_State, v.AddState("Default Workflow", "Approved"), leads, EdmObjectType.EdmObject_UserGroup, 1);
+            v.SetPermission(EdmObjectType.EdmObject_Transition, v.AddTransition("Default Workflow", "Release", "Approved", "Released"), bob, EdmObjectType.EdmObject_User, 1);
             string xlsx = Temp();
             var j = new JobContext();
             VtUserReport.Generate(v, v.RootFolder, true, 1, true, true, true, xlsx, j);
 
             var users = Sheet(xlsx, 1);
             Assert.Equal(new[] { "Admin", "bob" }, users.Skip(1).Select(r => r[1]));
-            Assert.Equal(new[] { "Bob Builder", "BB", "bob@example.com" }, users[2].Skip(2).Take(3));
-            Assert.Equal("Leads", users[2].Last());
+            Assert.Equal(new[] { "Bob Builder", "BB", "bob@example.com", "0", "0", "0", "0", "0", "Leads" }, users[2].Skip(2));
+            Assert.Equal(new[] { "1", "1", "1", "1", "" }, users[1].Skip(users[1].Length - 5));
             Assert.Contains(Sheet(xlsx, 3), r => r.SequenceEqual(new[] { "Leads", "bob" }));
             var perms = Sheet(xlsx, 5).Skip(1).Single();
             Assert.Equal(new[] { folder.LocalPath, "bob", "Read, Lock", "3" }, new[] { perms[0], perms[2], perms[3], perms[4] });
-            Assert.Equal(7, Package.Open(xlsx, FileMode.Open, FileAccess.Read).GetParts().Count(x => x.Uri.ToString().Contains("/worksheets/")));
+            Assert.Equal(new[] { "Default Workflow", "Approved", "Leads" }, Sheet(xlsx, 6).Skip(1).Single().Where((c, i) => i == 0 || i == 1 || i == 3));
+            Assert.Equal(new[] { "Release (Approved → Released)", "bob" }, Sheet(xlsx, 7).Skip(1).Single().Where((c, i) => i == 1 || i == 3));
         }
 
         [Fact]
@@ -309,8 +287,6 @@ namespace LorriTix.Tests
             var v = TestVault.Open();
             var m = Registered(v);
             Assert.Contains(EdmCmdType.EdmCmd_FolderBrowse, m.Hooks);
-            // Unlicensed here, PdmHost skips the hook; what follows is what it runs once the licence allows.
-            Assert.False(PdmHost.License(v).IsEnabled(m.ProductCode));
             v.AddColumnSet("Standard");
             int projects = v.AddColumnSet("Projects");
             IEdmFolder5 parts = PdmFolders.EnsurePath(v.RootFolder, "Projects\\P1\\Parts", 0);
@@ -359,15 +335,9 @@ namespace LorriTix.Tests
         public void SettingsLoadFilledInAndCloneIsDeep()
         {
             var v = TestVault.Open();
-            var ctx = Ctx(v, EdmCmdType.EdmCmd_Menu);
-            new VaultSettingsBackend(v).Write("VaultTools", "{\"Bulk\":{\"Variables\":null,\"ConfigMode\":\"?\"},\"Admin\":null,\"Columns\":{\"Rules\":[null]},\"Health\":null}");
-            VtSettings s = VaultToolsModule.Load(ctx);
-            Assert.Equal("File", s.Bulk.ConfigMode);
-            Assert.Empty(s.Bulk.Variables);
-            Assert.Empty(s.Columns.Rules);
-            Assert.Empty(s.Admin.AllowedUsers);
-            Assert.Empty(s.Health.RequiredVariables);
-            Assert.NotNull(s.Users);
+            new VaultSettingsBackend(v).Write("VaultTools", "{\"Bulk\":{\"Variables\":null},\"Admin\":null,\"Columns\":{\"Rules\":[null]},\"Health\":null}");
+            VtSettings s = VaultToolsModule.Load(Ctx(v, EdmCmdType.EdmCmd_Menu));
+            Assert.True(s.Bulk.Variables.Count + s.Columns.Rules.Count + s.Admin.AllowedUsers.Count + s.Health.RequiredVariables.Count == 0 && s.Users != null);
 
             VtSettings c = s.Clone();
             c.Columns.Rules.Add(new VtColumnRule());

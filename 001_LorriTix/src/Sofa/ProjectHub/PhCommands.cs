@@ -62,6 +62,7 @@ namespace Sofa.ProjectHub
                 job.SetCurrent(PhNaming.FolderName(ctx.Settings.FolderNameTemplate, p));
                 // Warnings are assigned inside the job; if the job is undone, they may stay null,
                 // which ShowWarnings accepts.
+                job.OnUndo(() => { if (p.FolderId > 0) parent.DeleteFolder(ctx.ParentWnd, p.FolderId, false); p.FolderId = 0; });
                 warnings = PhProjects.Create(ctx, parent, p, dlg.PresetName);
                 foreach (var w in warnings) job.Warn(p.DisplayName, w);
                 job.Ok(p.FolderPath, L.T("PH.Msg.Created"));

@@ -97,8 +97,6 @@ namespace Sofa.ProjectHub
             target.MainAssemblyPath = card.MainAssemblyPath;
             return changed;
         }
-
-        public override string ToString() { return DisplayName; }
     }
 
     /// <summary>Kasadaki bir klasör ya da dosya (seçim listeleri için).</summary>
@@ -124,8 +122,6 @@ namespace Sofa.ProjectHub
     /// <summary>Kullanıcının ProjectHub rolünden çıkan yetkiler.</summary>
     internal sealed class PhAccess
     {
-        public PhRole Role { get; set; }
-        public PhRoleSource Source { get; set; }
         public bool CanView { get; set; }
         public bool CanGenerate { get; set; }
         public bool CanManage { get; set; }
@@ -138,8 +134,6 @@ namespace Sofa.ProjectHub
         {
             return new PhAccess
             {
-                Role = role,
-                Source = source,
                 CanView = role >= PhRole.Viewer,
                 CanGenerate = role >= PhRole.Designer,
                 CanManage = role >= PhRole.ProjectManager,

@@ -8,7 +8,7 @@ namespace Sofa.ProjectHub
 {
     /// <summary>
     /// Şablonlardan ad üretimi. Jetonlar: kart anahtarları ({Code}, {Name}, {Customer} ...),
-    /// {Creator}, {Year}, {Date:biçim} (TokenTemplate'in), sayaç {N} / {N:3} (3 haneye doldurur) ve verilen ekler.
+    /// {Date:biçim} (TokenTemplate'in), sayaç {N} / {N:3} (3 haneye doldurur) ve verilen ekler.
     /// </summary>
     internal static class PhNaming
     {
@@ -31,10 +31,8 @@ namespace Sofa.ProjectHub
                     return counter.Value.ToString(CultureInfo.InvariantCulture)
                         .PadLeft(int.TryParse(arg, out width) ? width : (arg ?? "").Length, '0');
                 }
-                if (string.Equals(name, "Year", StringComparison.OrdinalIgnoreCase)) return DateTime.Now.Year.ToString(CultureInfo.InvariantCulture);
                 if (string.Equals(name, "Date", StringComparison.OrdinalIgnoreCase)) return null;
                 if (project == null) return "";
-                if (string.Equals(name, "Creator", StringComparison.OrdinalIgnoreCase)) return project.CreatedBy ?? "";
                 return project.Get(name);
             }) ?? "";
         }

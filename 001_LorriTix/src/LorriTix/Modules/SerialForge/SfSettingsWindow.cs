@@ -655,6 +655,7 @@ namespace LorriTix.Modules.SerialForge
         private void LoadExample()
         {
             if (!Msg.Confirm(L.T("SF.LoadExampleConfirm"))) return;
+            Collect();
             SfSettings s = SfDefaults.Example(L.IsTurkish);
             s.Store = _s.Store;             // depolama ayarlari korunur
             s.Triggers = _s.Triggers;

@@ -20,7 +20,6 @@ namespace LorriTix.Modules.VaultTools
         public static void Export(PdmContext ctx, VtSettings settings)
         {
             VtBulkSettings b = settings.Bulk;
-            if (b.Variables.Count == 0) { Msg.Warn(L.T("VT.Bulk.NoVariables")); return; }
             List<(IEdmFile5, int)> items = Files(ctx.Vault, ctx.Data, b);
             if (items.Count == 0) { Msg.Info(L.T("Pdm.NoSelection")); return; }
             string file = FormDialog.PickSave("VaultTools_Bulk_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".xlsx", L.T("Common.ExcelFilter") + "|*.xlsx");

@@ -15,9 +15,9 @@ namespace LorriTix.Modules.VaultTools
         public static VtColumnRule Match(List<VtColumnRule> rules, string relPath)
         {
             string rel = NormalizeRel(relPath);
-            foreach (VtColumnRule r in rules ?? new List<VtColumnRule>())
+            foreach (VtColumnRule r in rules)
             {
-                if (r == null || !r.Enabled || string.IsNullOrWhiteSpace(r.Pattern)) continue;
+                if (!r.Enabled || string.IsNullOrWhiteSpace(r.Pattern)) continue;
                 // "*" and "?" stay within one folder name; with IncludeSubfolders a folder below a
                 // matching folder matches too, e.g. \Projects\* with \Projects\P1\Parts.
                 var rx = new Regex("^" + Regex.Escape(NormalizeRel(r.Pattern)).Replace("\\*", "[^\\\\]*").Replace("\\?", "[^\\\\]")
@@ -43,7 +43,7 @@ namespace LorriTix.Modules.VaultTools
         /// <summary>Boş küme her uzantıya izin verir.</summary>
         public static bool ExtensionAllowed(HashSet<string> extensions, string fileName)
         {
-            return extensions == null || extensions.Count == 0 || extensions.Contains(Path.GetExtension(fileName ?? "").TrimStart('.'));
+            return extensions.Count == 0 || extensions.Contains(Path.GetExtension(fileName ?? "").TrimStart('.'));
         }
 
         /// <summary>Birden çok yolda bulunan dosya adları (büyük/küçük harf duyarsız), ada göre sıralı.</summary>

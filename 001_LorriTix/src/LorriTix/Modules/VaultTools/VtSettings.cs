@@ -70,7 +70,6 @@ namespace LorriTix.Modules.VaultTools
 
     public sealed class VtSettings
     {
-        public int Version { get; set; } = 1;
         public VtBulkSettings Bulk { get; set; } = new VtBulkSettings();
         public VtAdminSettings Admin { get; set; } = new VtAdminSettings();
         public VtColumnSettings Columns { get; set; } = new VtColumnSettings();
@@ -81,7 +80,6 @@ namespace LorriTix.Modules.VaultTools
         {
             Bulk = Bulk ?? new VtBulkSettings();
             Bulk.Variables = Bulk.Variables ?? new List<string>();
-            if (Bulk.ConfigMode != "Configs" && Bulk.ConfigMode != "Both") Bulk.ConfigMode = "File";
             Admin = Admin ?? new VtAdminSettings();
             Admin.AllowedUsers = Admin.AllowedUsers ?? new List<string>();
             Admin.AllowedGroups = Admin.AllowedGroups ?? new List<string>();

@@ -365,6 +365,7 @@ namespace LorriTix.Modules.VaultTools
             // Rules with no pattern, including the grid's blank new-item row, are dropped.
             // Example: 3 rows, one with pattern "  ", gives 2 rules.
             _s.Columns.Rules = _s.Columns.Rules.Where(r => r != null && !string.IsNullOrWhiteSpace(r.Pattern)).ToList();
+            _rules.ItemsSource = _s.Columns.Rules;
             // A clone is returned so the caller's result does not share lists with the grid that
             // is still open.
             return _s.Clone();

@@ -16,7 +16,7 @@ namespace Sofa.Core.Excel
         internal XlsxSheet(string name) { Name = name; }
 
         /// <summary>The sheet name as written to the workbook.</summary>
-        public string Name { get; }
+        internal string Name { get; }
 
         /// <summary>Sets the header row, written first and in bold.</summary>
         public void Header(params string[] titles) { _header = titles ?? new string[0]; }

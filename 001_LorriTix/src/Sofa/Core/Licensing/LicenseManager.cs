@@ -21,13 +21,13 @@ namespace Sofa.Core.Licensing
         /// The maker's RSA public key (.NET XML form). It is not part of this code; with the placeholder
         /// every signature check fails, so every licence and trial text is refused.
         /// </summary>
-        internal const string PublicKeyXml = "<LICENSE_PUBLIC_KEY_XML>";
+        private const string PublicKeyXml = "<LICENSE_PUBLIC_KEY_XML>";
 
         /// <summary>Days a verified licence keeps its products on after its end date.</summary>
-        public const int GraceDays = 14;
+        private const int GraceDays = 14;
 
         /// <summary>Name of the trial text in the trial storage.</summary>
-        public const string TrialName = "license";
+        private const string TrialName = "license";
 
         private static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(1);
 

@@ -23,30 +23,19 @@ namespace Sofa.Core.Localization
         public static bool IsTurkish => Culture.TwoLetterISOLanguageName == "tr";
 
         /// <summary>
-        /// Loads the embedded table <c>baseName.resources</c> of <paramref name="asm"/>, and its culture
-        /// variant <c>baseName.&lt;culture&gt;.resources</c> (for a satellite assembly, or one of the UI culture).
-        /// A table of the UI language overwrites what is there; any other only adds missing keys.
-        /// Missing tables are skipped silently; registering again is harmless.
+        /// Loads the embedded table <c>baseName.resources</c> of <paramref name="asm"/>, or, from a satellite
+        /// assembly, its <c>baseName.&lt;culture&gt;.resources</c>. A table of the UI language overwrites what is
+        /// there; any other only adds missing keys. Missing tables are skipped silently; registering again is harmless.
         /// </summary>
         public static void Register(Assembly asm, string baseName)
         {
             if (asm == null || string.IsNullOrEmpty(baseName)) return;
             try
             {
-                var names = new HashSet<string>(asm.GetManifestResourceNames(), StringComparer.Ordinal);
-                Load(asm, names, baseName + ".resources", false);
-                var cultures = new List<string>();
-                string own = asm.GetName().CultureInfo?.Name;
-                if (!string.IsNullOrEmpty(own)) cultures.Add(own);
-                cultures.Add(Culture.TwoLetterISOLanguageName);
-                cultures.Add(Culture.Name);
-                foreach (string c in cultures)
-                {
-                    if (string.IsNullOrEmpty(c)) continue;
-                    bool ui = string.Equals(c, Culture.Name, StringComparison.OrdinalIgnoreCase)
-                              || string.Equals(c, Culture.TwoLetterISOLanguageName, StringComparison.OrdinalIgnoreCase);
-                    Load(asm, names, baseName + "." + c + ".resources", ui);
-                }
+                string culture = asm.GetName().CultureInfo?.Name;
+                if (string.IsNullOrEmpty(culture)) Load(asm, baseName + ".resources", false);
+                else Load(asm, baseName + "." + culture + ".resources",
+                          culture == Culture.TwoLetterISOLanguageName || culture == Culture.Name);
             }
             catch (Exception)
             {
@@ -54,9 +43,8 @@ namespace Sofa.Core.Localization
             }
         }
 
-        private static void Load(Assembly asm, HashSet<string> names, string resource, bool overwrite)
+        private static void Load(Assembly asm, string resource, bool overwrite)
         {
-            if (!names.Remove(resource)) return;
             using (var stream = asm.GetManifestResourceStream(resource))
             {
                 if (stream == null) return;

@@ -22,8 +22,7 @@ namespace Sofa.Core.Logging
             Info(_appName + " started");
         }
 
-        /// <summary>The folder the log files are written to.</summary>
-        public static string Folder =>
+        private static string Folder =>
             Path.Combine(AppPaths.RoamingData, _appName, "logs");
 
         public static void Info(string message) { Write("INFO ", message); }

@@ -19,17 +19,10 @@ namespace Sofa.Core.Settings
             return File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8) : null;
         }
 
-        /// <summary>Writes the JSON; null removes the entry.</summary>
         public void Write(string name, string json)
         {
-            string path = PathOf(name);
-            if (json == null)
-            {
-                if (File.Exists(path)) File.Delete(path);
-                return;
-            }
             Directory.CreateDirectory(_folder);
-            File.WriteAllText(path, json, new UTF8Encoding(false));
+            File.WriteAllText(PathOf(name), json, new UTF8Encoding(false));
         }
 
         private string PathOf(string name) { return Path.Combine(_folder, name + ".json"); }

@@ -12,8 +12,8 @@ namespace Sofa.Core.Text
     /// A token is <c>{Name}</c>, <c>{Name:arg}</c>, optionally followed by <c>| filter</c> or
     /// <c>| filter:x</c> steps; <c>{{</c> and <c>}}</c> give literal braces. The resolver gets the
     /// name and the argument; a token it leaves null is the built-in <c>{Date:format}</c>, or empty.
-    /// Filters: upper, lower, trim, pad:n (zeros on the left up to n characters), default:x
-    /// (x when the value is empty).
+    /// Filters: upper, pad:n (zeros on the left up to n characters), and, since a filter may
+    /// supply or remove a value (SfTemplate), default:x (x when the value is empty) and trim.
     /// </summary>
     public static class TokenTemplate
     {
@@ -57,7 +57,6 @@ namespace Sofa.Core.Text
             switch (name)
             {
                 case "upper": return value.ToUpper(L.Culture);
-                case "lower": return value.ToLower(L.Culture);
                 case "trim": return value.Trim();
                 case "pad": return value.Length > 0 && int.TryParse(arg, out int width) ? value.PadLeft(width, '0') : value;
                 case "default": return value.Length == 0 ? arg : value;
