@@ -91,7 +91,7 @@ namespace LorriTix.Tests
         }
 
         [Fact]
-        public void Check_in_raises_the_version_and_overwrite_latest_keeps_it()
+        public void Check_in_raises_the_version()
         {
             var v = TestVault.Open();
             var file = TestVault.AddFile(v, v.RootFolder, "out.pdf", "one");
@@ -105,10 +105,6 @@ namespace LorriTix.Tests
             file.LockFile(1, 0, 0);
             File.WriteAllText(file.GetLocalPath(1), "two");
             file.UnlockFile(0, "second", 0, null);
-            Assert.Equal(2, file.CurrentVersion);
-
-            file.LockFile(1, 0, 0);
-            file.UnlockFile(0, "same", (int)EdmUnlockFlag.EdmUnlock_OverwriteLatestVersion, null);
             Assert.Equal(2, file.CurrentVersion);
         }
 

@@ -135,7 +135,7 @@ namespace LorriTix.Tests
         }
 
         [Fact]
-        public void Dashboard_launches_lists_scans_exports_and_applies_permissions()
+        public void Dashboard_lists_scans_exports_and_applies_permissions()
         {
             var (v, ctx, pc, root) = Setup();
             Gated(v, 2);

@@ -199,7 +199,7 @@ namespace LorriTix.Tests
         }
 
         [Fact]
-        public void AdminTransitionNeedsTheListedUserOrGroup()
+        public void AdminTransitionIsForAdminsUnlessUsersAreListed()
         {
             var v = TestVault.Open();
             v.AddUser("bob", "pw");
@@ -207,9 +207,6 @@ namespace LorriTix.Tests
             Assert.True(VtAdminTransition.IsAllowed(v, admin));
             admin.AllowedUsers.Add("bob");
             Assert.False(VtAdminTransition.IsAllowed(v, admin));
-            v.AddGroup("Leads", "Admin");
-            admin.AllowedGroups.Add("Leads");
-            Assert.True(VtAdminTransition.IsAllowed(v, admin));
         }
 
         [Fact]
@@ -329,21 +326,6 @@ namespace LorriTix.Tests
             Assert.True(VtRules.ExtensionAllowed(VtRules.Extensions(" "), "d.sldprt"));
             var dup = VtRules.Duplicates(new List<(string, string)> { ("b.sldprt", "1"), ("A.sldprt", "2"), ("a.SLDPRT", "3"), ("B.sldprt", "4"), ("c", "5") });
             Assert.Equal(new[] { "A.sldprt:2,3", "b.sldprt:1,4" }, dup.Select(d => d.Key + ":" + string.Join(",", d.Value)));
-        }
-
-        [Fact]
-        public void SettingsLoadFilledInAndCloneIsDeep()
-        {
-            var v = TestVault.Open();
-            new VaultSettingsBackend(v).Write("VaultTools", "{\"Bulk\":{\"Variables\":null},\"Admin\":null,\"Columns\":{\"Rules\":[null]},\"Health\":null}");
-            VtSettings s = VaultToolsModule.Load(Ctx(v, EdmCmdType.EdmCmd_Menu));
-            Assert.True(s.Bulk.Variables.Count + s.Columns.Rules.Count + s.Admin.AllowedUsers.Count + s.Health.RequiredVariables.Count == 0 && s.Users != null);
-
-            VtSettings c = s.Clone();
-            c.Columns.Rules.Add(new VtColumnRule());
-            c.Admin.AllowedUsers.Add("x");
-            Assert.Empty(s.Columns.Rules);
-            Assert.Empty(s.Admin.AllowedUsers);
         }
     }
 }

@@ -110,7 +110,7 @@ namespace Sofa.ProjectHub
                     password = NewPassword();
                     Exec(c, null,
                         "DECLARE @s NVARCHAR(MAX) = CASE WHEN SUSER_ID(@login) IS NULL " +
-                        "THEN N'CREATE LOGIN ' + QUOTENAME(@login) + N' WITH PASSWORD = ' + QUOTENAME(@pwd, '''') + N', CHECK_POLICY = OFF' " +
+                        "THEN N'CREATE LOGIN ' + QUOTENAME(@login) + N' WITH PASSWORD = ' + QUOTENAME(@pwd, '''') " +
                         "ELSE N'ALTER LOGIN ' + QUOTENAME(@login) + N' WITH PASSWORD = ' + QUOTENAME(@pwd, '''') END; EXEC(@s);",
                         P("@login", login), P("@pwd", password));
                 }
