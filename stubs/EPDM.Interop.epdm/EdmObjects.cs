@@ -57,13 +57,13 @@ namespace EPDM.Interop.epdm
 
         public IEdmFile5 GetFile(string bsFileName)
         {
-            FileRec f = _v.Db.Files.FirstOrDefault(x => x.FolderId == ID && VaultDb.Same(x.Name, bsFileName));
+            FileRec f = _v.Db.FileIn(ID, bsFileName);
             return f == null ? null : new EdmFile(_v, f.Id);
         }
 
         public IEdmFolder5 GetSubFolder(string bsFolderName)
         {
-            FolderRec f = _v.Db.Folders.FirstOrDefault(x => x.ParentId == ID && VaultDb.Same(x.Name, bsFolderName));
+            FolderRec f = _v.Db.SubFolder(ID, bsFolderName);
             return f == null ? null : new EdmFolder(_v, f.Id);
         }
 
@@ -74,7 +74,7 @@ namespace EPDM.Interop.epdm
             return _v.Live.Write(db =>
             {
                 _v.Require(db, ID, EdmRightFlags.EdmRight_Add);
-                if (db.Files.Any(x => x.FolderId == ID && VaultDb.Same(x.Name, name)))
+                if (db.FileIn(ID, name) != null)
                     throw EdmErr.Raise(EdmErr.NameExists, "A file named " + name + " already exists.");
                 string dir = _v.FolderPath(db, ID), local = Path.Combine(dir, name), src = EdmVault5.Norm(bsSrcPath);
                 Directory.CreateDirectory(dir);
@@ -83,7 +83,7 @@ namespace EPDM.Interop.epdm
                 var rec = new FileRec
                 {
                     Id = db.NewId(), FolderId = ID, Name = name,
-                    StateId = db.Workflows.SelectMany(w => w.States).Select(s => s.Id).FirstOrDefault(),
+                    StateId = db.States.Select(s => s.Id).FirstOrDefault(),
                     LockedBy = _v.UserId, LockedOn = _v.ComputerName, LockPath = local
                 };
                 db.Files.Add(rec);
@@ -97,7 +97,7 @@ namespace EPDM.Interop.epdm
             int id = _v.Live.Write(db =>
             {
                 _v.Require(db, ID, EdmRightFlags.EdmRight_AddFolder);
-                if (db.Folders.Any(x => x.ParentId == ID && VaultDb.Same(x.Name, bsFolderName)))
+                if (db.SubFolder(ID, bsFolderName) != null)
                     throw EdmErr.Raise(EdmErr.NameExists, "A folder named " + bsFolderName + " already exists.");
                 var rec = new FolderRec { Id = db.NewId(), ParentId = ID, Name = bsFolderName };
                 db.Folders.Add(rec);
@@ -121,13 +121,12 @@ namespace EPDM.Interop.epdm
                     foreach (var child in db.Folders.Where(x => gone.Contains(x.ParentId)).ToList()) gone.Add(child.Id);
                 db.Files.RemoveAll(x => gone.Contains(x.FolderId));
                 if (Directory.Exists(path)) Directory.Delete(path, true);
-                return 0;
             });
         }
 
         public IEdmCard5 GetCard(string bsExtension)
         {
-            string key = (bsExtension ?? "").TrimStart('.').ToLowerInvariant();
+            string key = EdmVars.CardKey(bsExtension);
             if (!_v.Db.Cards.TryGetValue(key, out List<string> vars))
                 throw EdmErr.Raise(EdmErr.InvalidName, "No card for \"" + key + "\".");
             return new EdmCard(vars);
@@ -166,11 +165,16 @@ namespace EPDM.Interop.epdm
     /// <summary>Card values of files and folders: case-insensitive names.</summary>
     internal static class EdmVars
     {
+        /// <summary>The key stored under <paramref name="name"/> in any case, or null.</summary>
+        private static string Key<T>(Dictionary<string, T> d, string name)
+        {
+            return d.Keys.FirstOrDefault(k => VaultDb.Same(k, name));
+        }
+
         public static bool TryGet(Dictionary<string, object> vars, string name, out object value)
         {
             value = null;
-            if (vars == null) return false;
-            string key = vars.Keys.FirstOrDefault(k => VaultDb.Same(k, name));
+            string key = vars == null ? null : Key(vars, name);
             if (key == null) return false;
             value = vars[key];
             return true;
@@ -178,20 +182,25 @@ namespace EPDM.Interop.epdm
 
         public static void Set(Dictionary<string, object> vars, string name, object value)
         {
-            string key = vars.Keys.FirstOrDefault(k => VaultDb.Same(k, name));
-            vars[key ?? name] = value;
+            vars[Key(vars, name) ?? name] = value;
+        }
+
+        /// <summary>The card's key for an extension (".pdf" or "pdf"; "" for the folder card).</summary>
+        public static string CardKey(string extension)
+        {
+            return (extension ?? "").TrimStart('.').ToLowerInvariant();
         }
 
         /// <summary>No card for the extension ("" = folder card) restricts nothing; a card keeps its own variables.</summary>
         public static bool OnCard(VaultDb db, string extension, string name)
         {
-            return !db.Cards.TryGetValue(extension.TrimStart('.').ToLowerInvariant(), out List<string> vars)
+            return !db.Cards.TryGetValue(CardKey(extension), out List<string> vars)
                    || vars.Any(v => VaultDb.Same(v, name));
         }
 
         public static Dictionary<string, object> Cfg(FileRec f, string cfg, bool create)
         {
-            string key = f.Vars.Keys.FirstOrDefault(k => VaultDb.Same(k, cfg ?? ""));
+            string key = Key(f.Vars, cfg ?? "");
             if (key != null) return f.Vars[key];
             if (!create) return null;
             return f.Vars[cfg ?? ""] = new Dictionary<string, object>();
@@ -227,9 +236,7 @@ namespace EPDM.Interop.epdm
 
         public string GetLocalPath(int lFolderID)
         {
-            VaultDb db = _v.Db;
-            FileRec f = Rec;
-            return Path.Combine(_v.FolderPath(db, f.FolderId), f.Name);
+            return _v.FilePath(_v.Db, Rec);
         }
 
         public IEdmEnumeratorVariable5 GetEnumeratorVariable(string bsCompoundDocPath = "")
@@ -266,15 +273,12 @@ namespace EPDM.Interop.epdm
             _v.Live.Write(db =>
             {
                 FileRec f = db.File(ID);
-                if (f.LockedBy != 0)
-                {
-                    if (Mine(f)) return;
-                    throw EdmErr.Raise(EdmErr.LockedByOther, f.Name + " is checked out by another user or computer.");
-                }
+                NotOthers(f);
+                if (f.LockedBy != 0) return;
                 _v.Require(db, f.FolderId, EdmRightFlags.EdmRight_Lock);
                 f.LockedBy = _v.UserId;
                 f.LockedOn = _v.ComputerName;
-                f.LockPath = Path.Combine(_v.FolderPath(db, f.FolderId), f.Name);
+                f.LockPath = _v.FilePath(db, f);
                 db.Log(ID, EdmHist.Lock);
             });
         }
@@ -285,20 +289,16 @@ namespace EPDM.Interop.epdm
             _v.Live.Write(db =>
             {
                 FileRec f = db.File(ID);
-                if (f.LockedBy == 0) throw EdmErr.Raise(EdmErr.NotLocked, f.Name + " is not checked out.");
-                if (!Mine(f)) throw EdmErr.Raise(EdmErr.LockedByOther, f.Name + " is checked out by another user or computer.");
+                RequireMine(f);
                 bool overwrite = (lEdmUnlockFlags & (int)EdmUnlockFlag.EdmUnlock_OverwriteLatestVersion) != 0 && f.Version > 0;
                 if (!overwrite) f.Version++;
-                string local = Path.Combine(_v.FolderPath(db, f.FolderId), f.Name);
+                string local = _v.FilePath(db, f);
                 if (File.Exists(local))
                 {
                     Directory.CreateDirectory(_v.Live.ContentDir);
                     File.Copy(local, Blob, true);
                 }
-                f.LockedBy = 0;
-                f.LockedOn = null;
-                f.LockPath = null;
-                db.Log(ID, EdmHist.CheckIn);
+                Unlock(db, f, EdmHist.CheckIn);
             });
         }
 
@@ -311,10 +311,7 @@ namespace EPDM.Interop.epdm
                 if (f.LockedBy == 0) throw EdmErr.Raise(EdmErr.NotLocked, f.Name + " is not checked out.");
                 if (f.LockedBy != _v.UserId && (db.User(_v.UserId).SysRights & (int)EdmSysRightFlags.EdmSysRight_EditUserMgr) == 0)
                     throw EdmErr.Raise(EdmErr.PermissionDenied, f.Name + " is checked out by another user.");
-                f.LockedBy = 0;
-                f.LockedOn = null;
-                f.LockPath = null;
-                db.Log(ID, EdmHist.UndoLock);
+                Unlock(db, f, EdmHist.UndoLock);
             });
             if (bGetLatestVersion && File.Exists(Blob)) File.Copy(Blob, GetLocalPath(0), true);
         }
@@ -350,7 +347,7 @@ namespace EPDM.Interop.epdm
             _v.Live.Write(db =>
             {
                 FileRec f = db.File(ID);
-                if (f.LockedBy != 0 && !Mine(f)) throw EdmErr.Raise(EdmErr.LockedByOther, f.Name + " is checked out by another user or computer.");
+                NotOthers(f);
                 _v.Require(db, f.FolderId, EdmRightFlags.EdmRight_Rename);
                 if (db.Files.Any(x => x.Id != ID && x.FolderId == f.FolderId && VaultDb.Same(x.Name, bsNewName)))
                     throw EdmErr.Raise(EdmErr.NameExists, "A file named " + bsNewName + " already exists.");
@@ -367,11 +364,29 @@ namespace EPDM.Interop.epdm
             return f.LockedBy == _v.UserId && string.Equals(f.LockedOn, _v.ComputerName, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>Throws when another user or computer has the file checked out.</summary>
+        private void NotOthers(FileRec f)
+        {
+            if (f.LockedBy != 0 && !Mine(f)) throw EdmErr.Raise(EdmErr.LockedByOther, f.Name + " is checked out by another user or computer.");
+        }
+
         internal void RequireMine()
         {
-            FileRec f = Rec;
+            RequireMine(Rec);
+        }
+
+        private void RequireMine(FileRec f)
+        {
             if (f.LockedBy == 0) throw EdmErr.Raise(EdmErr.NotLocked, f.Name + " is not checked out.");
-            if (!Mine(f)) throw EdmErr.Raise(EdmErr.LockedByOther, f.Name + " is checked out by another user or computer.");
+            NotOthers(f);
+        }
+
+        private void Unlock(VaultDb db, FileRec f, int historyType)
+        {
+            f.LockedBy = 0;
+            f.LockedOn = null;
+            f.LockPath = null;
+            db.Log(ID, historyType);
         }
 
         // ── Custom references ───────────────────────────────────────
@@ -444,7 +459,7 @@ namespace EPDM.Interop.epdm
                 FileRec f = db.File(_fileId);
                 foreach (var p in _pending)
                 {
-                    EdmVault5.DefineVariable(db, p.Item1);
+                    db.Named(db.Variables, p.Item1);
                     EdmVars.Set(EdmVars.Cfg(f, p.Item2, true), p.Item1, p.Item3);
                 }
             });

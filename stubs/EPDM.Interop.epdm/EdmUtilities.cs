@@ -123,9 +123,10 @@ namespace EPDM.Interop.epdm
 
         public EdmDictionary(EdmVault5 v, string name) { _v = v; _name = name; }
 
-        private Dictionary<string, string> Entries(VaultDb db)
+        /// <summary>The named dictionary's entries, created when missing.</summary>
+        internal static Dictionary<string, string> Entries(VaultDb db, string name)
         {
-            if (!db.Dictionaries.TryGetValue(_name, out Dictionary<string, string> d)) db.Dictionaries[_name] = d = new Dictionary<string, string>();
+            if (!db.Dictionaries.TryGetValue(name, out Dictionary<string, string> d)) db.Dictionaries[name] = d = new Dictionary<string, string>();
             return d;
         }
 
@@ -137,7 +138,7 @@ namespace EPDM.Interop.epdm
 
         public void StringSetAt(string bsKey, string bsValue)
         {
-            _v.Live.Write(db => { Entries(db)[bsKey] = bsValue ?? ""; });
+            _v.Live.Write(db => { Entries(db, _name)[bsKey] = bsValue ?? ""; });
         }
 
         /// <summary>Sets the key only when it is absent; true when it was set.</summary>
@@ -145,7 +146,7 @@ namespace EPDM.Interop.epdm
         {
             return _v.Live.Write(db =>
             {
-                var d = Entries(db);
+                var d = Entries(db, _name);
                 if (d.ContainsKey(bsKey)) return false;
                 d[bsKey] = bsValue ?? "";
                 return true;
@@ -154,7 +155,7 @@ namespace EPDM.Interop.epdm
 
         public void StringRemoveAt(string bsKey)
         {
-            _v.Live.Write(db => { Entries(db).Remove(bsKey); });
+            _v.Live.Write(db => { Entries(db, _name).Remove(bsKey); });
         }
 
         public IEdmPos5 StringFindKeys(string bsKeySubString)

@@ -72,7 +72,6 @@ namespace EPDM.Interop.epdm
             _name = name;
             UserId = userId;
             _loginTime = DateTime.Now;
-            store.Read();
         }
 
         public object GetObject(EdmObjectType eType, int lObjectID)
@@ -102,7 +101,7 @@ namespace EPDM.Interop.epdm
             string path = Norm(bsFilePath);
             VaultDb db = Db;
             FolderRec folder = FolderAt(db, Path.GetDirectoryName(path));
-            FileRec file = folder == null ? null : db.Files.FirstOrDefault(x => x.FolderId == folder.Id && VaultDb.Same(x.Name, Path.GetFileName(path)));
+            FileRec file = folder == null ? null : db.FileIn(folder.Id, Path.GetFileName(path));
             if (file == null) return null;
             ppoRetParentFolder = new EdmFolder(this, folder.Id);
             return new EdmFile(this, file.Id);
@@ -122,7 +121,7 @@ namespace EPDM.Interop.epdm
             if (!Db.Dictionaries.ContainsKey(bsName))
             {
                 if (!bCreate) return null;
-                Live.Write(db => { if (!db.Dictionaries.ContainsKey(bsName)) db.Dictionaries[bsName] = new Dictionary<string, string>(); });
+                Live.Write(db => EdmDictionary.Entries(db, bsName));
             }
             return new EdmDictionary(this, bsName);
         }
@@ -164,7 +163,7 @@ namespace EPDM.Interop.epdm
 
         public IEdmUser5 GetLoggedInUser()
         {
-            return Live.Read().User(UserId) == null ? null : new EdmUser(this, UserId);
+            return Me == null ? null : new EdmUser(this, UserId);
         }
 
         public IEdmPos5 GetFirstUserPosition()
@@ -206,7 +205,7 @@ namespace EPDM.Interop.epdm
             VaultDb db = Db;
             var list = new List<EdmFolderPermission>();
             for (FolderRec f = db.Folder(lFolderID); f != null; f = lEdmGetPermFlags == 1 ? null : db.Folder(f.ParentId))
-                foreach (PermRec p in db.Permissions.Where(p => p.ObjectType == EdmObjectType.EdmObject_Folder && p.ObjectId == f.Id && p.OwnerId == lOwnerID && p.OwnerType == eOwnerType))
+                foreach (PermRec p in db.Permissions.Where(p => p.Is(EdmObjectType.EdmObject_Folder, f.Id, lOwnerID, eOwnerType)))
                     list.Add(new EdmFolderPermission { mlOwnerID = p.OwnerId, meOwnerType = p.OwnerType, mlFolderID = f.Id, mlEdmRightFlag = p.Rights });
             ppoPermissions = list.ToArray();
         }
@@ -225,7 +224,7 @@ namespace EPDM.Interop.epdm
 
         private IEnumerable<PermRec> Perms(EdmObjectType type, int objectId, int ownerId, EdmObjectType ownerType)
         {
-            return Db.Permissions.Where(p => p.ObjectType == type && p.ObjectId == objectId && p.OwnerId == ownerId && p.OwnerType == ownerType).ToList();
+            return Db.Permissions.Where(p => p.Is(type, objectId, ownerId, ownerType)).ToList();
         }
 
         public void SetFolderPermissions(EdmFolderPermission[] poPermissions)
@@ -294,6 +293,11 @@ namespace EPDM.Interop.epdm
             return parts.Count == 0 ? Live.Root : Path.Combine(Live.Root, Path.Combine(parts.ToArray()));
         }
 
+        internal string FilePath(VaultDb db, FileRec f)
+        {
+            return Path.Combine(FolderPath(db, f.FolderId), f.Name);
+        }
+
         internal FolderRec FolderAt(VaultDb db, string path)
         {
             string p = Norm(path), root = Live.Root;
@@ -303,7 +307,7 @@ namespace EPDM.Interop.epdm
             FolderRec cur = db.Folder(1);
             foreach (string part in rel.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
             {
-                cur = db.Folders.FirstOrDefault(f => f.ParentId == cur.Id && VaultDb.Same(f.Name, part));
+                cur = db.SubFolder(cur.Id, part);
                 if (cur == null) return null;
             }
             return cur;
@@ -316,8 +320,7 @@ namespace EPDM.Interop.epdm
         {
             return Live.Write(db =>
             {
-                UserRec u = db.User(name);
-                if (u == null) db.Users.Add(u = new UserRec { Id = db.NewId(), Name = name });
+                UserRec u = db.Named(db.Users, name);
                 u.Password = password ?? "";
                 u.SysRights = (int)sysRights;
                 u.FullName = fullName ?? name;
@@ -332,8 +335,7 @@ namespace EPDM.Interop.epdm
         {
             return Live.Write(db =>
             {
-                GroupRec g = db.Groups.FirstOrDefault(x => VaultDb.Same(x.Name, name));
-                if (g == null) db.Groups.Add(g = new GroupRec { Id = db.NewId(), Name = name });
+                GroupRec g = db.Named(db.Groups, name);
                 foreach (string m in members)
                 {
                     UserRec u = db.User(m) ?? throw EdmErr.Raise(EdmErr.InvalidName, "No user " + m + ".");
@@ -346,23 +348,16 @@ namespace EPDM.Interop.epdm
         /// <summary>Adds a state to a workflow (created when missing); returns the state's ID.</summary>
         public int AddState(string workflow, string state)
         {
-            return Live.Write(db =>
-            {
-                WorkflowRec wf = db.Workflows.FirstOrDefault(w => VaultDb.Same(w.Name, workflow));
-                if (wf == null) db.Workflows.Add(wf = new WorkflowRec { Id = db.NewId(), Name = workflow });
-                StateRec s = wf.States.FirstOrDefault(x => VaultDb.Same(x.Name, state));
-                if (s == null) wf.States.Add(s = new StateRec { Id = db.NewId(), Name = state });
-                return s.Id;
-            });
+            return Live.Write(db => db.Named(db.Named(db.Workflows, workflow).States, state).Id);
         }
 
         /// <summary>Adds a transition between two states of one workflow; returns its ID.</summary>
         public int AddTransition(string workflow, string name, string from, string to)
         {
-            int a = AddState(workflow, from), b = AddState(workflow, to);
             return Live.Write(db =>
             {
-                WorkflowRec wf = db.Workflows.First(w => VaultDb.Same(w.Name, workflow));
+                WorkflowRec wf = db.Named(db.Workflows, workflow);
+                int a = db.Named(wf.States, from).Id, b = db.Named(wf.States, to).Id;
                 var t = new TransRec { Id = db.NewId(), Name = name, From = a, To = b };
                 wf.Transitions.Add(t);
                 return t.Id;
@@ -372,14 +367,7 @@ namespace EPDM.Interop.epdm
         /// <summary>Defines a card variable (when missing); returns its ID.</summary>
         public int AddVariable(string name)
         {
-            return Live.Write(db => DefineVariable(db, name));
-        }
-
-        internal static int DefineVariable(VaultDb db, string name)
-        {
-            NamedRec v = db.Variables.FirstOrDefault(x => VaultDb.Same(x.Name, name));
-            if (v == null) db.Variables.Add(v = new NamedRec { Id = db.NewId(), Name = name });
-            return v.Id;
+            return Live.Write(db => db.Named(db.Variables, name).Id);
         }
 
         /// <summary>
@@ -390,8 +378,8 @@ namespace EPDM.Interop.epdm
         {
             Live.Write(db =>
             {
-                foreach (string v in variables) DefineVariable(db, v);
-                db.Cards[(extension ?? "").TrimStart('.').ToLowerInvariant()] = variables.ToList();
+                foreach (string v in variables) db.Named(db.Variables, v);
+                db.Cards[EdmVars.CardKey(extension)] = variables.ToList();
             });
         }
 
@@ -400,7 +388,7 @@ namespace EPDM.Interop.epdm
         {
             Live.Write(db =>
             {
-                db.Permissions.RemoveAll(p => p.ObjectType == objectType && p.ObjectId == objectId && p.OwnerId == ownerId && p.OwnerType == ownerType);
+                db.Permissions.RemoveAll(p => p.Is(objectType, objectId, ownerId, ownerType));
                 db.Permissions.Add(new PermRec { ObjectType = objectType, ObjectId = objectId, OwnerId = ownerId, OwnerType = ownerType, Rights = rights });
             });
         }

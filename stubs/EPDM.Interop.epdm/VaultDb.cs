@@ -31,9 +31,19 @@ namespace EPDM.Interop.epdm
         public FileRec File(int id) { return Files.FirstOrDefault(f => f.Id == id); }
         public UserRec User(int id) { return Users.FirstOrDefault(u => u.Id == id); }
         public UserRec User(string name) { return Users.FirstOrDefault(u => Same(u.Name, name)); }
+        public FolderRec SubFolder(int parentId, string name) { return Folders.FirstOrDefault(f => f.ParentId == parentId && Same(f.Name, name)); }
+        public FileRec FileIn(int folderId, string name) { return Files.FirstOrDefault(f => f.FolderId == folderId && Same(f.Name, name)); }
         public IEnumerable<StateRec> States { get { return Workflows.SelectMany(w => w.States); } }
         public IEnumerable<TransRec> Transitions { get { return Workflows.SelectMany(w => w.Transitions); } }
         public static bool Same(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+
+        /// <summary>The record of that name in the list, added with a new ID when missing.</summary>
+        public T Named<T>(List<T> list, string name) where T : NamedRec, new()
+        {
+            T r = list.FirstOrDefault(x => Same(x.Name, name));
+            if (r == null) list.Add(r = new T { Id = NewId(), Name = name });
+            return r;
+        }
 
         /// <summary>A new vault: root folder 1, the user Admin (all system rights) and one small workflow.</summary>
         public static VaultDb Create(string rootName)
@@ -93,10 +103,8 @@ namespace EPDM.Interop.epdm
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class UserRec
+    internal sealed class UserRec : NamedRec
     {
-        [DataMember] public int Id;
-        [DataMember] public string Name;
         [DataMember] public string FullName;
         [DataMember] public string Initials;
         [DataMember] public string Email;
@@ -105,40 +113,32 @@ namespace EPDM.Interop.epdm
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class GroupRec
+    internal sealed class GroupRec : NamedRec
     {
-        [DataMember] public int Id;
-        [DataMember] public string Name;
         [DataMember] public List<int> Members = new List<int>();
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class WorkflowRec
+    internal sealed class WorkflowRec : NamedRec
     {
-        [DataMember] public int Id;
-        [DataMember] public string Name;
         [DataMember] public List<StateRec> States = new List<StateRec>();
         [DataMember] public List<TransRec> Transitions = new List<TransRec>();
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class StateRec
+    internal sealed class StateRec : NamedRec
     {
-        [DataMember] public int Id;
-        [DataMember] public string Name;
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class TransRec
+    internal sealed class TransRec : NamedRec
     {
-        [DataMember] public int Id;
-        [DataMember] public string Name;
         [DataMember] public int From;
         [DataMember] public int To;
     }
 
     [DataContract(Namespace = "")]
-    internal sealed class NamedRec
+    internal class NamedRec
     {
         [DataMember] public int Id;
         [DataMember] public string Name;
@@ -153,6 +153,11 @@ namespace EPDM.Interop.epdm
         [DataMember] public int OwnerId;
         [DataMember] public EdmObjectType OwnerType;
         [DataMember] public int Rights;
+
+        public bool Is(EdmObjectType objectType, int objectId, int ownerId, EdmObjectType ownerType)
+        {
+            return ObjectType == objectType && ObjectId == objectId && OwnerId == ownerId && OwnerType == ownerType;
+        }
     }
 
     [DataContract(Namespace = "")]
@@ -223,8 +228,7 @@ namespace EPDM.Interop.epdm
                 if (!fi.Exists) return Write(db => db);
                 if (_db == null || fi.LastWriteTimeUtc != _stamp || fi.Length != _length)
                 {
-                    using (var s = WithRetry(() => new FileStream(_file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                        _db = (VaultDb)Serializer.ReadObject(s);
+                    _db = WithRetry(Load);
                     _stamp = fi.LastWriteTimeUtc;
                     _length = fi.Length;
                 }
@@ -239,7 +243,7 @@ namespace EPDM.Interop.epdm
             {
                 using (WithRetry(() => new FileStream(_lock, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)))
                 {
-                    _db = System.IO.File.Exists(_file) ? Load() : VaultDb.Create(Path.GetFileName(Root));
+                    _db = File.Exists(_file) ? Load() : VaultDb.Create(Path.GetFileName(Root));
                     T result;
                     try { result = change(_db); }
                     catch
@@ -251,8 +255,8 @@ namespace EPDM.Interop.epdm
                     string tmp = _file + ".tmp";
                     using (var s = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                         Serializer.WriteObject(s, _db);
-                    if (System.IO.File.Exists(_file)) System.IO.File.Delete(_file);
-                    System.IO.File.Move(tmp, _file);
+                    if (File.Exists(_file)) File.Delete(_file);
+                    File.Move(tmp, _file);
                     var fi = new FileInfo(_file);
                     _stamp = fi.LastWriteTimeUtc;
                     _length = fi.Length;
@@ -282,8 +286,8 @@ namespace EPDM.Interop.epdm
                     // A lock file left by a process that died is taken over after 30 seconds.
                     try
                     {
-                        if (i == 199 || (System.IO.File.Exists(_lock) && DateTime.UtcNow - System.IO.File.GetLastWriteTimeUtc(_lock) > TimeSpan.FromSeconds(30)))
-                            System.IO.File.Delete(_lock);
+                        if (i == 199 || (File.Exists(_lock) && DateTime.UtcNow - File.GetLastWriteTimeUtc(_lock) > TimeSpan.FromSeconds(30)))
+                            File.Delete(_lock);
                     }
                     catch (IOException) { }
                     Thread.Sleep(25);

@@ -241,10 +241,11 @@ namespace SolidWorks.Interop.sldworks
             var lines = text.Split('\n').Select(l => l.Trim()).ToList();
             Func<string, List<string>> list = key => lines.Where(l => l.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
                 .SelectMany(l => l.Substring(key.Length + 1).Split(';')).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-            ConfigNames = _kind == swDocumentTypes_e.swDocDRAWING ? new List<string>() : list("Configurations");
-            if (ConfigNames.Count == 0 && _kind != swDocumentTypes_e.swDocDRAWING) ConfigNames.Add("Default");
-            SheetNames = _kind == swDocumentTypes_e.swDocDRAWING ? list("Sheets") : new List<string>();
-            if (SheetNames.Count == 0 && _kind == swDocumentTypes_e.swDocDRAWING) SheetNames.Add("Sheet1");
+            bool drawing = _kind == swDocumentTypes_e.swDocDRAWING;
+            ConfigNames = drawing ? new List<string>() : list("Configurations");
+            if (ConfigNames.Count == 0 && !drawing) ConfigNames.Add("Default");
+            SheetNames = drawing ? list("Sheets") : new List<string>();
+            if (SheetNames.Count == 0 && drawing) SheetNames.Add("Sheet1");
             Features = list("Features");
             Active = ConfigNames.FirstOrDefault();
         }

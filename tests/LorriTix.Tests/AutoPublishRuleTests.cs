@@ -56,7 +56,7 @@ namespace LorriTix.Tests
             foreach (var order in new[] { "Selection", "Name" })
             {
                 settings.Profiles[0].Merge.Order = order;
-                var run = s.Publish(settings, new ApRunOptions { Trigger = "Menu" }, s.DrawB, s.DrawA);
+                s.Publish(settings, new ApRunOptions { Trigger = "Menu" }, s.DrawB, s.DrawA);
                 var merged = AutoPublishTests.Pdf(s.Local("PDF", "Set_2.pdf"));
                 Assert.Equal(order == "Name" ? new[] { "A-100", "B-200" } : new[] { "B-200", "A-100" }, merged.Outlines.Select(o => o.Title));
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Windows.Forms;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
@@ -46,13 +45,7 @@ namespace LorriTix.Tests
 
             private IEdmFile5 Add(string name, string text, string description)
             {
-                var f = TestVault.AddFile(V, Parts, name, text);
-                var e = f.GetEnumeratorVariable("");
-                object d = description;
-                e.SetVar("Description", "@", ref d, false);
-                ((IEdmEnumeratorVariable8)e).CloseFile(true);
-                f.UnlockFile(0, "", 0, null);
-                return f;
+                return ModuleHost.CheckIn(TestVault.AddFile(V, Parts, name, text), "Description", description);
             }
 
             /// <summary>Profile "Std": stamped PDFs merged by name, STEP and flat DXF, the description carried over.</summary>
@@ -82,23 +75,15 @@ namespace LorriTix.Tests
 
             public PdmContext Ctx(EdmCmdType type, object extra, params IEdmFile5[] files)
             {
-                return new PdmContext
-                {
-                    Vault = V,
-                    Cmd = new EdmCmd { meCmdType = type, mpoExtra = extra, mpoVault = V, mbSilentMode = 1 },
-                    Data = files.Select(f => new EdmCmdData { mlObjectID1 = f.ID, mlObjectID2 = Parts.ID }).ToArray(),
-                    Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost)),
-                };
+                return ModuleHost.Ctx(V, new EdmCmd { meCmdType = type, mpoExtra = extra, mbSilentMode = 1 },
+                    files.Select(f => new EdmCmdData { mlObjectID1 = f.ID, mlObjectID2 = Parts.ID }).ToArray());
             }
 
             /// <summary>The gate refuses; the module is registered as PdmHost does and the settings stored in the vault.</summary>
             public AutoPublishModule Module(ApSettings settings)
             {
-                Assert.False(PdmHost.License(V).IsEnabled("AUTOPUBLISH"));
-                var m = new AutoPublishModule();
-                m.Register(V);
                 SettingsStore.Save(new VaultSettingsBackend(V), "AutoPublish", settings);
-                return m;
+                return ModuleHost.Registered<AutoPublishModule>(V);
             }
 
             /// <summary>Beneath the Publish and Preview dialogs: selection, sources, exporter and engine as AutoPublishModule.Run joins them.</summary>

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
 using LorriTix.Modules.SerialForge;
-using Sofa.Core.Licensing;
 using Sofa.Core.Localization;
 using Sofa.Pdm;
 using Xunit;
@@ -27,19 +25,11 @@ namespace LorriTix.Tests
             edit?.Invoke(s);
             SfDefaults.Save(new VaultSettingsBackend(v), s);
             SfCommands.Invalidate();
-            var m = new SerialForgeModule();
-            m.Register(v);
-            Assert.False(LicenseGate.Require(PdmHost.License(v), m.ProductCode));
-            return (v, m);
+            return (v, ModuleHost.Registered<SerialForgeModule>(v));
         }
 
-        private static PdmContext Ctx(IEdmVault5 v, EdmCmdType type, params EdmCmdData[] data) => new PdmContext
-        {
-            Vault = v,
-            Cmd = new EdmCmd { mpoVault = v, meCmdType = type, mbSilentMode = 1, mlCurrentFolderID = 1 },
-            Data = data,
-            Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost)),
-        };
+        private static PdmContext Ctx(IEdmVault5 v, EdmCmdType type, params EdmCmdData[] data) =>
+            ModuleHost.Ctx(v, new EdmCmd { meCmdType = type, mbSilentMode = 1, mlCurrentFolderID = 1 }, data);
 
         private static EdmCmdData Sel(IEdmFile5 f, IEdmFolder5 folder, string state = null) =>
             new EdmCmdData { mbsStrData1 = f.GetLocalPath(folder.ID), mbsStrData2 = state, mlObjectID1 = f.ID, mlObjectID2 = folder.ID };

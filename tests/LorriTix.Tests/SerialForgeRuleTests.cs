@@ -144,24 +144,26 @@ namespace LorriTix.Tests
             var store = new SfMemoryCounterStore();
             var e = Engine(s, store);
             var prod = new Folder("PRJ-001.001", new Folder("PRJ-001", Root));
+            var rule = s.Rules.First(r => r.Id == "part");
+            var scheme = s.Schemes.First(x => x.Id == "part");
 
             Assert.Equal("SF.Skip.NoRule", e.Plan(new File("x.txt", prod)).SkipReason);
             Assert.Equal("SF.Skip.AlreadyNamed", e.Plan(new File("PRJ-001.001.007.sldprt", prod)).SkipReason);
             var lib = e.Plan(new File("bolt.sldprt", new Folder("LIB", Root)));
             Assert.Equal("LIB-000001.sldprt", lib.NewName);
 
-            s.Rules.First(r => r.Id == "part").UpdateVariablesIfNamed = true;
-            s.Rules.First(r => r.Id == "part").Variables.Add(new SfVarAssign { Variable = "Old", Template = "{OldName}" });
+            rule.UpdateVariablesIfNamed = true;
+            rule.Variables.Add(new SfVarAssign { Variable = "Old", Template = "{OldName}" });
             var named = e.Plan(new File("PRJ-001.001.007.sldprt", prod));
             Assert.True(named.AlreadyNamed && !named.Rename && named.SkipReason == null);
             Assert.Equal("Old = PRJ-001.001.007", named.Vars.Single().ToString());
 
-            s.Schemes.First(x => x.Id == "part").Pattern = "{Product}.{Counter:000}.";
+            scheme.Pattern = "{Product}.{Counter:000}.";
             Assert.StartsWith("SF.Err.InvalidChars|", e.Plan(new File("x.sldprt", prod)).Error);
-            s.Schemes.First(x => x.Id == "part").Pattern = "{Client}.{Counter:000}";
+            scheme.Pattern = "{Client}.{Counter:000}";
             Assert.Equal("SF.Err.MissingValue|{Client}", e.Plan(new File("x.sldprt", prod)).Error);
             Assert.Null(store.Max("part", "PRJ-001.001"));
-            s.Rules.First(r => r.Id == "part").SchemeId = "gone";
+            rule.SchemeId = "gone";
             Assert.Equal("SF.Err.SchemeNotFound|gone", e.Plan(new File("x.sldprt", prod)).Error);
         }
 

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Xml.Linq;
 using EPDM.Interop.epdm;
 using LorriTix.Host;
 using LorriTix.Modules.VaultTools;
-using Sofa.Core.Licensing;
 using Sofa.Core.Settings;
 using Sofa.Core.UI;
 using Sofa.Pdm;
@@ -24,19 +22,13 @@ namespace LorriTix.Tests
     {
         private const string M = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
 
-        private static PdmContext Ctx(EdmVault5 v, EdmCmdType type, params EdmCmdData[] data) => new PdmContext
-        {
-            Vault = v, Cmd = new EdmCmd { meCmdType = type, mpoVault = v }, Data = data,
-            Host = (PdmHost)FormatterServices.GetUninitializedObject(typeof(PdmHost))
-        };
+        private static PdmContext Ctx(EdmVault5 v, EdmCmdType type, params EdmCmdData[] data) => ModuleHost.Ctx(v, new EdmCmd { meCmdType = type }, data);
 
         /// <summary>Registers the module as PdmHost does; unlicensed here, the gate refuses its menus.</summary>
         private static VaultToolsModule Registered(EdmVault5 v)
         {
-            var m = new VaultToolsModule();
-            m.Register(v);
+            var m = ModuleHost.Registered<VaultToolsModule>(v);
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 9 }, m.Menus.Select(x => x.Id));
-            Assert.False(LicenseGate.Require(PdmHost.License(v), m.ProductCode));
             return m;
         }
 
@@ -47,20 +39,8 @@ namespace LorriTix.Tests
         }
 
         /// <summary>A checked-in file (version 1) with card values; "Var|Cfg" names a configuration, else file level.</summary>
-        private static IEdmFile5 Card(EdmVault5 v, IEdmFolder5 folder, string name, params string[] nameValue)
-        {
-            IEdmFile5 f = TestVault.AddFile(v, folder, name);
-            var e = f.GetEnumeratorVariable("");
-            for (int i = 0; i < nameValue.Length; i += 2)
-            {
-                object x = nameValue[i + 1];
-                string[] nc = nameValue[i].Split('|');
-                e.SetVar(nc[0], nc.Length > 1 ? nc[1] : "@", ref x, false);
-            }
-            ((IEdmEnumeratorVariable8)e).CloseFile(true);
-            f.UnlockFile(0, "init", 0, null);
-            return f;
-        }
+        private static IEdmFile5 Card(EdmVault5 v, IEdmFolder5 folder, string name, params string[] nameValue) =>
+            ModuleHost.CheckIn(TestVault.AddFile(v, folder, name), nameValue);
 
         private static EdmCmdData Sel(IEdmFile5 f, IEdmFolder5 folder) => new EdmCmdData { mlObjectID1 = f.ID, mlObjectID3 = folder.ID };
 

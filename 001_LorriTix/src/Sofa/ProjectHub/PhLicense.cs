@@ -26,14 +26,15 @@ namespace Sofa.ProjectHub
         public static PhLicenseStatus Check(IEdmVault5 vault, string version)
         {
             var name = vault.Name;
-            var m = new LicenseManager("LORRITIX", "vault", new VaultLicenseStorage(vault), new VaultTrialStorage(vault),
+            var store = new VaultLicenseStorage(vault);
+            var m = new LicenseManager("LORRITIX", "vault", store, new VaultTrialStorage(vault),
                 () => MachineIdentity.VaultBindingId(name), version);
             m.Evaluate();
             return new PhLicenseStatus
             {
                 State = m.State,
                 Enabled = m.IsEnabled(ProductCode),
-                NotInstalled = string.IsNullOrEmpty(new VaultLicenseStorage(vault).Load())
+                NotInstalled = string.IsNullOrEmpty(store.Load())
                                && string.IsNullOrEmpty(new VaultSettingsBackend(vault).Read(PhSettings.StoreName)),
                 Message = L.T("License.State." + m.State)
             };

@@ -78,16 +78,12 @@ namespace Sofa.ProjectHub
         /// </summary>
         public static bool Merge(PhProject target, PhProject card)
         {
-            bool changed = false;
+            bool changed = target.FolderId != card.FolderId || target.FolderPath != card.FolderPath
+                           || target.MainAssemblyFileId != card.MainAssemblyFileId || target.MainAssemblyPath != card.MainAssemblyPath;
             foreach (var kv in card.Values)
             {
                 if (target.Get(kv.Key) == (kv.Value ?? "")) continue;
                 target.Set(kv.Key, kv.Value);
-                changed = true;
-            }
-            if (target.FolderId != card.FolderId || target.FolderPath != card.FolderPath
-                || target.MainAssemblyFileId != card.MainAssemblyFileId || target.MainAssemblyPath != card.MainAssemblyPath)
-            {
                 changed = true;
             }
             target.VaultName = card.VaultName ?? target.VaultName;

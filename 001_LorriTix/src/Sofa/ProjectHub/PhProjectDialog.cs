@@ -57,13 +57,7 @@ namespace Sofa.ProjectHub
                 panel.Children.Add(PhUi.Row(L.T("PH.Dlg.Preset"), _preset, 170));
             }
 
-            var ok = new Button { Content = L.T("Common.Ok"), IsDefault = true, Style = PhUi.Style("PrimaryButton"), MinWidth = 80 };
-            ok.Click += delegate { Msg.Guard(Accept); };
-            var cancel = new Button { Content = L.T("Common.Cancel"), IsCancel = true, MinWidth = 80, Margin = new Thickness(8, 0, 0, 0) };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-            buttons.Children.Add(ok);
-            buttons.Children.Add(cancel);
-            panel.Children.Add(buttons);
+            panel.Children.Add(PhUi.OkCancel(Accept, 16));
             Content = panel;
         }
 

@@ -71,13 +71,13 @@ namespace Sofa.ProjectHub
 "        Error      NVARCHAR(2000) NULL);\r\n";
 
         private const string ProjectColumns =
-            "Id, VaultName, FolderId, FolderPath, MainAssemblyFileId, MainAssemblyPath, CreatedBy, CreatedAt, LastScanAt";
+            "p.Id, p.VaultName, p.FolderId, p.FolderPath, p.MainAssemblyFileId, p.MainAssemblyPath, p.CreatedBy, p.CreatedAt, p.LastScanAt";
 
         private readonly string _cs;
 
         public PhRepository(string connectionString) { _cs = connectionString; }
 
-        public void EnsureSchema() { Run(Ddl, null); }
+        public void EnsureSchema() { Run(Ddl); }
 
         /// <summary>Sunucu sürüm metni.</summary>
         public string Test()
@@ -176,7 +176,7 @@ namespace Sofa.ProjectHub
         }
 
         /// <summary>Kaydı siler (klasör ve kart kalır); geçmişi birlikte gider.</summary>
-        public void Delete(int id) { Run("DELETE FROM [ph].[Projects] WHERE Id = @id", new[] { P("@id", id) }); }
+        public void Delete(int id) { Run("DELETE FROM [ph].[Projects] WHERE Id = @id", P("@id", id)); }
 
         /// <summary>Bir taramanın düz listesini geçmişe yazar ve son tarama zamanını günceller.</summary>
         public void SaveScan(PhProject project, List<PhBomNode> nodes)
@@ -231,8 +231,7 @@ namespace Sofa.ProjectHub
             var byId = new Dictionary<int, PhProject>();
             using (var c = Open())
             {
-                using (var cmd = new SqlCommand("SELECT " + string.Join(", ", ProjectColumns.Split(',').Select(x => "p." + x.Trim()))
-                                                + " FROM [ph].[Projects] p " + where, c))
+                using (var cmd = new SqlCommand("SELECT " + ProjectColumns + " FROM [ph].[Projects] p " + where, c))
                 {
                     cmd.Parameters.AddRange(ps.Select(Copy).ToArray());
                     using (var r = cmd.ExecuteReader())
@@ -270,9 +269,9 @@ namespace Sofa.ProjectHub
             return c;
         }
 
-        private void Run(string sql, SqlParameter[] ps)
+        private void Run(string sql, params SqlParameter[] ps)
         {
-            using (var c = Open()) Exec(c, null, sql, ps ?? new SqlParameter[0]);
+            using (var c = Open()) Exec(c, null, sql, ps);
         }
 
         private static void Exec(SqlConnection c, SqlTransaction tx, string sql, params SqlParameter[] ps)

@@ -158,7 +158,12 @@ namespace Sofa.ProjectHub
 
         public static bool IsProblem(PhBomNode node)
         {
-            return node.Outputs.Values.Any(o => o.State == PhOutputState.Missing || o.State == PhOutputState.Stale);
+            return node.Outputs.Values.Any(IsProblem);
+        }
+
+        private static bool IsProblem(PhOutputInfo o)
+        {
+            return o.State == PhOutputState.Missing || o.State == PhOutputState.Stale;
         }
 
         /// <summary>
@@ -176,7 +181,7 @@ namespace Sofa.ProjectHub
                 {
                     var o = n.GetOutput(f.Name);
                     if (o == null || o.State == PhOutputState.NotApplicable) continue;
-                    if (onlyProblems && o.State != PhOutputState.Missing && o.State != PhOutputState.Stale) continue;
+                    if (onlyProblems && !IsProblem(o)) continue;
                     jobs.Add(new PhExportJob { Source = n, Format = f });
                 }
             }

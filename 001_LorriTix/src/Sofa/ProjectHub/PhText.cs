@@ -24,7 +24,6 @@ namespace Sofa.ProjectHub
         {
             while ((ex is TargetInvocationException || ex is AggregateException) && ex.InnerException != null) ex = ex.InnerException;
             if (ex == null) return "";
-            if (ex is PhException) return ex.Message;
             return ex is COMException ? PdmVault.Describe(ex) : ex.Message;
         }
     }

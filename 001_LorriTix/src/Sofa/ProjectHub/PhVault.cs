@@ -126,13 +126,8 @@ namespace Sofa.ProjectHub
 
             void Walk(IEdmFolder5 f)
             {
-                var pos = f.GetFirstFilePosition();
-                while (!pos.IsNull)
-                {
-                    var file = f.GetNextFile(pos);
-                    if (file != null && re.IsMatch(file.Name))
-                        list.Add(new PhVaultItem { Id = file.ID, FolderId = f.ID, Path = file.GetLocalPath(f.ID) });
-                }
+                foreach (var file in PdmFolders.Files(f).Where(x => re.IsMatch(x.Name)))
+                    list.Add(new PhVaultItem { Id = file.ID, FolderId = f.ID, Path = file.GetLocalPath(f.ID) });
                 if (!recursive) return;
                 foreach (var sub in PdmFolders.SubFolders(f)) Walk(sub);
             }

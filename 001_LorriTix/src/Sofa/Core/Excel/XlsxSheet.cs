@@ -35,8 +35,7 @@ namespace Sofa.Core.Excel
 
         internal string ToXml()
         {
-            var sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
-                + "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
+            var sb = new StringBuilder("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
             var widths = Widths();
             if (widths.Count > 0)
             {

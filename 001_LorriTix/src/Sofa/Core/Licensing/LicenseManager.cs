@@ -105,8 +105,7 @@ namespace Sofa.Core.Licensing
             RefreshInBackgroundIfDue();
             lock (_sync)
             {
-                return productCode != null && Info != null
-                       && (State == LicenseState.Licensed || State == LicenseState.Grace || State == LicenseState.Trial)
+                return productCode != null && Info != null && InForce(State)
                        && Info.Products.Any(p => string.Equals(p, productCode, StringComparison.OrdinalIgnoreCase));
             }
         }
@@ -118,7 +117,7 @@ namespace Sofa.Core.Licensing
         public bool Install(string licenseText)
         {
             var state = Check(licenseText, out _);
-            if (state != LicenseState.Licensed && state != LicenseState.Grace && state != LicenseState.Trial)
+            if (!InForce(state))
             {
                 Log.Warn("Licence " + _family + ": file refused (" + state + ")");
                 return false;
@@ -163,35 +162,32 @@ namespace Sofa.Core.Licensing
             return LicenseState.Expired;
         }
 
+        /// <summary>True for the states whose products are on: licensed, grace and trial.</summary>
+        private static bool InForce(LicenseState s) => s == LicenseState.Licensed || s == LicenseState.Grace || s == LicenseState.Trial;
+
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Checks the maker's signature over the payload.</summary>
         private static bool Verify(byte[] payload, byte[] signature)
         {
-            RSAParameters key;
             try
             {
                 var x = XElement.Parse(PublicKeyXml);
-                key = new RSAParameters
-                {
-                    Modulus = Convert.FromBase64String((string)x.Element("Modulus")),
-                    Exponent = Convert.FromBase64String((string)x.Element("Exponent")),
-                };
-            }
-            catch (Exception)
-            {
-                // No usable public key: nothing verifies.
-                return false;
-            }
-            try
-            {
                 using (var rsa = RSA.Create())
                 {
-                    rsa.ImportParameters(key);
+                    rsa.ImportParameters(new RSAParameters
+                    {
+                        Modulus = Convert.FromBase64String((string)x.Element("Modulus")),
+                        Exponent = Convert.FromBase64String((string)x.Element("Exponent")),
+                    });
                     return rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
-            catch (CryptographicException) { return false; }
+            catch (Exception)
+            {
+                // No usable public key, or a signature that cannot be checked: nothing verifies.
+                return false;
+            }
         }
     }
 }

@@ -146,7 +146,7 @@ namespace Sofa.Core.UI
             {
                 Error("", ex);
             }
-            if (_cancelled) Add(ResultStatus.Warning, "", Localization.L.T("Job.Cancelled"));
+            if (_cancelled) Warn("", Localization.L.T("Job.Cancelled"));
             if (!ok && undoAll) RollBack();
             return ok;
         }
@@ -160,7 +160,7 @@ namespace Sofa.Core.UI
                 try { steps[i](); }
                 catch (Exception ex) { Error("", ex); }
             }
-            Add(ResultStatus.Info, "", Localization.L.T("Job.RolledBack"));
+            Info(Localization.L.T("Job.RolledBack"));
         }
     }
 }
