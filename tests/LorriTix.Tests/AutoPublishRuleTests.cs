@@ -46,6 +46,7 @@ namespace LorriTix.Tests
             Assert.Equal(@"\v\Out\B", ApNaming.Folder(@"$\Out\{Rev}", ctx, "/v/Proj", "/v"));
             Assert.Equal(@"\v\Proj", ApNaming.Folder("", ctx, "/v/Proj", "/v"));
             Assert.Throws<ApException>(() => ApNaming.Folder(@"..\..\x", ctx, "/v/Proj", "/v"));
+            Assert.Equal(@"\\srv\v\PDF", ApNaming.Folder(@"\\srv\v\PDF", ctx, @"\\srv\v\Proj", @"\\srv\v"));
         }
 
         [Fact]
@@ -60,6 +61,28 @@ namespace LorriTix.Tests
                 var merged = AutoPublishTests.Pdf(s.Local("PDF", "Set_2.pdf"));
                 Assert.Equal(order == "Name" ? new[] { "A-100", "B-200" } : new[] { "B-200", "A-100" }, merged.Outlines.Select(o => o.Title));
             }
+        }
+
+        /// <summary>Cancels the run once an output of the named file is put into the vault.</summary>
+        private sealed class CancelAfter : IApLog
+        {
+            private readonly string _file;
+            public CancelAfter(string file) { _file = file; }
+            public bool IsCancelled { get; private set; }
+            public void Write(ApLogLevel level, string item, string message) { IsCancelled |= level == ApLogLevel.Ok && item.StartsWith(_file); }
+            public void Progress(int done, int total, string current) { }
+        }
+
+        [Fact]
+        public void Cancel_during_the_last_file_puts_no_merged_PDF()
+        {
+            var s = new AutoPublishTests.Setup { Log = new CancelAfter("P-300") };
+
+            var run = s.Publish(s.Settings(), new ApRunOptions { Trigger = "Menu" }, s.DrawA, s.Part);
+
+            Assert.True(run.Cancelled);
+            Assert.NotNull(s.Out("PDF", "A-100.pdf"));
+            Assert.Null(s.Out("PDF", "Set_1.pdf"));
         }
 
         [Fact]
@@ -105,6 +128,17 @@ namespace LorriTix.Tests
 
             Assert.Equal((2, 0), (run.Produced, run.Failed));
             Assert.Contains(run.Entries, e => e.Level == ApLogLevel.Skipped && e.Message.Contains("not sheet metal"));
+        }
+
+        [Fact]
+        public void The_exclude_pattern_leaves_the_active_configuration_when_the_choice_is_unset()
+        {
+            var s = new AutoPublishTests.Setup();
+            var settings = s.Settings();
+            settings.General.ExcludeConfigPattern = "Default";
+            settings.Profiles[0].Outputs = new List<ApOutput> { new ApOutput { Format = "STEP", TargetFolder = @"..\STEP", Configs = null } };
+
+            Assert.Equal(1, s.Publish(settings, new ApRunOptions { Trigger = "Menu" }, s.Part).Produced);
         }
 
         [Fact]

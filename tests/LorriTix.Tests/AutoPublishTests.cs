@@ -31,6 +31,7 @@ namespace LorriTix.Tests
             public IEdmFolder5 Parts;
             public IEdmFile5 DrawB, DrawA, Part;
             public string Logs = Path.Combine(Path.GetTempPath(), "ap-logs-" + Guid.NewGuid().ToString("N"));
+            public IApLog Log;
 
             public Setup()
             {
@@ -93,7 +94,7 @@ namespace LorriTix.Tests
                 var sources = ApSelection.Resolve(V, Ctx(EdmCmdType.EdmCmd_Menu, null, files).Data, recursive: true)
                     .Select(f => pdm.CreateSource(f.File, f.FolderId)).ToList();
                 using (var sw = opt.DryRun ? null : new ApSwExporter(settings.General))
-                    return new ApPublisher(settings, pdm, sw, null).Run(sources, opt);
+                    return new ApPublisher(settings, pdm, sw, Log).Run(sources, opt);
             }
 
             public string Local(params string[] rel) { return Path.Combine(new[] { V.RootFolderPath }.Concat(rel).ToArray()); }

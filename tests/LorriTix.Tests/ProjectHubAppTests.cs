@@ -90,6 +90,11 @@ namespace LorriTix.Tests
             Assert.True(file != null && !file.IsLocked && File.ReadAllText(output.Path).StartsWith("%PDF"));
             var after = PhBomNode.Flatten(new PhBomScanner(v, ctx.Settings, p, null, null, true).Build())[1].GetOutput("PDF");
             Assert.Equal((PhOutputState.Current, true, file.ID), (after.State, after.Linked, after.FileId));
+
+            // Publishing again from a temp file that cannot be copied leaves the output checked in.
+            Assert.ThrowsAny<IOException>(() => PhPublisher.Publish(v, ctx.Settings, p, drawing, pdf[0], output.Path + ".missing"));
+            file.Refresh();
+            Assert.False(file.IsLocked);
         }
     }
 }

@@ -218,6 +218,13 @@ namespace LorriTix.Tests
 
             var over = SfSeeder.Parse(scheme, @"^X(?<n>\d+)$", new[] { ("X12", "d", new SfContext()) }, s.FolderPatterns);
             Assert.Equal("SF.Err.MissingValue|{Project}", over[0].Note);
+
+            // A key repeated in another case, and a pattern made by ToRegex with a repeated counter, match the same value again.
+            var cased = SfSeeder.Parse(new SfScheme { Pattern = "{Cap:Lot}-{Counter}-{Cap:LOT}" }, null, new[] { ("A-5-A", "e", new SfContext()), ("A-5-B", "f", new SfContext()) });
+            Assert.Equal((true, 5L, false), (cased[0].Matched, cased[0].Number, cased[1].Matched));
+            var pair = new[] { new SfFolderPattern { Name = "Pair", Regex = SfTemplate.Parse("{Counter}-{Counter}").ToRegex().ToString() } };
+            var paired = SfSeeder.Parse(new SfScheme { Pattern = "{Pair}_{Counter}" }, null, new[] { ("12-12_7", "g", new SfContext()), ("12-13_7", "h", new SfContext()) }, pair);
+            Assert.Equal((true, false), (paired[0].Matched, paired[1].Matched));
         }
 
         [Fact]

@@ -41,25 +41,25 @@ namespace Sofa.ProjectHub
             var file = TryGetFile(folder, name);
             var wasNew = file == null;
 
-            if (wasNew)
-            {
-                var id = folder.AddFile(parentWnd, tempFile, name, 0);
-                file = (IEdmFile5)vault.GetObject(EdmObjectType.EdmObject_File, id);
-            }
-            else
-            {
-                file.Refresh();
-                // The existing file is checked out before overwriting; one already locked is not
-                // locked again.
-                if (!file.IsLocked) { file.LockFile(folder.ID, parentWnd, 0); }
-                var localPath = file.GetLocalPath(folder.ID);
-                // Clears read-only so the local copy can be overwritten.
-                if (File.Exists(localPath)) { File.SetAttributes(localPath, FileAttributes.Normal); }
-                File.Copy(tempFile, localPath, true);
-            }
-
             try
             {
+                if (wasNew)
+                {
+                    var id = folder.AddFile(parentWnd, tempFile, name, 0);
+                    file = (IEdmFile5)vault.GetObject(EdmObjectType.EdmObject_File, id);
+                }
+                else
+                {
+                    file.Refresh();
+                    // The existing file is checked out before overwriting; one already locked is not
+                    // locked again.
+                    if (!file.IsLocked) { file.LockFile(folder.ID, parentWnd, 0); }
+                    var localPath = file.GetLocalPath(folder.ID);
+                    // Clears read-only so the local copy can be overwritten.
+                    if (File.Exists(localPath)) { File.SetAttributes(localPath, FileAttributes.Normal); }
+                    File.Copy(tempFile, localPath, true);
+                }
+
                 if (s.LinkOutputsToSource) { LinkToSource(file, source); }
                 CopyVariables(vault, s, source, file);
                 var comment = PhNaming.Render(s.OutputCheckInComment, project, new Dictionary<string, string>
@@ -137,7 +137,7 @@ namespace Sofa.ProjectHub
                         if (v == null || Convert.ToString(v).Length == 0) { continue; }
                         ((IEdmEnumeratorVariable5)inOut).SetVar(n, "@", ref v, true);
                     }
-                    catch { }
+                    catch (Exception ex) { Log.Warn("ProjectHub: \"" + n + "\" değişkeni çıktıya kopyalanamadı: " + ex.Message); }
                 }
             }
             finally

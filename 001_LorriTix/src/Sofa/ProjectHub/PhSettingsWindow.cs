@@ -191,7 +191,9 @@ namespace Sofa.ProjectHub
                 var p = _presetList.SelectedItem as PhPermissionPreset; if (p == null) return;
                 var name = PhUi.Ask(L.T("PH.Set.PresetName"), L.T("Common.Name"), p.Name);
                 if (string.IsNullOrWhiteSpace(name)) return;
-                p.Name = name.Trim(); _presetList.Items.Refresh(); RefreshPresetCombo();
+                // The default preset follows its rename.
+                bool isDefault = string.Equals((_defaultPreset.SelectedItem as PhOption)?.Value, p.Name, StringComparison.OrdinalIgnoreCase);
+                p.Name = name.Trim(); _presetList.Items.Refresh(); RefreshPresetCombo(isDefault ? p.Name : null);
             }));
             presetBar.Children.Add(PhUi.Tool(L.T("Common.Delete"), delegate
             {
@@ -243,10 +245,10 @@ namespace Sofa.ProjectHub
             if (pick != null) _rules.Add(new PhPermissionRule { Owner = pick, Level = "View" });
         }
 
-        private void RefreshPresetCombo()
+        private void RefreshPresetCombo(string current = null)
         {
             if (_defaultPreset == null) return;
-            var current = (_defaultPreset.SelectedItem as PhOption)?.Value ?? _s.DefaultPreset;
+            current = current ?? (_defaultPreset.SelectedItem as PhOption)?.Value ?? _s.DefaultPreset;
             var options = new List<PhOption> { new PhOption { Value = "", Text = L.T("PH.Dlg.NoPreset") } }
                 .Concat(_presets.Select(p => new PhOption { Value = p.Name, Text = p.Name })).ToList();
             _defaultPreset.ItemsSource = options;

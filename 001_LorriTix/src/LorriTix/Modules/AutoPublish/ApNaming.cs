@@ -112,8 +112,10 @@ namespace LorriTix.Modules.AutoPublish
         private static string CleanAbsolute(string path)
         {
             string prefix = path.StartsWith("\\\\") ? "\\\\" : path.Substring(0, 2) + "\\";
-            string rest = path.Substring(prefix.Length);
-            string acc = prefix.TrimEnd('\\');
+            // Both prefixes stand on the first two characters; the path starts as the prefix less its
+            // last backslash, and each segment adds one, so a share keeps its leading "\\".
+            string rest = path.Substring(2);
+            string acc = prefix.Substring(0, prefix.Length - 1);
             foreach (string segment in rest.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string s = segment.Trim();

@@ -179,46 +179,46 @@ namespace LorriTix.Modules.AutoPublish
             if (existing != null && string.Equals(req.Overwrite, "Skip", StringComparison.OrdinalIgnoreCase))
                 return new ApPutResult { Action = "Skipped", Path = req.TargetPath };
 
-            IEdmFile5 target;
+            IEdmFile5 target = null;
             bool added = false;
             bool locked = false;
-            if (existing == null)
+            try
             {
-                // AddFile: kasadaki veriyi temp dosyayla besler ve yerel copy'ye taşır
-                int id = folder.AddFile(_hwnd, req.TempFile, req.FileName, 0);
-                target = PdmVault.File(_v, id) ?? throw new ApException($"AddFile returned no file: {req.FileName}");
-                added = true;
-            }
-            else
-            {
-                target = existing;
-                target.Refresh();
-                // An output we already have checked out is reused as is. Only an output we lock in
-                // this run is recorded in locked, so only that lock is rolled back on failure.
-                if (target.IsLocked)
+                if (existing == null)
                 {
-                    // başkasının kilidi varsa sessizce üzerine yazmak yasak
-                    string me = UserName;
-                    bool own = target.LockedByUserID == _userId
-                               && string.Equals(target.LockedOnComputer, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
-                    if (!own)
-                        throw new ApException($"Output is checked out by {(target.LockedByUser?.Name ?? "?")}@{target.LockedOnComputer}: {req.FileName}");
+                    // AddFile: kasadaki veriyi temp dosyayla besler ve yerel copy'ye taşır
+                    int id = folder.AddFile(_hwnd, req.TempFile, req.FileName, 0);
+                    target = PdmVault.File(_v, id) ?? throw new ApException($"AddFile returned no file: {req.FileName}");
+                    added = true;
                 }
                 else
                 {
-                    target.LockFile(folder.ID, _hwnd, 0);
-                    locked = true;
+                    target = existing;
+                    target.Refresh();
+                    // An output we already have checked out is reused as is. Only an output we lock in
+                    // this run is recorded in locked, so only that lock is rolled back on failure.
+                    if (target.IsLocked)
+                    {
+                        // başkasının kilidi varsa sessizce üzerine yazmak yasak
+                        string me = UserName;
+                        bool own = target.LockedByUserID == _userId
+                                   && string.Equals(target.LockedOnComputer, Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+                        if (!own)
+                            throw new ApException($"Output is checked out by {(target.LockedByUser?.Name ?? "?")}@{target.LockedOnComputer}: {req.FileName}");
+                    }
+                    else
+                    {
+                        target.LockFile(folder.ID, _hwnd, 0);
+                        locked = true;
+                    }
+
+                    string local = target.GetLocalPath(folder.ID);
+                    // The read-only attribute of a checked-in local copy is cleared first, otherwise
+                    // File.Copy cannot overwrite it.
+                    if (File.Exists(local)) File.SetAttributes(local, FileAttributes.Normal);
+                    File.Copy(req.TempFile, local, overwrite: true);
                 }
 
-                string local = target.GetLocalPath(folder.ID);
-                // The read-only attribute of a checked-in local copy is cleared first, otherwise
-                // File.Copy cannot overwrite it.
-                if (File.Exists(local)) File.SetAttributes(local, FileAttributes.Normal);
-                File.Copy(req.TempFile, local, overwrite: true);
-            }
-
-            try
-            {
                 foreach (var src in req.LinkSources ?? new List<ApSource>())
                     Link(target, src);
 

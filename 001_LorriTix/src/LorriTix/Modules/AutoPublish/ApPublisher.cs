@@ -174,7 +174,7 @@ namespace LorriTix.Modules.AutoPublish
                     {
                         // Returning here skips MarkPublished for the rest of the profiles, yet the
                         // finally still disposes the document.
-                        if (_log != null && _log.IsCancelled) return;
+                        if (_log != null && _log.IsCancelled) { _result.Cancelled = true; return; }
                         ProduceOutput(src, p, o, doc, baseCtx, opt, temp, merges);
                     }
                     if (!opt.DryRun && _result.Failed == failedBefore)
@@ -204,7 +204,8 @@ namespace LorriTix.Modules.AutoPublish
             if (act == null) act = "";
 
             List<string> list;
-            switch ((output.Configs ?? "Active").ToLowerInvariant())
+            string mode = (output.Configs ?? "Active").ToLowerInvariant();
+            switch (mode)
             {
                 case "all":    list = all.ToList(); break;
                 case "filter": list = all.Where(c => SafeRegex(c, output.ConfigFilter)).ToList(); break;
@@ -212,7 +213,7 @@ namespace LorriTix.Modules.AutoPublish
             }
             // Hariç tutma yalnızca toplu dağıtımda anlamlı; "etkin yapılandırmayı yayınla" seçtiysen
             // kullanıcı oraya baktığını yayınlamak istiyor.
-            if (!string.Equals(output.Configs, "Active", StringComparison.OrdinalIgnoreCase)
+            if ((mode == "all" || mode == "filter")
                 && !string.IsNullOrWhiteSpace(_settings.General.ExcludeConfigPattern))
                 list = list.Where(c => !SafeRegex(c, _settings.General.ExcludeConfigPattern)).ToList();
             // During a dry run an empty list still yields one entry so the preview shows the

@@ -197,7 +197,9 @@ namespace LorriTix.Modules.AutoPublish
             p.Children.Add(Hint(L.T("AP.Set.RunInTaskHint")));
             p.Children.Add(Check(L.T("AP.Set.RunOnTransition"), nameof(ApProfile.RunOnTransition)));
             p.Children.Add(Hint(L.T("AP.Set.RunOnTransitionHint")));
-            var states = Text(nameof(ApProfile.States), new ListConverter());
+            // Updated when the box is left: a per-keystroke update would re-format the text and drop a
+            // separator or space just typed.
+            var states = Text(nameof(ApProfile.States), new ListConverter(), trigger: UpdateSourceTrigger.LostFocus);
             // pick a workflow state from the combo instead of retyping its exact name
             var pick = new ComboBox { Width = 180, Margin = new Thickness(6, 0, 0, 0), ToolTip = L.T("AP.Set.PickState") };
             // Without a vault, or if reading states fails, the combo stays empty and states can
@@ -463,6 +465,8 @@ namespace LorriTix.Modules.AutoPublish
 
         private ApSettings Collect()
         {
+            // Save by Enter leaves the focus in its box: a box updated on leaving it is read now.
+            (System.Windows.Input.Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             CommitGrids();
             // Profiles are written back in list order, so that order is what gets saved.
             _s.Profiles = _profiles.ToList();
@@ -479,6 +483,9 @@ namespace LorriTix.Modules.AutoPublish
                 // first spelling wins.
                 p.States = p.States.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             }
+            // The lists above are new, so the editor is bound again and its grids edit them.
+            _editor.DataContext = null;
+            _editor.DataContext = _list.SelectedItem;
             // A clone is returned so later edits in the still-open dialog cannot change what
             // Export wrote or what Result holds.
             return _s.Clone();
@@ -500,12 +507,13 @@ namespace LorriTix.Modules.AutoPublish
         private static UIElement Small(string label, UIElement editor) => new StackPanel { Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 3, 14, 3), Children = { new TextBlock { Text = label, Style = (Style)Theme["FieldLabel"],
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) }, editor } };
-        private static TextBox Text(string path, IValueConverter converter = null, double width = double.NaN)
+        private static TextBox Text(string path, IValueConverter converter = null, double width = double.NaN,
+            UpdateSourceTrigger trigger = UpdateSourceTrigger.PropertyChanged)
         {
             var t = new TextBox { Width = width, HorizontalAlignment = double.IsNaN(width) ? HorizontalAlignment.Stretch : HorizontalAlignment.Left };
-            // Text boxes update the source on each keystroke, so values are current even if the
-            // box never loses focus.
-            t.SetBinding(TextBox.TextProperty, new Binding(path) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Converter = converter });
+            // Text boxes update the source on each keystroke by default, so values are current even
+            // if the box never loses focus.
+            t.SetBinding(TextBox.TextProperty, new Binding(path) { UpdateSourceTrigger = trigger, Converter = converter });
             return t;
         }
         private static CheckBox Check(string label, string path)

@@ -27,6 +27,8 @@ namespace LorriTix.Modules.SerialForge
             catch (Exception ex)
             {
                 Sofa.Core.Logging.Log.Warn("SerialForge kasa araması başarısız: " + ex.Message);
+                // An unanswered search is no proof that the name is free.
+                throw;
             }
             return false;
         }

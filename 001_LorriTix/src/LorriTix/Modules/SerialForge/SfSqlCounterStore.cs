@@ -180,7 +180,8 @@ namespace LorriTix.Modules.SerialForge
         {
             using (var sha = SHA1.Create())
             {
-                var bytes = Encoding.UTF8.GetBytes(counter + "\x1" + scope);
+                // Cut to the column sizes as AddKey cuts @c and @s, so one stored counter has one lock.
+                var bytes = Encoding.UTF8.GetBytes(Trunc(counter, 100) + "\x1" + Trunc(scope, 300));
                 return "SF|" + BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
             }
         }

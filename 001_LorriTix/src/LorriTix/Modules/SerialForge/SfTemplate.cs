@@ -195,7 +195,8 @@ namespace LorriTix.Modules.SerialForge
                     // ".+?" is lazy, so adjacent captures with no literal between them split at
                     // the shortest match.
                     if (seen.Add(g)) sb.Append("(?<" + g + ">" + (string.IsNullOrEmpty(p) ? ".+?" : "(?:" + p + ")") + ")");
-                    else sb.Append("\\k<" + g + ">");
+                    // A key repeated in another case refers back to the group under its first spelling.
+                    else { seen.TryGetValue(g, out g); sb.Append("\\k<" + g + ">"); }
                 }
                 else sb.Append(".+?");
             }
@@ -204,7 +205,7 @@ namespace LorriTix.Modules.SerialForge
         }
 
         /// <summary>Başka bir regexin İÇİNE gömülebilir hale getirir: çapaları
-        /// (^ ve $) kırpar ve named group'ları non-capture'a çevirir.
+        /// (^ ve $) kırpar ve named group'ları geri başvurularıyla "e_" önekiyle yeniden adlandırır.
         /// Geçersiz regex → null.</summary>
         public static string Embeddable(string anchoredRegex)
         {
@@ -213,9 +214,9 @@ namespace LorriTix.Modules.SerialForge
             if (s.StartsWith("^", StringComparison.Ordinal)) s = s.Substring(1);
             // \$ ile biten ifade çapa DEĞİL literaldir — yalnız kaçışsız $ kırpılır.
             if (s.EndsWith("$", StringComparison.Ordinal) && !s.EndsWith("\\$", StringComparison.Ordinal)) s = s.Substring(0, s.Length - 1);
-            // Named groups become non-capturing so that group names cannot clash with the outer
-            // regex.
-            s = Regex.Replace(s, @"\(\?<([A-Za-z_][A-Za-z0-9_]*)>", "(?:");
+            // Named groups and their back-references take the prefix "e_" so that group names cannot
+            // clash with the outer regex's "__n" and "c_" groups.
+            s = Regex.Replace(s, @"(\(\?<|\\k<)([A-Za-z_][A-Za-z0-9_]*)>", "$1e_$2>");
             try { new Regex(s); return s; } catch (ArgumentException) { return null; }
         }
 
@@ -256,7 +257,7 @@ namespace LorriTix.Modules.SerialForge
         public IEnumerable<string> ReferencedNames()
         {
             return Segments.Where(s => !s.IsLiteral && !s.IsCounter)
-                           .Select(s => s.Name.ToLowerInvariant() == "cap" ? s.Arg : s.Name)
+                           .Select(s => s.Name.ToLowerInvariant() == "cap" || s.Name.ToLowerInvariant() == "input" ? s.Arg : s.Name)
                            .Distinct(StringComparer.OrdinalIgnoreCase);
         }
     }

@@ -32,8 +32,9 @@ namespace LorriTix.Modules.VaultTools
             IEdmVault5 av = PdmFiles.CreateVault();
             // The login opens a second, separate vault object, so the transition runs under the
             // stored account and not the caller's.
-            av.Login(user, password, vaultName);
-            if (!av.IsLoggedIn) throw new InvalidOperationException("Login failed");
+            try { av.Login(user, password, vaultName); }
+            catch { Release(av); throw; }
+            if (!av.IsLoggedIn) { Release(av); throw new InvalidOperationException("Login failed"); }
             // A null logged-in user becomes "", which never equals a non-empty user and is
             // therefore rejected.
             string got = ((IEdmUserMgr5)av).GetLoggedInUser()?.Name ?? "";

@@ -157,7 +157,9 @@ namespace LorriTix.Modules.VaultTools
             // outside the root comes back unchanged.
             var root = (v.RootFolderPath ?? "").TrimEnd('\\');
             var p = (path ?? "").TrimEnd('\\');
-            return p.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? p.Substring(root.Length) : p;
+            // Only the root or a path below it is cut, so "C:\V2" stays as it is.
+            bool below = p.Length == root.Length || p.Length > root.Length && (p[root.Length] == '\\' || p[root.Length] == '/');
+            return below && p.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? p.Substring(root.Length) : p;
         }
 
         /// <summary>

@@ -205,7 +205,7 @@ namespace LorriTix.Modules.VaultTools
                                         if (p.mlEdmRightFlag != 0)
                                             ss.AppendRow(new object[] { wf.Name, state.Name, OwnerType(type), name, Rights(p.mlEdmRightFlag), p.mlEdmRightFlag }, default(XlsxStyle));
                                 }
-                                catch { }
+                                catch (Exception ex) { j.Warn(wf.Name + " / " + state.Name + " / " + name, VtPdm.Describe(ex)); }
                             if (st != null)
                             {
                                 // Transitions are enumerated for every owner, so lookups repeat
@@ -220,7 +220,7 @@ namespace LorriTix.Modules.VaultTools
                                             if (p.mlEdmRightFlag != 0)
                                                 st.AppendRow(new object[] { wf.Name, tr.Name + " (" + state.Name + " → " + (tr.ToState?.Name ?? "?") + ")", OwnerType(type), name, p.mlEdmRightFlag }, default(XlsxStyle));
                                     }
-                                    catch { }
+                                    catch (Exception ex) { j.Warn(wf.Name + " / " + tr.Name + " / " + name, VtPdm.Describe(ex)); }
                                 }
                             }
                         }
