@@ -43,7 +43,7 @@ namespace ProjectHub.App
         /// </summary>
         public static List<KeyValuePair<string, string>> FindInstalled()
         {
-            List<KeyValuePair<int, KeyValuePair<string, string>>> arananlar = new List<KeyValuePair<int, KeyValuePair<string, string>>>();
+            List<KeyValuePair<int, KeyValuePair<string, string>>> bulunanlar = new List<KeyValuePair<int, KeyValuePair<string, string>>>();
 
             foreach (string altAnahtar in Registry.ClassesRoot.GetSubKeyNames())
             {
@@ -58,10 +58,10 @@ namespace ProjectHub.App
 
                 try
                 {
-                    using (RegistryKey sürmKey = Registry.ClassesRoot.OpenSubKey(altAnahtar + "\\CLSID"))
+                    using (RegistryKey sürümKey = Registry.ClassesRoot.OpenSubKey(altAnahtar + "\\CLSID"))
                     {
                         // The default value of the CLSID subkey holds the class id.
-                        string kimlik = sürmKey?.GetValue("") as string;
+                        string kimlik = sürümKey?.GetValue("") as string;
                         if (kimlik == null)
                         {
                             continue;
@@ -79,7 +79,7 @@ namespace ProjectHub.App
                             string tamYol = (exe < 0 ? yol : yol.Substring(0, exe + 4)).Trim('"');
                             if (File.Exists(tamYol))
                             {
-                                arananlar.Add(new KeyValuePair<int, KeyValuePair<string, string>>(sürüm, new KeyValuePair<string, string>(altAnahtar, Path.GetFullPath(tamYol))));
+                                bulunanlar.Add(new KeyValuePair<int, KeyValuePair<string, string>>(sürüm, new KeyValuePair<string, string>(altAnahtar, Path.GetFullPath(tamYol))));
                             }
                         }
                     }
@@ -87,13 +87,13 @@ namespace ProjectHub.App
                 catch { }
             }
 
-            arananlar.Sort(delegate(KeyValuePair<int, KeyValuePair<string, string>> a, KeyValuePair<int, KeyValuePair<string, string>> b)
+            bulunanlar.Sort(delegate(KeyValuePair<int, KeyValuePair<string, string>> a, KeyValuePair<int, KeyValuePair<string, string>> b)
             {
                 // Sorted by version number, descending, so the newest installed release comes
                 // first.
                 return b.Key.CompareTo(a.Key);
             });
-            return arananlar.ConvertAll(delegate(KeyValuePair<int, KeyValuePair<string, string>> f) { return f.Value; });
+            return bulunanlar.ConvertAll(delegate(KeyValuePair<int, KeyValuePair<string, string>> f) { return f.Value; });
         }
 
         private static string DetectProgId()
@@ -101,11 +101,11 @@ namespace ProjectHub.App
             List<KeyValuePair<string, string>> kurulanlar = FindInstalled();
 
             // Önce exe yolu 3DEXPERIENCE klasöründe olmayanı seç; yoksa ilkini kullan.
-            foreach (KeyValuePair<string, string> adayı in kurulanlar)
+            foreach (KeyValuePair<string, string> aday in kurulanlar)
             {
-                if (adayı.Value.IndexOf("3DEXPERIENCE", StringComparison.OrdinalIgnoreCase) < 0)
+                if (aday.Value.IndexOf("3DEXPERIENCE", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    return adayı.Key;
+                    return aday.Key;
                 }
             }
 

@@ -5,6 +5,7 @@ using Sofa.Core.UI;
 using Sofa.Pdm;
 using Sofa.ProjectHub;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
@@ -79,7 +80,7 @@ namespace ProjectHub.App
             string vault = args.Vault;
             if (string.IsNullOrWhiteSpace(vault))
             {
-                System.Collections.Generic.List<PhVaultView> views = PhVault.Views();
+                List<PhVaultView> views = PhVault.Views();
                 if (views.Count == 0)
                 {
                     Msg.Warn(L.T("PH.App.NoVaults"));
