@@ -53,8 +53,8 @@ namespace Sofa.Pdm
             var vm = (IEdmVariableMgr5)v;
             for (IEdmPos5 p = vm.GetFirstVariablePosition(); p != null && !p.IsNull; )
             {
-                IEdmVariable5 var = vm.GetNextVariable(p);
-                if (var != null && string.Equals(var.Name, name, StringComparison.OrdinalIgnoreCase)) return var.ID;
+                IEdmVariable5 variable = vm.GetNextVariable(p);
+                if (variable != null && string.Equals(variable.Name, name, StringComparison.OrdinalIgnoreCase)) return variable.ID;
             }
             return 0;
         }
