@@ -2,6 +2,7 @@ using EPDM.Interop.epdm;
 using Sofa.Core.Catalog;
 using Sofa.Core.Localization;
 using Sofa.Core.UI;
+using System.Linq;
 
 namespace LorriTix.Host
 {
@@ -35,9 +36,8 @@ namespace LorriTix.Host
             // Each product in the LORRITIX family is listed with a check when licensed and a dash
             // when not.
             string products = string.Join(" · ",
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(
-                    ProductCatalog.Instance.Products, p => p.Family == "LORRITIX"),
-                    p => (lic.IsEnabled(p.Code) ? "✓ " : "— ") + p.Name));
+                ProductCatalog.Instance.Products.Where(p => p.Family == "LORRITIX")
+                    .Select(p => (lic.IsEnabled(p.Code) ? "✓ " : "— ") + p.Name));
             Msg.Info("PDM+ " + PdmHost.Version + "\n" + products + "\n\n" +
                      L.T("Common.License") + ": " + L.T("License.State." + lic.State)
                      + (lic.Info != null ? " — " + lic.Info.Customer : "") + "\n" +
