@@ -33,16 +33,16 @@ namespace LorriTix.Modules.VaultTools
             var output = form["out"].EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) ? form["out"] : form["out"] + ".xlsx";
             // Negative depths are clamped to 0, which reports only the start folder.
             int depth = Math.Max(0, (int)form.Number("depth", 1));
-            bool fp = form.Checked("fp"), sp = form.Checked("sp"), tp = form.Checked("tp"), onlyExplicit = form.Checked("explicit");
-            var result = JobRunner.Run(L.T("VT.Users.Title"), job => Generate(ctx.Vault, folder, fp, depth, onlyExplicit, sp, tp, output, job), false, ctx.ParentWindow);
+            bool folderPerms = form.Checked("fp"), statePerms = form.Checked("sp"), transitionPerms = form.Checked("tp"), onlyExplicit = form.Checked("explicit");
+            var result = JobRunner.Run(L.T("VT.Users.Title"), job => Generate(ctx.Vault, folder, folderPerms, depth, onlyExplicit, statePerms, transitionPerms, output, job), false, ctx.ParentWindow);
             // The open prompt appears only when the job was not cancelled and the file was
             // actually written.
             if (!result.IsCancelled && File.Exists(output) && Msg.Confirm(L.T("VT.Bulk.OpenNow")))
                 Process.Start(new ProcessStartInfo(output) { UseShellExecute = true });
         }
 
-        internal static void Generate(IEdmVault5 v, IEdmFolder5 folder, bool fp, int depth, bool onlyExplicit,
-                                      bool sp, bool tp, string output, JobContext j)
+        internal static void Generate(IEdmVault5 v, IEdmFolder5 folder, bool folderPerms, int depth, bool onlyExplicit,
+                                      bool statePerms, bool transitionPerms, string output, JobContext j)
         {
             IEdmUserMgr5 um = (IEdmUserMgr5)v;
             var users = new List<IEdmUser5>();
@@ -64,14 +64,14 @@ namespace LorriTix.Modules.VaultTools
             foreach (var u in users.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
             {
                 j.Check();
-                var uu = u as IEdmUser6;
+                var user6 = u as IEdmUser6;
                 string email = null;
                 // Email is read through a newer interface, and any failure leaves the cell empty,
                 // so one user cannot stop the report.
                 try { email = (u as IEdmUser10)?.Email; } catch { }
                 // Each optional property is wrapped so that a failing call yields an empty cell
                 // instead of aborting the row.
-                s.AppendRow(new object[] { u.ID, u.Name, Try(() => uu?.FullName), Try(() => uu?.Initials), email, Try(() => (object)u.IsLoggedIn),
+                s.AppendRow(new object[] { u.ID, u.Name, Try(() => user6?.FullName), Try(() => user6?.Initials), email, Try(() => (object)u.IsLoggedIn),
                             Right(u, EdmSysRightFlags.EdmSysRight_UserMgr), Right(u, EdmSysRightFlags.EdmSysRight_AddAddns),
                             Right(u, EdmSysRightFlags.EdmSysRight_Workflow), Right(u, EdmSysRightFlags.EdmSysRight_AdminTool),
                             string.Join(", ", memberships.Where(m => m.User == u.Name).Select(m => m.Group)) }, default(XlsxStyle));
@@ -108,7 +108,7 @@ namespace LorriTix.Modules.VaultTools
             sl.AutoFit(60);
 
             // Folder permissions are skipped when no start folder is available, even if requested.
-            if (fp && folder != null)
+            if (folderPerms && folder != null)
             {
                 var sf = wb.AddSheet(L.T("VT.Users.FolderPermsSheet"));
                 sf.Header(L.T("Common.Folder"), L.T("VT.Col.OwnerType"), L.T("VT.Col.Owner"), L.T("VT.Col.Rights"), L.T("VT.Col.RightsValue"));
@@ -135,11 +135,11 @@ namespace LorriTix.Modules.VaultTools
                 sf.AutoFit(80);
             }
 
-            if (sp || tp)
+            if (statePerms || transitionPerms)
             {
                 var mgr = v as IEdmUserMgr9;
                 if (mgr == null) j.Warn("", L.T("VT.Users.NoPermApi"));
-                else WorkflowPerms(v, mgr, wb, users, groups, sp, tp, j);
+                else WorkflowPerms(v, mgr, wb, users, groups, statePerms, transitionPerms, j);
             }
             // Save runs even after partial failures, so the report contains whatever was
             // collected.
@@ -210,9 +210,9 @@ namespace LorriTix.Modules.VaultTools
                             {
                                 // Transitions are enumerated for every owner, so lookups repeat
                                 // per owner. An unknown target state is shown as "?".
-                                for (var tp2 = state.GetFirstTransitionPosition(true); tp2 != null && !tp2.IsNull; )
+                                for (var trPos = state.GetFirstTransitionPosition(true); trPos != null && !trPos.IsNull; )
                                 {
-                                    IEdmTransition5 tr = state.GetNextTransition(tp2);
+                                    IEdmTransition5 tr = state.GetNextTransition(trPos);
                                     try
                                     {
                                         mgr.GetTransitionPermissions(id, type, tr.ID, out EdmTransitionPermission[] perms);
