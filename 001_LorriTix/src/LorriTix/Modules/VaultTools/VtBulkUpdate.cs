@@ -72,9 +72,9 @@ namespace LorriTix.Modules.VaultTools
         }
 
         /// <summary>Sayfadaki değerleri kasadakilerle karşılaştırır; değişenleri dosya başına tek teslimle yazar.</summary>
-        internal static void Apply(IEdmVault5 v, string sheet, VtBulkSettings b, int hwnd, JobContext j)
+        internal static void Apply(IEdmVault5 v, string workbook, VtBulkSettings b, int hwnd, JobContext j)
         {
-            var values = VtBulkSheet.ReadValues(sheet);
+            var values = VtBulkSheet.ReadValues(workbook);
             j.Total = values.Count;
             foreach (var row in values)
             {

@@ -100,7 +100,7 @@ namespace LorriTix.Modules.VaultTools
                         {
                             // A variable that is blank, whitespace only or fails to read is listed
                             // as absent.
-                            List<string> absent = h.RequiredVariables.Where(v2 => string.IsNullOrWhiteSpace(SafeVar(file, v2))).ToList();
+                            List<string> absent = h.RequiredVariables.Where(variable => string.IsNullOrWhiteSpace(SafeVar(file, variable))).ToList();
                             if (absent.Count > 0) missingVars.Add(new object[] { path, string.Join(", ", absent), file.CurrentState?.Name });
                         }
                         // The cache size only counts files that actually exist in the local copy

@@ -68,10 +68,10 @@ namespace LorriTix.Modules.VaultTools
                     {
                         // Lookup failures are swallowed so the object IDs still get a chance to
                         // resolve the entry.
-                        var fv = v.GetFileFromPath(pathArg, out var f2);
+                        var pathFile = v.GetFileFromPath(pathArg, out var pathFolder);
                         // When the path lookup returns no folder, the command's folder IDs pick
                         // the listing folder.
-                        if (fv != null) { files.Add((fv, f2?.ID ?? FolderFor(fv, d.mlObjectID3, d.mlObjectID2))); continue; }
+                        if (pathFile != null) { files.Add((pathFile, pathFolder?.ID ?? FolderFor(pathFile, d.mlObjectID3, d.mlObjectID2))); continue; }
                     }
                     catch { }
                 }
