@@ -17,7 +17,7 @@ namespace LorriTix.Modules.VaultTools
     internal sealed class VtSettingsWindow : SofaWindow
     {
         private readonly EPDM.Interop.epdm.IEdmVault5 _vault;
-        private VtSettings _s;
+        private VtSettings _settings;
 
         private TextBox _vars, _users, _groups, _required;
         private TextBlock _credState;
@@ -38,7 +38,7 @@ namespace LorriTix.Modules.VaultTools
             try { _vaultName = vault?.Name ?? ""; } catch { _vaultName = ""; }
             // The dialog edits a clone, so Cancel leaves the caller's settings untouched; a null
             // input starts from defaults.
-            _s = (settings ?? new VtSettings()).Clone();
+            _settings = (settings ?? new VtSettings()).Clone();
             Title = "VaultTools — " + L.T("Common.Settings");
             Width = 980;
             Height = 680;
@@ -78,7 +78,7 @@ namespace LorriTix.Modules.VaultTools
                     // An imported profile has no usable credentials, so the currently stored
                     // protected pair is carried over. The import closes the dialog at once, and
                     // anything edited in the tabs is discarded.
-                    x.Admin.User = _s.Admin.User; x.Admin.Password = _s.Admin.Password;
+                    x.Admin.User = _settings.Admin.User; x.Admin.Password = _settings.Admin.Password;
                     Result = x; DialogResult = true;
                 });
             };
@@ -115,7 +115,7 @@ namespace LorriTix.Modules.VaultTools
 
         private UIElement BulkTab()
         {
-            var b = _s.Bulk;
+            var b = _settings.Bulk;
             var panel = Stack(b);
             panel.Children.Add(Hint(L.T("VT.Set.BulkHelp")));
 
@@ -148,7 +148,7 @@ namespace LorriTix.Modules.VaultTools
 
         private UIElement AdminTab()
         {
-            var a = _s.Admin;
+            var a = _settings.Admin;
             var panel = Stack(a);
             panel.Children.Add(Hint(L.T("VT.Set.AdminHelp")));
 
@@ -200,9 +200,9 @@ namespace LorriTix.Modules.VaultTools
             var pass = _adminPassword.Password;
             // An empty password box falls back to the stored password, so a saved login can be
             // tested without typing it again.
-            if (string.IsNullOrEmpty(pass) && !string.IsNullOrEmpty(_s.Admin.Password))
+            if (string.IsNullOrEmpty(pass) && !string.IsNullOrEmpty(_settings.Admin.Password))
             {
-                VtCrypto.TryUnprotect(_s.Admin.Password, _vaultName, out pass);
+                VtCrypto.TryUnprotect(_settings.Admin.Password, _vaultName, out pass);
             }
             if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pass))
             {
@@ -228,7 +228,7 @@ namespace LorriTix.Modules.VaultTools
 
         private UIElement ColumnsTab()
         {
-            var c = _s.Columns;
+            var c = _settings.Columns;
             var panel = Stack(c);
             panel.Children.Add(Check(L.T("VT.Set.ColumnsEnabled"), "Enabled"));
             panel.Children.Add(Hint(L.T("VT.Set.ColumnsHelp")));
@@ -299,20 +299,20 @@ namespace LorriTix.Modules.VaultTools
                 }
             };
             rulesBar.Children.Add(removeRule);
-            var bg = new DockPanel();
+            var layout = new DockPanel();
             // Settings and the delete bar dock to the top; the grid is added last so it fills the
             // rest and scrolls on its own.
             DockPanel.SetDock(panel, Dock.Top);
             DockPanel.SetDock(rulesBar, Dock.Top);
-            bg.Children.Add(panel);
-            bg.Children.Add(rulesBar);
-            bg.Children.Add(_rules);
-            return bg;
+            layout.Children.Add(panel);
+            layout.Children.Add(rulesBar);
+            layout.Children.Add(_rules);
+            return layout;
         }
 
         private UIElement HealthTab()
         {
-            var h = _s.Health;
+            var h = _settings.Health;
             var panel = Stack(h);
             panel.Children.Add(Check(L.T("VT.Health.CheckedOut"), "CheckedOut"));
             panel.Children.Add(Check(L.T("VT.Health.MissingRefs"), "MissingReferences"));
@@ -330,7 +330,7 @@ namespace LorriTix.Modules.VaultTools
 
         private UIElement UsersTab()
         {
-            var u = _s.Users;
+            var u = _settings.Users;
             var panel = Stack(u);
             panel.Children.Add(Check(L.T("VT.Users.FolderPermsShort"), "FolderPermissions"));
             panel.Children.Add(Row(L.T("VT.Users.Depth"), Text("FolderDepth", 80)));
@@ -350,25 +350,25 @@ namespace LorriTix.Modules.VaultTools
                 _rules.CommitEdit(DataGridEditingUnit.Row, true);
             }
             catch { }
-            _s.Bulk.Variables = Lines(_vars.Text);
-            _s.Admin.AllowedUsers = Lines(_users.Text);
-            _s.Admin.AllowedGroups = Lines(_groups.Text);
-            _s.Health.RequiredVariables = Lines(_required.Text);
+            _settings.Bulk.Variables = Lines(_vars.Text);
+            _settings.Admin.AllowedUsers = Lines(_users.Text);
+            _settings.Admin.AllowedGroups = Lines(_groups.Text);
+            _settings.Health.RequiredVariables = Lines(_required.Text);
             // Admin credentials — a blank username clears the stored pair
             var user = _adminUser.Text.Trim();
             // The username is always rewritten: empty when blank, otherwise protected again for
             // the current vault name.
-            _s.Admin.User = string.IsNullOrEmpty(user) ? "" : VtCrypto.Protect(user, _vaultName);
+            _settings.Admin.User = string.IsNullOrEmpty(user) ? "" : VtCrypto.Protect(user, _vaultName);
             // A blank password box means "keep what is stored" — only overwrite when something was typed.
-            if (string.IsNullOrEmpty(user)) _s.Admin.Password = "";
-            else if (_adminPassword.Password.Length > 0) _s.Admin.Password = VtCrypto.Protect(_adminPassword.Password, _vaultName);
+            if (string.IsNullOrEmpty(user)) _settings.Admin.Password = "";
+            else if (_adminPassword.Password.Length > 0) _settings.Admin.Password = VtCrypto.Protect(_adminPassword.Password, _vaultName);
             // Rules with no pattern, including the grid's blank new-item row, are dropped.
             // Example: 3 rows, one with pattern "  ", gives 2 rules.
-            _s.Columns.Rules = _s.Columns.Rules.Where(r => r != null && !string.IsNullOrWhiteSpace(r.Pattern)).ToList();
-            _rules.ItemsSource = _s.Columns.Rules;
+            _settings.Columns.Rules = _settings.Columns.Rules.Where(r => r != null && !string.IsNullOrWhiteSpace(r.Pattern)).ToList();
+            _rules.ItemsSource = _settings.Columns.Rules;
             // A clone is returned so the caller's result does not share lists with the grid that
             // is still open.
-            return _s.Clone();
+            return _settings.Clone();
         }
 
         // ------------------------------------------------------------------
