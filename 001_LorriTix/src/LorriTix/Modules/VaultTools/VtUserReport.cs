@@ -71,7 +71,7 @@ namespace LorriTix.Modules.VaultTools
                 try { email = (u as IEdmUser10)?.Email; } catch { }
                 // Each optional property is wrapped so that a failing call yields an empty cell
                 // instead of aborting the row.
-                s.AppendRow(new object[] { u.ID, u.Name, Try(() => user6?.FullName), Try(() => user6?.Initials), email, Try(() => (object)u.IsLoggedIn),
+                s.AppendRow(new object[] { u.ID, u.Name, Try(() => user6?.FullName), Try(() => user6?.Initials), email, Try(() => u.IsLoggedIn),
                             Right(u, EdmSysRightFlags.EdmSysRight_UserMgr), Right(u, EdmSysRightFlags.EdmSysRight_AddAddns),
                             Right(u, EdmSysRightFlags.EdmSysRight_Workflow), Right(u, EdmSysRightFlags.EdmSysRight_AdminTool),
                             string.Join(", ", memberships.Where(m => m.User == u.Name).Select(m => m.Group)) }, default(XlsxStyle));
