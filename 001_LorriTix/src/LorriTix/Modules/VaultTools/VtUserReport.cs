@@ -97,11 +97,11 @@ namespace LorriTix.Modules.VaultTools
                 // but keeps the already-written sheets.
                 for (var p = um.GetFirstLoggedInUserPosition(v.Name); p != null && !p.IsNull; )
                 {
-                    object t = null;
-                    um.GetNextLoggedInUser(p, out string un, out string pc, out string vn, ref t);
+                    object loginTime = null;
+                    um.GetNextLoggedInUser(p, out string userName, out string computer, out string vaultName, ref loginTime);
                     // The login time is written as a date when it arrives as DateTime, and as text
                     // otherwise.
-                    sl.AppendRow(new object[] { un, pc, vn, t is DateTime dt ? (object)dt : Convert.ToString(t) }, default(XlsxStyle));
+                    sl.AppendRow(new object[] { userName, computer, vaultName, loginTime is DateTime dt ? (object)dt : Convert.ToString(loginTime) }, default(XlsxStyle));
                 }
             }
             catch (Exception ex) { j.Warn(L.T("VT.Users.LoggedIn"), VtPdm.Describe(ex)); }
