@@ -190,7 +190,7 @@ namespace LorriTix.Modules.VaultTools
             panel.Children.Add(Check(L.T("VT.Set.AllowUndo"), "AllowUndoCheckOut"));
             panel.Children.Add(Check(L.T("VT.Set.AuditVault"), "AuditToVault"));
             panel.Children.Add(Check(L.T("VT.Set.AuditFile"), "AuditToFile"));
-            panel.Children.Add(Hint(L.F("VT.Set.AuditHint", "SofaLorriTix.VaultTools.Audit", VtPdm.AuditFolder())));
+            panel.Children.Add(Hint(L.F("VT.Set.AuditHint", VtPdm.AuditDict, VtPdm.AuditFolder())));
             return Scroll(panel);
         }
 

@@ -238,7 +238,7 @@ namespace LorriTix.Modules.VaultTools
         {
             // A value of -1 has every bit set, so it is reported as "All" rather than as a list of
             // every flag name.
-            if (flags == -1) return "All";
+            if (flags == (int)EdmRightFlags.EdmRight_All) return "All";
             var r = new List<string>();
             // Enum members sharing a numeric value are grouped so each bit pattern appears once,
             // with its names joined by "/". Only positive values are considered, so zero and
