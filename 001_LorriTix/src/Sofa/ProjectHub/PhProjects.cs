@@ -206,20 +206,20 @@ namespace Sofa.ProjectHub
             if (PdmFolders.SubFolder(parent, name) != null)
                 throw new PhException(L.F("PH.Err.FolderExists", name));
 
-            var np = parent.AddFolder(ctx.ParentWnd, name, null);
+            var folder = parent.AddFolder(ctx.ParentWnd, name, null);
             var warnings = new List<string>();
             foreach (var sub in PhNaming.SubFolders(s.SubFolders, p))
             {
                 // A failing subfolder is reported as a warning; the project folder and the other
                 // subfolders are kept.
-                try { PdmFolders.EnsurePath(np, sub, ctx.ParentWnd); }
+                try { PdmFolders.EnsurePath(folder, sub, ctx.ParentWnd); }
                 catch (Exception ex) { warnings.Add(L.F("PH.Warn.SubFolder", sub, PhText.Error(ex))); }
             }
 
-            p.FolderId = np.ID;
+            p.FolderId = folder.ID;
             // Falls back to parent path plus name when the new folder has no local path yet; the
             // trailing backslash is dropped.
-            p.FolderPath = (np.LocalPath ?? System.IO.Path.Combine(parent.LocalPath ?? "", name)).TrimEnd('\\');
+            p.FolderPath = (folder.LocalPath ?? System.IO.Path.Combine(parent.LocalPath ?? "", name)).TrimEnd('\\');
             p.VaultName = ctx.VaultName;
             if (string.IsNullOrEmpty(p.CreatedBy)) { p.CreatedBy = ctx.UserName; }
             p.CreatedAt = DateTime.Now;

@@ -112,11 +112,11 @@ namespace Sofa.ProjectHub
                 if (names.Count == 0) { return; }
             }
 
-            var soure = (IEdmFile5)vault.GetObject(EdmObjectType.EdmObject_File, source.FileId);
+            var sourceFile = (IEdmFile5)vault.GetObject(EdmObjectType.EdmObject_File, source.FileId);
             IEdmEnumeratorVariable8 inSrc = null, inOut = null;
             try
             {
-                inSrc = (IEdmEnumeratorVariable8)soure.GetEnumeratorVariable("");
+                inSrc = (IEdmEnumeratorVariable8)sourceFile.GetEnumeratorVariable("");
                 inOut = (IEdmEnumeratorVariable8)output.GetEnumeratorVariable("");
 
                 // With no configured fallbacks, "@" is tried first, then the empty configuration.
