@@ -49,7 +49,7 @@ namespace Sofa.ProjectHub
             IEdmFolder5 parent = null;
             // The parent lookup is best effort; a failed cast or call leaves parent null, which
             // the code test below treats like a top-level folder.
-            try { parent = ((IEdmFolder6)(object)f).ParentFolder; } catch { }
+            try { parent = ((IEdmFolder6)f).ParentFolder; } catch { }
             var parentIsRoot = parent != null && roots.Any(r => r.ID == parent.ID);
 
             // With this setting a direct child of a root counts as a project without needing a

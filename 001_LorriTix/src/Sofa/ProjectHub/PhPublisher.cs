@@ -135,7 +135,7 @@ namespace Sofa.ProjectHub
                             }
                         }
                         if (v == null || Convert.ToString(v).Length == 0) { continue; }
-                        ((IEdmEnumeratorVariable5)inOut).SetVar(n, "@", ref v, true);
+                        inOut.SetVar(n, "@", ref v, true);
                     }
                     catch (Exception ex) { Log.Warn("ProjectHub: \"" + n + "\" değişkeni çıktıya kopyalanamadı: " + ex.Message); }
                 }
