@@ -3,9 +3,6 @@ using Sofa.Pdm;
 
 namespace Sofa.ProjectHub
 {
-using System.Collections.Generic;
-using Sofa.Pdm;
-
     internal interface IPhGenerator
     {
         List<PhExportResult> Generate(PhContext ctx, PhProject project, IList<PhExportJob> jobs,

@@ -1,8 +1,0 @@
-using LorriTix.Host;
-
-namespace Sofa.ProjectHub
-{
-using EPDM.Interop.epdm;
-using LorriTix.Host;
-using Sofa.Pdm;
-}
