@@ -28,8 +28,8 @@ namespace LorriTix.Modules.AutoPublish
         private const int GetRefsLatestFlag = 16;
         private const int UnlockFlags = 128;
 
-        private readonly IEdmVault5 _v;
-        private readonly ApGeneral _g;
+        private readonly IEdmVault5 _vault;
+        private readonly ApGeneral _general;
         private readonly int _hwnd;
         private string _user;
         /// <summary>
@@ -40,12 +40,12 @@ namespace LorriTix.Modules.AutoPublish
 
         public ApPdmVault(IEdmVault5 vault, ApGeneral general, int parentWnd = 0)
         {
-            _v = vault;
-            _g = general ?? new ApGeneral();
+            _vault = vault;
+            _general = general ?? new ApGeneral();
             _hwnd = parentWnd;
         }
 
-        public string RootPath => _v.RootFolderPath;
+        public string RootPath => _vault.RootFolderPath;
 
         public string UserName
         {
@@ -57,7 +57,7 @@ namespace LorriTix.Modules.AutoPublish
                 {
                     try
                     {
-                        IEdmUser5 u = PdmVault.CurrentUser(_v);
+                        IEdmUser5 u = PdmVault.CurrentUser(_vault);
                         _user = u.Name;
                         _userId = u.ID;
                     }
@@ -69,7 +69,7 @@ namespace LorriTix.Modules.AutoPublish
 
         public ApSource CreateSource(IEdmFile5 file, int folderId)
         {
-            IEdmFolder5 f = PdmVault.Folder(_v, folderId);
+            IEdmFolder5 f = PdmVault.Folder(_vault, folderId);
             var s = new ApSource
             {
                 FileId = file.ID,
@@ -149,7 +149,7 @@ namespace LorriTix.Modules.AutoPublish
 
         public string GetLatest(ApSource source)
         {
-            IEdmFile5 f = PdmVault.File(_v, source.FileId);
+            IEdmFile5 f = PdmVault.File(_vault, source.FileId);
             if (f == null) throw new ApException($"File not found in vault: {source.FileName}");
             // The local path is returned whether or not the copy below runs, so callers always get
             // the real download location.
@@ -164,7 +164,7 @@ namespace LorriTix.Modules.AutoPublish
             object gotPath = 0;
             object gotFolder = source.FolderId;
             int flags = GetLatestFlags
-                        | (_g.ReferencesLatest ? GetRefsLatestFlag : 0);
+                        | (_general.ReferencesLatest ? GetRefsLatestFlag : 0);
             f.GetFileCopy(_hwnd, ref gotPath, ref gotFolder, flags, "");
             return local;
         }
@@ -188,7 +188,7 @@ namespace LorriTix.Modules.AutoPublish
                 {
                     // AddFile: kasadaki veriyi temp dosyayla besler ve yerel copy'ye taşır
                     int id = folder.AddFile(_hwnd, req.TempFile, req.FileName, 0);
-                    target = PdmVault.File(_v, id) ?? throw new ApException($"AddFile returned no file: {req.FileName}");
+                    target = PdmVault.File(_vault, id) ?? throw new ApException($"AddFile returned no file: {req.FileName}");
                     added = true;
                 }
                 else
@@ -320,16 +320,16 @@ namespace LorriTix.Modules.AutoPublish
             IEdmFolder5 existing = null;
             // GetFolderFromPath may return null or throw for a missing folder; both cases fall
             // through to creating it.
-            try { existing = _v.GetFolderFromPath(path); } catch (COMException) { }
+            try { existing = _vault.GetFolderFromPath(path); } catch (COMException) { }
             if (existing != null) return existing;
 
-            string root = ApNaming.Normalize(_v.RootFolderPath);
+            string root = ApNaming.Normalize(_vault.RootFolderPath);
             if (!ApNaming.IsInside(path, root))
                 throw new ApException($"Target folder is outside the vault: {path}");
             // Both paths are normalised before the root prefix is cut off, so the remainder is a
             // path relative to the vault root.
             string rel = ApNaming.Normalize(path).Substring(root.Length).TrimStart('\\');
-            return PdmFolders.EnsurePath(_v.RootFolder, rel, _hwnd);
+            return PdmFolders.EnsurePath(_vault.RootFolder, rel, _hwnd);
         }
 
         private static IEdmFile5 TryGetFile(IEdmFolder5 folder, string name)
@@ -344,7 +344,7 @@ namespace LorriTix.Modules.AutoPublish
         {
             try
             {
-                string v = PdmVault.DictGet(_v, LedgerDict, LedgerKey(profile, source));
+                string v = PdmVault.DictGet(_vault, LedgerDict, LedgerKey(profile, source));
                 if (string.IsNullOrEmpty(v)) return 0;
                 // The ledger value is "{version}|{time}"; only the part before the first pipe is
                 // parsed. A missing or unreadable entry gives 0.
@@ -359,7 +359,7 @@ namespace LorriTix.Modules.AutoPublish
         public void MarkPublished(string profile, ApSource source)
         {
             // The time is local time in sortable "s" format, for example 2020-01-02T03:04:05.
-            PdmVault.DictSet(_v, LedgerDict, LedgerKey(profile, source),
+            PdmVault.DictSet(_vault, LedgerDict, LedgerKey(profile, source),
                              source.Version.ToString(CultureInfo.InvariantCulture) + "|"
                              + DateTime.Now.ToString("s", CultureInfo.InvariantCulture));
         }

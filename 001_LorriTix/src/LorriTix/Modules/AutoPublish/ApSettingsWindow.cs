@@ -26,7 +26,7 @@ namespace LorriTix.Modules.AutoPublish
     internal sealed class ApSettingsWindow : SofaWindow
     {
         private readonly IEdmVault5 _vault;
-        private ApSettings _s;
+        private ApSettings _settings;
         private readonly ObservableCollection<ApProfile> _profiles;
 
         /// <summary>Set on Save or import.</summary>
@@ -37,13 +37,13 @@ namespace LorriTix.Modules.AutoPublish
             _vault = vault;
             // The dialog edits a clone, so Cancel leaves the caller's settings untouched; a null
             // argument starts from defaults.
-            _s = (settings ?? new ApSettings()).Clone();
+            _settings = (settings ?? new ApSettings()).Clone();
             // With no profiles at all the whole settings object is replaced by the starter set, so
             // any general options in the passed settings are dropped too.
-            if (_s.Profiles.Count == 0) _s = ApSettings.Starter();
-            // The list binds to this collection, not to _s.Profiles; Collect copies it back, so
+            if (_settings.Profiles.Count == 0) _settings = ApSettings.Starter();
+            // The list binds to this collection, not to _settings.Profiles; Collect copies it back, so
             // add, delete and reorder only reach the settings through Collect.
-            _profiles = new ObservableCollection<ApProfile>(_s.Profiles);
+            _profiles = new ObservableCollection<ApProfile>(_settings.Profiles);
 
             Title = "AutoPublish — " + L.T("Common.Settings");
             Width = 1120; Height = 740; MinWidth = 860; MinHeight = 520;
@@ -369,7 +369,7 @@ namespace LorriTix.Modules.AutoPublish
         // ------------------------------------------------------------------ general
         private UIElement GeneralTab()
         {
-            var g = _s.General;
+            var g = _settings.General;
             var p = Stack();
             // The general tab binds to the settings object directly, not to the selected profile,
             // and stays the same for the life of the dialog.
@@ -469,8 +469,8 @@ namespace LorriTix.Modules.AutoPublish
             (System.Windows.Input.Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             CommitGrids();
             // Profiles are written back in list order, so that order is what gets saved.
-            _s.Profiles = _profiles.ToList();
-            foreach (var p in _s.Profiles)
+            _settings.Profiles = _profiles.ToList();
+            foreach (var p in _settings.Profiles)
             {
                 p.Name = (p.Name ?? "").Trim();
                 // Blank rows, including ones left by the grid's new-row line, are dropped here and
@@ -488,7 +488,7 @@ namespace LorriTix.Modules.AutoPublish
             _editor.DataContext = _list.SelectedItem;
             // A clone is returned so later edits in the still-open dialog cannot change what
             // Export wrote or what Result holds.
-            return _s.Clone();
+            return _settings.Clone();
         }
 
         private static KeyValuePair<string, string> Kv(string k, string v) => new KeyValuePair<string, string>(k, v);

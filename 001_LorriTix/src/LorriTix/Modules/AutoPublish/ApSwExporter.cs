@@ -16,13 +16,13 @@ namespace LorriTix.Modules.AutoPublish
     /// </summary>
     internal sealed class ApSwExporter : IApExporter
     {
-        private readonly ApGeneral _g;
+        private readonly ApGeneral _general;
         private ISldWorks _app;
         private bool _startedByUs;
         private int _processId;
         private int _docsSinceStart;
 
-        public ApSwExporter(ApGeneral general) { _g = general ?? new ApGeneral(); }
+        public ApSwExporter(ApGeneral general) { _general = general ?? new ApGeneral(); }
 
         internal ISldWorks App { get { return _app; } }
 
@@ -82,7 +82,7 @@ namespace LorriTix.Modules.AutoPublish
             // Recycling applies only to a session this class started; after RestartAfterDocs
             // documents opened by us (for example 50), the process is closed and a fresh one
             // started. Zero or less turns recycling off.
-            if (_startedByUs && _g.RestartAfterDocs > 0 && _docsSinceStart >= _g.RestartAfterDocs)
+            if (_startedByUs && _general.RestartAfterDocs > 0 && _docsSinceStart >= _general.RestartAfterDocs)
             {
                 Log.Info("AutoPublish: SOLIDWORKS yeniden başlatılıyor (" + _docsSinceStart + " belge)");
                 Shutdown();
@@ -133,7 +133,7 @@ namespace LorriTix.Modules.AutoPublish
                 // COMException drops the reference so a new instance is created below.
                 try { _app.RevisionNumber(); return; } catch (COMException) { _app = null; } // düşmüş oturum; yeniden kurulur
             }
-            var progId = string.IsNullOrWhiteSpace(_g.SwProgId) ? DetectProgId() : _g.SwProgId.Trim();
+            var progId = string.IsNullOrWhiteSpace(_general.SwProgId) ? DetectProgId() : _general.SwProgId.Trim();
             var t = Type.GetType(progId) ?? Type.GetTypeFromProgID(progId); // a .NET type name (the stand-in) before a ProgID
             if (t == null) throw new ApException("SOLIDWORKS not found (" + progId + ")");
             _app = (ISldWorks)Activator.CreateInstance(t);
