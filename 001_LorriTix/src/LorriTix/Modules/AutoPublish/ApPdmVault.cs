@@ -161,11 +161,11 @@ namespace LorriTix.Modules.AutoPublish
                 // kilit bizde: yerel çalışma kopyasının üzerine yazmak yerine olduğu gibi kullanırım
                 return local;
             }
-            object gotPath = 0;
-            object gotFolder = source.FolderId;
+            object version = 0;
+            object folderId = source.FolderId;
             int flags = GetLatestFlags
                         | (_general.ReferencesLatest ? GetRefsLatestFlag : 0);
-            f.GetFileCopy(_hwnd, ref gotPath, ref gotFolder, flags, "");
+            f.GetFileCopy(_hwnd, ref version, ref folderId, flags, "");
             return local;
         }
 
@@ -303,13 +303,13 @@ namespace LorriTix.Modules.AutoPublish
                 IEdmPos5 pos = file.GetFirstFolderPosition();
                 // The card is looked up in the file's first folder, keyed by the extension without
                 // its dot, for example "pdf" for "x.pdf".
-                IEdmFolder6 card = pos.IsNull ? null : file.GetNextFolder(pos) as IEdmFolder6;
-                IEdmCard5 c;
-                try { c = card?.GetCard((Path.GetExtension(file.Name) ?? "").TrimStart('.')); }
+                IEdmFolder6 folder = pos.IsNull ? null : file.GetNextFolder(pos) as IEdmFolder6;
+                IEdmCard5 card;
+                try { card = folder?.GetCard((Path.GetExtension(file.Name) ?? "").TrimStart('.')); }
                 catch (COMException) { return false; }
-                if (c == null) return false;
+                if (card == null) return false;
                 object vn = variable;
-                return c.GetControlID(ref vn) != 0;
+                return card.GetControlID(ref vn) != 0;
             }
             catch { return true; /* kart durumu belirsiz — veri kaybetmemek için yaz */ }
         }

@@ -104,7 +104,7 @@ namespace LorriTix.Modules.AutoPublish
 
                 // A cancelled run never merges, so no partial merged PDF is put into the vault.
                 if (!_result.Cancelled)
-                    foreach (var marg in merges) DoMerge(marg.Key, marg.Value, opt, temp);
+                    foreach (var merge in merges) DoMerge(merge.Key, merge.Value, opt, temp);
             }
             finally
             {
@@ -200,8 +200,8 @@ namespace LorriTix.Modules.AutoPublish
             // Without an open document (dry run) the list stored on the source is used.
             var all = doc != null ? doc.Configurations : src.Configurations;
             if (all == null) all = src.Configurations ?? new List<string>();
-            var act = doc != null ? doc.ActiveConfiguration : null;
-            if (act == null) act = "";
+            var active = doc != null ? doc.ActiveConfiguration : null;
+            if (active == null) active = "";
 
             List<string> list;
             string mode = (output.Configs ?? "Active").ToLowerInvariant();
@@ -209,7 +209,7 @@ namespace LorriTix.Modules.AutoPublish
             {
                 case "all":    list = all.ToList(); break;
                 case "filter": list = all.Where(c => SafeRegex(c, output.ConfigFilter)).ToList(); break;
-                default:       list = new List<string> { act }; break;
+                default:       list = new List<string> { active }; break;
             }
             // Hariç tutma yalnızca toplu dağıtımda anlamlı; "etkin yapılandırmayı yayınla" seçtiysen
             // kullanıcı oraya baktığını yayınlamak istiyor.
@@ -218,7 +218,7 @@ namespace LorriTix.Modules.AutoPublish
                 list = list.Where(c => !SafeRegex(c, _settings.General.ExcludeConfigPattern)).ToList();
             // During a dry run an empty list still yields one entry so the preview shows the
             // output.
-            if (list.Count == 0 && doc == null) list.Add(act);
+            if (list.Count == 0 && doc == null) list.Add(active);
             return list.Where(c => ApConditions.MatchesConfig(profile, ctx.With(c, null, 0), _vault?.RootPath))
                        .Distinct().ToList();
         }

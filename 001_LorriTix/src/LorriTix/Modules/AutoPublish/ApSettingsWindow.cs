@@ -207,15 +207,15 @@ namespace LorriTix.Modules.AutoPublish
             try { if (_vault != null) pick.ItemsSource = PdmVault.StateNames(_vault); } catch { }
             pick.SelectionChanged += (s, e) =>
             {
-                var s2 = pick.SelectedItem as string;
-                if (s2 != null)
+                var state = pick.SelectedItem as string;
+                if (state != null)
                 {
-                    var p2 = _editor.DataContext as ApProfile;
+                    var profile = _editor.DataContext as ApProfile;
                     // Exact, case-sensitive match here; Collect later also removes duplicates that
                     // differ only in case.
-                    if (p2 != null && !p2.States.Contains(s2))
+                    if (profile != null && !profile.States.Contains(state))
                     {
-                        p2.States.Add(s2);
+                        profile.States.Add(state);
                         // The list was changed in place, so the text box is told to re-read it
                         // through the converter.
                         states.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();

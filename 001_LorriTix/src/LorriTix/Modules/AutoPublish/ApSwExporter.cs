@@ -306,23 +306,23 @@ namespace LorriTix.Modules.AutoPublish
         {
             if (_type != swDocumentTypes_e.swDocDRAWING) throw new ApException("DXF/DWG output is defined for drawings");
             // Sayfa seçimi kullanıcı tercihiyle yapılıyor: tek sayfa için yalnız etkin sayfa, aksi halde tüm sayfalar
-            const int PrefUseSheetTab = 253;
+            const int PrefDxfSheets = 253;
             // Preference 253 decides which sheets DXF/DWG save writes; it is a global user
             // setting, so its previous value is restored in finally even when the export throws.
-            var oldSheetPref = App.GetUserPreferenceIntegerValue(PrefUseSheetTab);
+            var oldSheetPref = App.GetUserPreferenceIntegerValue(PrefDxfSheets);
             try
             {
                 if (!string.IsNullOrEmpty(r.Sheet))
                 {
                     // 0 with the requested sheet activated exports only that sheet; 2 exports all
                     // sheets.
-                    App.SetUserPreferenceIntegerValue(PrefUseSheetTab, 0);
+                    App.SetUserPreferenceIntegerValue(PrefDxfSheets, 0);
                     if (!((IDrawingDoc)_model).ActivateSheet(r.Sheet)) throw new ApException("Sheet could not be activated: " + r.Sheet);
                 }
-                else App.SetUserPreferenceIntegerValue(PrefUseSheetTab, 2);
+                else App.SetUserPreferenceIntegerValue(PrefDxfSheets, 2);
                 SaveAs(r.OutputPath, null);
             }
-            finally { App.SetUserPreferenceIntegerValue(PrefUseSheetTab, oldSheetPref); }
+            finally { App.SetUserPreferenceIntegerValue(PrefDxfSheets, oldSheetPref); }
         }
 
         private void ExportModel(ApExportRequest r, int stepProtocol = 0)

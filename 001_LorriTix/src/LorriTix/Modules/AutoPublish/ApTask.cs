@@ -110,18 +110,18 @@ namespace LorriTix.Modules.AutoPublish
         private static void OnLaunch(PdmContext ctx)
         {
             // Görevi hangi hesabın başlattığını not düşüyor
-            var i = ctx.Cmd.mpoExtra as IEdmTaskInstance;
-            if (i != null)
+            var inst = ctx.Cmd.mpoExtra as IEdmTaskInstance;
+            if (inst != null)
             {
-                try { i.SetValEx(VarLaunchedBy, PdmVault.CurrentUser(ctx.Vault).Name); } catch { }
+                try { inst.SetValEx(VarLaunchedBy, PdmVault.CurrentUser(ctx.Vault).Name); } catch { }
             }
         }
 
         private static void OnDetails(PdmContext ctx)
         {
             string log = null;
-            var i = ctx.Cmd.mpoExtra as IEdmTaskInstance;
-            if (i != null) log = Str(i.GetValEx(VarLastLog));
+            var inst = ctx.Cmd.mpoExtra as IEdmTaskInstance;
+            if (inst != null) log = Str(inst.GetValEx(VarLastLog));
             if (!string.IsNullOrEmpty(log) && File.Exists(log))
             {
                 var txt = Path.ChangeExtension(log, ".txt");
@@ -204,10 +204,10 @@ namespace LorriTix.Modules.AutoPublish
             try
             {
                 var folder = ApReport.Folder(settings.General);
-                var priv = ApReport.NewName(trigger);
-                var path = Path.Combine(folder, priv + ".xlsx");
+                var baseName = ApReport.NewName(trigger);
+                var path = Path.Combine(folder, baseName + ".xlsx");
                 ApReport.SaveExcel(result, path, title);
-                ApReport.SaveText(result, Path.Combine(folder, priv + ".txt"), title);
+                ApReport.SaveText(result, Path.Combine(folder, baseName + ".txt"), title);
                 return path;
             }
             catch (Exception ex) { Log.Error("AutoPublish raporu kaydedilemedi", ex); return null; }

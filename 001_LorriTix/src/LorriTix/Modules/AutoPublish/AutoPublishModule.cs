@@ -201,7 +201,7 @@ namespace LorriTix.Modules.AutoPublish
             }
         }
 
-        private static void Run(PdmContext ctx, ApSettings settings, List<(IEdmFile5 file, int project)> items,
+        private static void Run(PdmContext ctx, ApSettings settings, List<(IEdmFile5 file, int folderId)> items,
             ApRunOptions opt, string title, bool silent)
         {
             var pdm = new ApPdmVault(ctx.Vault, settings.General, ctx.ParentWnd);
@@ -210,11 +210,11 @@ namespace LorriTix.Modules.AutoPublish
             Action<IApLog, Action<string>> work = (log, info) =>
             {
                 var sources = new List<ApSource>();
-                foreach (var (file, project) in items)
+                foreach (var (file, folderId) in items)
                 {
                     // A file that cannot be turned into a source is logged and left out, and the
                     // others still run.
-                    try { sources.Add(pdm.CreateSource(file, project)); }
+                    try { sources.Add(pdm.CreateSource(file, folderId)); }
                     catch (Exception ex) { log.Write(ApLogLevel.Error, file?.Name ?? "?", ex.GetBaseException().Message); }
                 }
 
