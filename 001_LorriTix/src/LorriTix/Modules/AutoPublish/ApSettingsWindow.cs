@@ -339,8 +339,7 @@ namespace LorriTix.Modules.AutoPublish
             wm.Children.Add(test);
 
             // GridPage always returns a DockPanel, so the cast holds.
-            var page = GridPage(head, grid, allowMove: true);
-            var panel = (DockPanel)page;
+            var panel = (DockPanel)GridPage(head, grid, allowMove: true);
             DockPanel.SetDock(wm, Dock.Bottom);
             // Inserted first with Dock.Bottom so it claims the bottom edge before the grid, which
             // as the last child fills the remaining space.

@@ -240,7 +240,7 @@ namespace LorriTix.Modules.AutoPublish
             if (silent)
             {
                 // Sessiz modda ilerleme penceresi yok; yalnız günlüğe yazılır.
-                try { work((IApLog)new ApSilentLog(), Log.Info); }
+                try { work(new ApSilentLog(), Log.Info); }
                 catch (Exception ex) { Log.Error("AutoPublish: " + title, ex); }
                 return;
             }
