@@ -45,7 +45,7 @@ namespace LorriTix.Modules.SerialForge
         private static T Safe<T>(Func<T> f) { try { return f(); } catch { return default(T); } }
 
         /// <summary>"anahtar|ek" biçimindeki metni çevirir; ek yoksa anahtar düz çevrilir.</summary>
-        private static string Msg2(string keyAndDetail)
+        private static string TranslateKeyAndDetail(string keyAndDetail)
         {
             if (string.IsNullOrEmpty(keyAndDetail)) return "";
             // Only the first '|' splits key from detail, so the detail may itself contain '|'.
@@ -55,7 +55,7 @@ namespace LorriTix.Modules.SerialForge
         }
 
         /// <summary>İçeride "anahtar|ek" olarak taşınan bir iptal sebebini listede okunur yapar.</summary>
-        public static string Describe(string keyAndDetail) { return Msg2(keyAndDetail); }
+        public static string Describe(string keyAndDetail) { return TranslateKeyAndDetail(keyAndDetail); }
 
         // --- Numaralandır ----------------------------------------------------
 
@@ -89,9 +89,9 @@ namespace LorriTix.Modules.SerialForge
             JobRunner.Run(L.T("SF.Job.Naming"), job =>
             {
                 job.Total = files.Count;
-                foreach (var tt in files)
+                foreach (var entry in files)
                 {
-                    var file = tt.Item1; var folder = tt.Item2;
+                    var file = entry.Item1; var folder = entry.Item2;
                     job.Check();
                     string name = Safe(() => file.Name) ?? "?";
                     job.SetCurrent(name);
@@ -154,25 +154,25 @@ namespace LorriTix.Modules.SerialForge
             if (files.Count == 0) { Msg.Info(L.T("Pdm.NoSelection")); return; }
             var engine = SfPdm.CreateEngine(s, ctx.Vault, ctx.ParentWnd, true);
             var rows = new List<SfPreviewRow>();
-            foreach (var tt in files)
+            foreach (var entry in files)
             {
-                var file = tt.Item1; var folder = tt.Item2;
+                var file = entry.Item1; var folder = entry.Item2;
                 try
                 {
                     var pf = new SfPdmFile(ctx.Vault, file, folder);
                     var plan = engine.Plan(pf);
-                    string dr = "";
+                    string drawings = "";
                     // Drawing names are only listed when the file is renamed and a folder is
                     // known, because drawings are looked up by the folder ID.
                     if (plan.Rename && plan.Drawings != SfDrawingMode.None && folder != null)
                     {
                         string oldBase = Path.GetFileNameWithoutExtension(plan.OldName);
-                        dr = string.Join(", ", Safe(() => PdmRefs.Drawings(file, folder.ID))?
+                        drawings = string.Join(", ", Safe(() => PdmRefs.Drawings(file, folder.ID))?
                             .Where(d => plan.Drawings == SfDrawingMode.All
                                 || string.Equals(Path.GetFileNameWithoutExtension(d.Name ?? ""), oldBase, StringComparison.OrdinalIgnoreCase))
                             .Select(d => d.Name + " → " + plan.NewBase + Path.GetExtension(d.Name)) ?? Enumerable.Empty<string>());
                     }
-                    var row = SfPreviewRow.From(plan, pf.Folder?.RelativePath, dr);
+                    var row = SfPreviewRow.From(plan, pf.Folder?.RelativePath, drawings);
                     rows.Add(row);
                 }
                 catch (Exception ex) { rows.Add(new SfPreviewRow { File = Safe(() => file.Name), Status = L.T("SF.Pv.Error"), Detail = ex.GetBaseException().Message }); }
@@ -228,17 +228,17 @@ namespace LorriTix.Modules.SerialForge
                 // go into the folder plan.
                 foreach (string k in inputNames) inputs[k] = (f[k] ?? "").Trim();
             }
-            var engine = SfPdm.CreateEngine(s, ctx.Vault, ctx.ParentWnd, true);
+            var previewEngine = SfPdm.CreateEngine(s, ctx.Vault, ctx.ParentWnd, true);
             // Önizlemedeki numara bayat olabilir; bilgilendirici. Gerçek ayırma aşağıda, onaydan SONRA yapılıyor.
-            var previewPlan = engine.PlanFolder(t, tf, inputs);
+            var previewPlan = previewEngine.PlanFolder(t, tf, inputs);
             if (previewPlan.Error != null) { Msg.Warn(Describe(previewPlan.Error)); return; }
             if (t.Confirm && !Msg.Confirm(FolderSummary(target.Name, previewPlan, true) + "\n\n" + L.T("SF.FolderConfirm"))) return;
 
             // Numarayı onaydan sonra ayırmak için yeniden planlıyoruz.
-            var engine2 = SfPdm.CreateEngine(s, ctx.Vault, ctx.ParentWnd, false);
+            var engine = SfPdm.CreateEngine(s, ctx.Vault, ctx.ParentWnd, false);
             // Re-planning after confirmation means the real allocation happens only if the user
             // accepts; cancelling the dialog above consumes no number.
-            var plan = engine2.PlanFolder(t, tf, inputs);
+            var plan = engine.PlanFolder(t, tf, inputs);
             if (plan.Error != null) { Msg.Warn(Describe(plan.Error)); return; }
 
             List<string> warnings; IEdmFolder5 created;
@@ -248,7 +248,7 @@ namespace LorriTix.Modules.SerialForge
                 // Only failure of the folder creation itself releases the number; subfolder or
                 // card-variable problems come back as warnings, since the folder already exists
                 // under that number.
-                engine2.Release(plan);
+                engine.Release(plan);
                 Msg.Error(L.F("SF.FolderCreateFailed", plan.Name, PdmVault.Describe(ex)));
                 return;
             }
@@ -322,11 +322,11 @@ namespace LorriTix.Modules.SerialForge
         /// <summary>Ekleme sonrası ve durum geçişi kancaları.</summary>
         public static void OnHook(PdmContext ctx)
         {
-            var triggerId = ctx.Cmd.meCmdType;
+            var cmdType = ctx.Cmd.meCmdType;
             var s = Settings(ctx, false);
             bool silent = ctx.Cmd.mbSilentMode != 0;
 
-            if (triggerId == EdmCmdType.EdmCmd_PostAdd)
+            if (cmdType == EdmCmdType.EdmCmd_PostAdd)
             {
                 var t = s.Triggers.PostAdd;
                 if (t == null || !t.Enabled || !PdmVault.IsAllowed(ctx.Vault, t.Users, t.Groups)) return;
@@ -335,8 +335,8 @@ namespace LorriTix.Modules.SerialForge
                 return;
             }
 
-            SfHookEvent? ev = triggerId == EdmCmdType.EdmCmd_PostState ? SfHookEvent.PostState
-                            : triggerId == EdmCmdType.EdmCmd_PreState ? SfHookEvent.PreState : (SfHookEvent?)null;
+            SfHookEvent? ev = cmdType == EdmCmdType.EdmCmd_PostState ? SfHookEvent.PostState
+                            : cmdType == EdmCmdType.EdmCmd_PreState ? SfHookEvent.PreState : (SfHookEvent?)null;
             if (ev == null) return;
             var triggers = s.Triggers.StateTriggers.Where(x => x.Enabled && x.Event == ev && x.TargetStates != null && x.TargetStates.Count > 0).ToList();
             if (triggers.Count == 0) return;
@@ -356,12 +356,12 @@ namespace LorriTix.Modules.SerialForge
                 var trig = triggers.FirstOrDefault(x => x.TargetStates.Any(st => string.Equals(st.Trim(), state.Trim(), StringComparison.OrdinalIgnoreCase))
                                                         && PdmVault.IsAllowed(ctx.Vault, x.Users, x.Groups));
                 if (trig == null) continue;
-                foreach (var tt in SfPdm.Files(ctx.Vault, new[] { d }))
+                foreach (var entry in SfPdm.Files(ctx.Vault, new[] { d }))
                 {
-                    if (!seen.Add(tt.Item1.ID)) continue;
+                    if (!seen.Add(entry.Item1.ID)) continue;
                     List<(IEdmFile5, IEdmFolder5, SfStateTrigger)> list;
                     if (!byTrigger.TryGetValue(trig, out list)) byTrigger[trig] = list = new List<(IEdmFile5, IEdmFolder5, SfStateTrigger)>();
-                    list.Add((tt.Item1, tt.Item2, trig));
+                    list.Add((entry.Item1, entry.Item2, trig));
                 }
             }
             // Geçiş iptal edildiyse kalan tetikleyiciler çalıştırılmaz.
@@ -387,9 +387,9 @@ namespace LorriTix.Modules.SerialForge
             var exec = new SfExecutor(ctx.Vault, s.Options, ctx.ParentWnd);
             var failures = new List<string>();
             var warnings = new List<string>();
-            foreach (var tt in files)
+            foreach (var entry in files)
             {
-                var file = tt.Item1; var folder = tt.Item2;
+                var file = entry.Item1; var folder = entry.Item2;
                 try
                 {
                     var plan = engine.Plan(new SfPdmFile(ctx.Vault, file, folder), ruleIds);
