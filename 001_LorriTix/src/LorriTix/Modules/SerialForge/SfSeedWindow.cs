@@ -46,8 +46,8 @@ namespace LorriTix.Modules.SerialForge
             _folder = new TextBox { Text = startFolder ?? "" };
             var pick = new Button { Content = L.T("Common.Browse"), Margin = new Thickness(6, 0, 0, 0) };
             pick.Click += (s, e) => { var f = FormDialog.PickFolder(_folder.Text); if (f != null) _folder.Text = f; };
-            var fl = new DockPanel();
-            DockPanel.SetDock(pick, Dock.Right); fl.Children.Add(pick); fl.Children.Add(_folder);
+            var folderRow = new DockPanel();
+            DockPanel.SetDock(pick, Dock.Right); folderRow.Children.Add(pick); folderRow.Children.Add(_folder);
 
             _folders = new CheckBox { Content = L.T("SF.Seed.Folders"), IsChecked = true, Margin = new Thickness(0, 0, 16, 0) };
             _files = new CheckBox { Content = L.T("SF.Seed.Files"), IsChecked = true, Margin = new Thickness(0, 0, 16, 0) };
@@ -60,7 +60,7 @@ namespace LorriTix.Modules.SerialForge
             top.Children.Add(SfUi.Form(new[]
             {
                 (L.T("SF.Scheme"), (UIElement)_scheme),
-                (L.T("Common.Folder"), (UIElement)fl),
+                (L.T("Common.Folder"), (UIElement)folderRow),
                 (L.T("SF.Seed.Scan"), (UIElement)SfUi.Row(_folders, _files, _recursive)),
                 (L.T("SF.Seed.Regex"), (UIElement)_regex)
             }));
@@ -138,10 +138,10 @@ namespace LorriTix.Modules.SerialForge
             var sb = new StringBuilder();
             var scopes = SfSeeder.Summary(_items);
             sb.Append(L.F("SF.Seed.SummaryHead", _items.Count, _items.Count(i => i.Matched), scopes.Count));
-            ISfCounterStore read = null;
+            ISfCounterStore store = null;
             // If the store cannot be created, the error text is appended and each scope line shows
             // "—" for the stored maximum.
-            try { read = _svc?.CreateStore(_s); } catch (Exception e) { sb.Append("  " + e.GetBaseException().Message); }
+            try { store = _svc?.CreateStore(_s); } catch (Exception e) { sb.Append("  " + e.GetBaseException().Message); }
             // At most 30 scopes are listed; for 45 scopes the summary shows 30 lines and then an
             // ellipsis.
             foreach (var (scope, cnt, maxN) in scopes.Take(30))
@@ -149,7 +149,7 @@ namespace LorriTix.Modules.SerialForge
                 // A failed lookup is swallowed per scope, so one bad scope still leaves the others
                 // listed.
                 long? last = null;
-                try { last = read?.Max(scheme.EffectiveCounter, scope); } catch { }
+                try { last = store?.Max(scheme.EffectiveCounter, scope); } catch { }
                 // An empty scope string stands for the global scope and is shown with its
                 // localized label.
                 sb.Append("\n  " + (scope.Length == 0 ? L.T("SF.GlobalScope") : scope) + ": " +

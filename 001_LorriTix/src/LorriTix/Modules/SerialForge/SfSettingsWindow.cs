@@ -60,19 +60,19 @@ namespace LorriTix.Modules.SerialForge
             tabs.SelectionChanged += delegate(object s, SelectionChangedEventArgs e) { if (e.Source == tabs) RefreshSchemeIds(); };
 
             DockPanel footer = new DockPanel { Margin = new Thickness(16, 10, 16, 14), LastChildFill = false };
-            Button io = SfUi.Btn(L.T("Common.ExportProfile"), ExportProfile, false);
-            Button ii = SfUi.Btn(L.T("Common.ImportProfile"), ImportProfile, false);
-            Button val = SfUi.Btn(L.T("SF.Validate"), delegate { ShowValidation(false); }, false);
-            Button ex = SfUi.Btn(L.T("SF.LoadExample"), LoadExample, false);
+            Button export = SfUi.Btn(L.T("Common.ExportProfile"), ExportProfile, false);
+            Button import = SfUi.Btn(L.T("Common.ImportProfile"), ImportProfile, false);
+            Button validate = SfUi.Btn(L.T("SF.Validate"), delegate { ShowValidation(false); }, false);
+            Button example = SfUi.Btn(L.T("SF.LoadExample"), LoadExample, false);
             Button save = new Button { Content = L.T("Common.Save"), Style = (Style)Theme["PrimaryButton"], IsDefault = false };
             save.Click += delegate { Msg.Guard(Save); };
             Button cancel = new Button { Content = L.T("Common.Cancel"), IsCancel = true, Margin = new Thickness(8, 0, 0, 0) };
             DockPanel.SetDock(cancel, Dock.Right);
             DockPanel.SetDock(save, Dock.Right);
-            footer.Children.Add(io);
-            footer.Children.Add(ii);
-            footer.Children.Add(val);
-            footer.Children.Add(ex);
+            footer.Children.Add(export);
+            footer.Children.Add(import);
+            footer.Children.Add(validate);
+            footer.Children.Add(example);
             footer.Children.Add(cancel);
             footer.Children.Add(save);
 
@@ -164,7 +164,7 @@ namespace LorriTix.Modules.SerialForge
                     }
                 }));
 
-            DockPanel transform = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
+            DockPanel holder = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
             TextBlock help = SfUi.Help(L.T("SF.SchemesHelp"));
             TextBlock tokens = new TextBlock { Text = L.T("SF.TokensHelp"), TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Theme["TextMuted"], FontSize = 11, Margin = new Thickness(0, 0, 0, 6) };
             StackPanel test = new StackPanel();
@@ -182,12 +182,12 @@ namespace LorriTix.Modules.SerialForge
             DockPanel.SetDock(tokens, Dock.Top);
             DockPanel.SetDock(tools, Dock.Top);
             DockPanel.SetDock(test, Dock.Bottom);
-            transform.Children.Add(help);
-            transform.Children.Add(tokens);
-            transform.Children.Add(tools);
-            transform.Children.Add(test);
-            transform.Children.Add(grid);
-            return transform;
+            holder.Children.Add(help);
+            holder.Children.Add(tokens);
+            holder.Children.Add(tools);
+            holder.Children.Add(test);
+            holder.Children.Add(grid);
+            return holder;
         }
 
         /// <summary>
@@ -535,11 +535,11 @@ namespace LorriTix.Modules.SerialForge
             if (fatal != null) { Msg.Warn(SfCommands.Describe(fatal)); return; }
             if (create && !Msg.Confirm(L.F("SF.St.CreateConfirm", sql.Schema, sql.Database))) return;
             string plain = string.IsNullOrEmpty(_pw.Password) ? null : _pw.Password;
-            Mouse(() => Msg.Info(L.T("SF.St.TestOk") + "\n\n" + _svc.TestSql(sql, plain, create)));
+            WithWaitCursor(() => Msg.Info(L.T("SF.St.TestOk") + "\n\n" + _svc.TestSql(sql, plain, create)));
         }
 
         /// <summary>Islemi bekleme imleciyle yurutur; hata olursa bildirir.</summary>
-        private static void Mouse(Action a)
+        private static void WithWaitCursor(Action a)
         {
             Cursor old = System.Windows.Input.Mouse.OverrideCursor;
             System.Windows.Input.Mouse.OverrideCursor = Cursors.Wait;
@@ -552,7 +552,7 @@ namespace LorriTix.Modules.SerialForge
         {
             if (_svc == null) { Msg.Info(L.T("SF.NeedVault")); return; }
             Collect();
-            Mouse(delegate
+            WithWaitCursor(delegate
             {
                 ISfCounterStore store = _svc.CreateStore(_s);
                 _counters.Clear();
