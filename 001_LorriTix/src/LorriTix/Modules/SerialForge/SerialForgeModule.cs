@@ -19,12 +19,12 @@ namespace LorriTix.Modules.SerialForge
             RegisterTexts();
             // Cleared first so registering again does not duplicate menus or hooks.
             Menus.Clear(); Hooks.Clear();
-            var any = EdmMenuFlags.EdmMenu_MustHaveSelection | EdmMenuFlags.EdmMenu_OnlyFiles;
+            var files = EdmMenuFlags.EdmMenu_MustHaveSelection | EdmMenuFlags.EdmMenu_OnlyFiles;
             var folder = EdmMenuFlags.EdmMenu_OnlyFolders | EdmMenuFlags.EdmMenu_OnlySingleSelection;
 
             // Menu numbers are offset by IdBase, which gives the command IDs noted beside them.
-            Menu(1, "SF.Cmd.NameFiles", any, SfCommands.NameFiles);                  // 2001
-            Menu(2, "SF.Cmd.Preview", any, SfCommands.Preview);                      // 2002
+            Menu(1, "SF.Cmd.NameFiles", files, SfCommands.NameFiles);                // 2001
+            Menu(2, "SF.Cmd.Preview", files, SfCommands.Preview);                    // 2002
             Menu(3, "SF.Cmd.NewFolder", folder, SfCommands.NewFolderPick);           // 2003
             Menu(7, "SF.Cmd.Seed", EdmMenuFlags.EdmMenu_Nothing, SfCommands.OpenSeeding, true);
             Menu(9, "SF.Cmd.Settings", EdmMenuFlags.EdmMenu_Nothing, SfCommands.OpenSettings, true);

@@ -20,10 +20,10 @@ namespace LorriTix.Modules.SerialForge
         /// nothing, so a preview leaves no trace.
         /// </summary>
         public long? Peek(SfAllocRequest r) { return null; }
-        public bool IsUsed(string c, string s, long n) { return false; }
-        public void Release(string c, string s, long n) { }
-        public bool Register(string c, string s, long n, string l, string u) { return false; }
-        public long? Max(string c, string s) { return null; }
+        public bool IsUsed(string counter, string scope, long n) { return false; }
+        public void Release(string counter, string scope, long n) { }
+        public bool Register(string counter, string scope, long n, string label, string user) { return false; }
+        public long? Max(string counter, string scope) { return null; }
         public List<SfCounterInfo> List() { return new List<SfCounterInfo>(); }
     }
 }
