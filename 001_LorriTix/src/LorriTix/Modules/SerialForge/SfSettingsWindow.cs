@@ -530,7 +530,7 @@ namespace LorriTix.Modules.SerialForge
         {
             if (_svc == null) { Msg.Info(L.T("SF.NeedVault")); return; }
             SfSqlSettings sql = _s.Store.Sql;
-            List<string> probs = SfDefaults.Validate(new SfSettings { Version = 1, Store = new SfStoreSettings { Backend = SfBackend.SqlServer, Sql = sql } });
+            List<string> probs = SfDefaults.Validate(new SfSettings { Version = SfSettings.CurrentVersion, Store = new SfStoreSettings { Backend = SfBackend.SqlServer, Sql = sql } });
             string fatal = probs.FirstOrDefault(x => x.StartsWith("SF.Val.BadSchema") || x.StartsWith("SF.Val.SqlMissing"));
             if (fatal != null) { Msg.Warn(SfCommands.Describe(fatal)); return; }
             if (create && !Msg.Confirm(L.F("SF.St.CreateConfirm", sql.Schema, sql.Database))) return;
@@ -633,7 +633,7 @@ namespace LorriTix.Modules.SerialForge
             if (path == null) return;
             SfSettings x = SfDefaults.Clone(_s);
             x.Store.Sql.PasswordEnc = "";     // sifre disari cikmaz
-            x.Version = 1;
+            x.Version = SfSettings.CurrentVersion;
             SettingsStore.Export(x, path);
             Msg.Info(L.T("SF.Exported"));
         }
@@ -646,7 +646,7 @@ namespace LorriTix.Modules.SerialForge
             // Ice aktarilan dosyadaki (bos) sifre bu cihaza ait kaydedilmis sifreyi silmesin.
             if (string.IsNullOrEmpty(x.Store.Sql.PasswordEnc)) x.Store.Sql.PasswordEnc = _s.Store.Sql.PasswordEnc;
             if (!Msg.Confirm(L.T("SF.ImportConfirm"))) return;
-            x.Version = 1;
+            x.Version = SfSettings.CurrentVersion;
             _svc?.Save(x);
             Msg.Info(L.T("SF.Imported"));
             DialogResult = true;
