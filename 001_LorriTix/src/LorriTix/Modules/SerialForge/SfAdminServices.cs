@@ -81,8 +81,7 @@ namespace LorriTix.Modules.SerialForge
         public string TestSql(SfSqlSettings sql, string plainPasswordOrNull, bool createSchema)
         {
             string pass = plainPasswordOrNull ?? SfPdm.DecryptPassword(sql, V.Name);
-            var probe = new SfSqlCounterStore(SfSqlCounterStore.BuildConnectionString(sql, pass), sql.Schema);
-            return probe.Test(createSchema);
+            return new SfSqlCounterStore(SfSqlCounterStore.BuildConnectionString(sql, pass), sql.Schema).Test(createSchema);
         }
 
         public ISfCounterStore CreateStore(SfSettings s)

@@ -172,8 +172,7 @@ namespace LorriTix.Modules.SerialForge
                                 || string.Equals(Path.GetFileNameWithoutExtension(d.Name ?? ""), oldBase, StringComparison.OrdinalIgnoreCase))
                             .Select(d => d.Name + " → " + plan.NewBase + Path.GetExtension(d.Name)) ?? Enumerable.Empty<string>());
                     }
-                    var row = SfPreviewRow.From(plan, pf.Folder?.RelativePath, drawings);
-                    rows.Add(row);
+                    rows.Add(SfPreviewRow.From(plan, pf.Folder?.RelativePath, drawings));
                 }
                 catch (Exception ex) { rows.Add(new SfPreviewRow { File = Safe(() => file.Name), Status = L.T("SF.Pv.Error"), Detail = ex.GetBaseException().Message }); }
             }
@@ -302,8 +301,7 @@ namespace LorriTix.Modules.SerialForge
         public static void OpenSettings(PdmContext ctx)
         {
             var s = Settings(ctx, true);
-            var svc = new SfAdminServices(ctx);
-            new SfSettingsWindow(SfDefaults.Clone(s), svc).ShowDialogOwned(ctx.ParentWindow);
+            new SfSettingsWindow(SfDefaults.Clone(s), new SfAdminServices(ctx)).ShowDialogOwned(ctx.ParentWindow);
             // Invalidation runs however the settings window closes, so the next command reloads
             // whatever was saved.
             Invalidate();

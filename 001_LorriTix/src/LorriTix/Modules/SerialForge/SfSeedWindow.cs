@@ -184,8 +184,7 @@ namespace LorriTix.Modules.SerialForge
             // Rows are removed and added back to the bound collection after Apply, so the grid
             // re-reads values the apply step may have set on them, such as Registered, and the
             // summary is rebuilt.
-            var refreshed = items.ToList();
-            _items.Clear(); foreach (var i in refreshed) _items.Add(i);
+            _items.Clear(); foreach (var i in items) _items.Add(i);
             ShowSummary(_parsedScheme);
         }
     }
