@@ -101,7 +101,7 @@ namespace LorriTix.Modules.SerialForge
             SfSettings s, string localFolder, bool folders, bool files, bool recursive, JobContext job)
         {
             var result = new List<(string Name, string Path, SfContext Ctx)>();
-            IEdmFolder5 root = ((IEdmVault7)V).GetFolderFromPath(localFolder.TrimEnd('\\'));
+            IEdmFolder5 root = V.GetFolderFromPath(localFolder.TrimEnd('\\'));
             if (root == null) throw new InvalidOperationException(L.T("Pdm.NotInVault"));
             var engine = new SfNamingEngine(s, null) { User = User };
             Action<IEdmFolder5> walk = null;

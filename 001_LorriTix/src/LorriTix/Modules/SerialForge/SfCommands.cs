@@ -141,7 +141,7 @@ namespace LorriTix.Modules.SerialForge
         {
             foreach (var path in folders.Where(x => !string.IsNullOrEmpty(x)))
             {
-                try { ((IEdmVault7)v).RefreshFolder(path); } catch { }
+                try { v.RefreshFolder(path); } catch { }
             }
         }
 
