@@ -10,7 +10,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Sofa.Core.UI;
-using MString = System.StringComparer;
 using static Sofa.Core.Localization.L;
 
 namespace Sofa.ProjectHub
@@ -319,7 +318,7 @@ namespace Sofa.ProjectHub
                 {
                     Content = f.Name,
                     Tag = f,
-                    IsChecked = !_prefs.UncheckedFormats.Contains(f.Name, MString.OrdinalIgnoreCase),
+                    IsChecked = !_prefs.UncheckedFormats.Contains(f.Name, StringComparer.OrdinalIgnoreCase),
                     Margin = new Thickness(0, 0, 10, 0),
                     VerticalAlignment = VerticalAlignment.Center
                 };
@@ -656,7 +655,7 @@ namespace Sofa.ProjectHub
                 .SelectMany(delegate(EPDM.Interop.epdm.IEdmFolder5 r) { return Pdm.PdmFolders.SubFolders(r); })
                 .Where(delegate(EPDM.Interop.epdm.IEdmFolder5 f) { return !known.Contains(f.ID); })
                 .Select(delegate(EPDM.Interop.epdm.IEdmFolder5 f) { return new PhVaultItem { Id = f.ID, FolderId = f.ID, Path = f.LocalPath, IsFolder = true }; })
-                .OrderBy(delegate(PhVaultItem f) { return f.Path; }, MString.CurrentCultureIgnoreCase)
+                .OrderBy(delegate(PhVaultItem f) { return f.Path; }, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
             if (items.Count == 0) { Msg.Info(T("PH.Dash.NoCandidates")); return; }
             PhVaultItem pick = PhListPicker.Pick(T("PH.Dash.PickFolder"), T("PH.Dash.PickFolderHelp"), items, Handle()) as PhVaultItem;
