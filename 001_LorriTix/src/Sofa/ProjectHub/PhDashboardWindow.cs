@@ -695,10 +695,10 @@ namespace Sofa.ProjectHub
         {
             if (_project == null) return;
             if (S.PermissionPresets.Count == 0) { Msg.Info(T("PH.Dash.NoPresets")); return; }
-            PhPermissionPreset prefs = PhListPicker.Pick(T("PH.Dash.PickPreset"), T("PH.Dash.PickPresetHelp"),
+            PhPermissionPreset preset = PhListPicker.Pick(T("PH.Dash.PickPreset"), T("PH.Dash.PickPresetHelp"),
                 S.PermissionPresets.ToList(), Handle()) as PhPermissionPreset;
-            if (prefs == null) return;
-            List<string> warnings = PhPermissions.Apply(_ctx.Vault, _project, prefs);
+            if (preset == null) return;
+            List<string> warnings = PhPermissions.Apply(_ctx.Vault, _project, preset);
             PhCommands.ShowWarnings(T("PH.Msg.PermissionsApplied"), warnings);
         }
 
@@ -731,13 +731,13 @@ namespace Sofa.ProjectHub
         private void ExportExcel()
         {
             if (_project == null || _root == null) { Msg.Info(T("PH.Dash.ScanFirst")); return; }
-            string path = FormDialog.PickSave(TokenText(_project.DisplayName) + "-BOM.xlsx", T("Common.ExcelFilter") + "|*.xlsx");
+            string path = FormDialog.PickSave(SafeFileName(_project.DisplayName) + "-BOM.xlsx", T("Common.ExcelFilter") + "|*.xlsx");
             if (path == null) return;
             PhExcel.Export(path, _project, _root, S);
             if (Msg.Confirm(T("PH.Dash.ExcelDone"))) System.Diagnostics.Process.Start(path);
         }
 
-        private static string TokenText(string s)
+        private static string SafeFileName(string s)
         {
             return Sofa.Core.Text.TokenTemplate.SafeFileName(s ?? "ProjectHub");
         }

@@ -126,13 +126,13 @@ namespace LorriTix.Modules.ProjectHub
                     // Object id 1 is checked first and accepted only when its local path matches
                     // the selected path, ignoring case and trailing backslashes. Otherwise the
                     // folder is resolved from the path.
-                    IEdmFolder5 byPath = PdmVault.Folder(ctx.Vault, row.mlObjectID1);
-                    if (byPath != null) // objectId may already be the folder
+                    IEdmFolder5 byId = PdmVault.Folder(ctx.Vault, row.mlObjectID1);
+                    if (byId != null) // objectId may already be the folder
                     {
-                        string local = (byPath.LocalPath ?? "").TrimEnd('\\');
+                        string local = (byId.LocalPath ?? "").TrimEnd('\\');
                         if (string.Equals(local, path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                         {
-                            return byPath;
+                            return byId;
                         }
                     }
                     IEdmFolder5 folder = PH.PhVault.FolderFromPath(ctx.Vault, path);
