@@ -14,7 +14,7 @@ namespace Sofa.ProjectHub
     /// </summary>
     internal sealed class PhProjectDialog : SofaWindow
     {
-        private readonly PhSettings _s;
+        private readonly PhSettings _settings;
         private readonly PhProject _draft;
         private readonly Dictionary<PhCardField, Func<string>> _readers = new Dictionary<PhCardField, Func<string>>();
         private readonly ComboBox _preset;
@@ -28,7 +28,7 @@ namespace Sofa.ProjectHub
         public PhProjectDialog(PhSettings settings, PhProject seed, PhDialogMode mode, IList<string> users,
                                Func<PhProject, string> proposeCode = null, string parentPath = null)
         {
-            _s = settings;
+            _settings = settings;
             _draft = (seed ?? new PhProject()).Clone();
             Title = "ProjectHub — " + L.T(mode == PhDialogMode.Create ? "PH.Menu.NewProject"
                                         : mode == PhDialogMode.Adopt ? "PH.Menu.Adopt" : "PH.Menu.EditProject");
@@ -41,19 +41,19 @@ namespace Sofa.ProjectHub
             if (!string.IsNullOrEmpty(parentPath)) panel.Children.Add(PhUi.Help(L.F("PH.Dlg.Parent", parentPath)));
             else if (!string.IsNullOrEmpty(_draft.FolderPath)) panel.Children.Add(PhUi.Help(_draft.FolderPath));
 
-            var fields = _s.CardFields.Where(f => !string.IsNullOrWhiteSpace(f.Key)
+            var fields = _settings.CardFields.Where(f => !string.IsNullOrWhiteSpace(f.Key)
                                                   && !string.Equals(f.Key, "MainAssembly", StringComparison.OrdinalIgnoreCase)).ToList();
             // Without card fields the code and name are still edited, so a project always has an identity.
             if (fields.Count == 0)
                 fields = new List<PhCardField> { new PhCardField { Key = "Code" }, new PhCardField { Key = "Name" } };
             foreach (var f in fields) panel.Children.Add(PhUi.Row((f.Required ? "* " : "") + f.Display, Editor(f, users, proposeCode), 170));
 
-            if (mode != PhDialogMode.Edit && _s.PermissionPresets.Count > 0)
+            if (mode != PhDialogMode.Edit && _settings.PermissionPresets.Count > 0)
             {
                 var options = new List<PhOption> { new PhOption { Value = "", Text = L.T("PH.Dlg.NoPreset") } }
-                    .Concat(_s.PermissionPresets.Select(p => new PhOption { Value = p.Name, Text = p.Name })).ToList();
+                    .Concat(_settings.PermissionPresets.Select(p => new PhOption { Value = p.Name, Text = p.Name })).ToList();
                 _preset = new ComboBox { ItemsSource = options, Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
-                _preset.SelectedItem = options.FirstOrDefault(o => string.Equals(o.Value, _s.DefaultPreset, StringComparison.OrdinalIgnoreCase)) ?? options[0];
+                _preset.SelectedItem = options.FirstOrDefault(o => string.Equals(o.Value, _settings.DefaultPreset, StringComparison.OrdinalIgnoreCase)) ?? options[0];
                 panel.Children.Add(PhUi.Row(L.T("PH.Dlg.Preset"), _preset, 170));
             }
 

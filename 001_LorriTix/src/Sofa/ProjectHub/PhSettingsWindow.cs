@@ -24,9 +24,9 @@ namespace Sofa.ProjectHub
     // List values are edited one per line in a text box.
     internal sealed class PhSettingsWindow : SofaWindow
     {
-        private readonly PhSettings _s;
+        private readonly PhSettings _settings;
         private readonly PhSettingsEnv _env;
-        private readonly Dictionary<string, Control> _c = new Dictionary<string, Control>();
+        private readonly Dictionary<string, Control> _controls = new Dictionary<string, Control>();
 
         private readonly ObservableCollection<PhCardField> _fields;
         private readonly ObservableCollection<PhPermissionPreset> _presets;
@@ -45,19 +45,19 @@ namespace Sofa.ProjectHub
 
         public PhSettingsWindow(PhSettings settings, PhSettingsEnv env)
         {
-            _s = (settings ?? PhSettings.Normalize(new PhSettings())).Clone();
+            _settings = (settings ?? PhSettings.Normalize(new PhSettings())).Clone();
             _env = env ?? new PhSettingsEnv();
             Title = "ProjectHub — " + L.T("Common.Settings") + (string.IsNullOrEmpty(_env.VaultName) ? ""
                 : "  ·  " + _env.VaultName);
             Width = 1040; Height = 700; MinWidth = 820; MinHeight = 520;
             ResizeMode = ResizeMode.CanResizeWithGrip;
 
-            _fields = new ObservableCollection<PhCardField>(_s.CardFields);
-            _presets = new ObservableCollection<PhPermissionPreset>(_s.PermissionPresets);
-            _roles = new ObservableCollection<PhRoleAssignment>(_s.Roles);
-            _formats = new ObservableCollection<PhOutputFormat>(_s.OutputFormats);
-            _bom = new ObservableCollection<PhBomColumn>(_s.BomColumns);
-            _templates = new ObservableCollection<PhNewFileTemplate>(_s.NewFileTemplates);
+            _fields = new ObservableCollection<PhCardField>(_settings.CardFields);
+            _presets = new ObservableCollection<PhPermissionPreset>(_settings.PermissionPresets);
+            _roles = new ObservableCollection<PhRoleAssignment>(_settings.Roles);
+            _formats = new ObservableCollection<PhOutputFormat>(_settings.OutputFormats);
+            _bom = new ObservableCollection<PhBomColumn>(_settings.BomColumns);
+            _templates = new ObservableCollection<PhNewFileTemplate>(_settings.NewFileTemplates);
 
             var tabs = new TabControl { Margin = new Thickness(16, 10, 16, 0) };
             tabs.Items.Add(new TabItem { Header = L.T("PH.Set.Tab.Projects"), Content = ProjectsTab() });
@@ -79,7 +79,7 @@ namespace Sofa.ProjectHub
             {
                 if (!Msg.Confirm(L.T("PH.Set.StarterConfirm"))) return;
                 var fresh = new PhSettings(); fresh.ApplyStarterTemplate();
-                fresh.Sql = _s.Sql;
+                fresh.Sql = _settings.Sql;
                 Result = PhSettings.Normalize(fresh);
                 DialogResult = true;
             }); };
@@ -104,14 +104,14 @@ namespace Sofa.ProjectHub
             panel.Children.Add(PhUi.Help(L.T("PH.Set.ProjectsHelp")));
             panel.Children.Add(PhUi.Header(L.T("PH.Set.Folders")));
 
-            Multi("ProjectRoots", "PH.Set.Roots", _s.ProjectRoots, panel, 60);
-            Check("RootChildrenAreProjects", "PH.Set.RootChildren", _s.RootChildrenAreProjects, panel);
-            Check("RestrictCreateToRoots", "PH.Set.RestrictCreate", _s.RestrictCreateToRoots, panel);
+            Multi("ProjectRoots", "PH.Set.Roots", _settings.ProjectRoots, panel, 60);
+            Check("RootChildrenAreProjects", "PH.Set.RootChildren", _settings.RootChildrenAreProjects, panel);
+            Check("RestrictCreateToRoots", "PH.Set.RestrictCreate", _settings.RestrictCreateToRoots, panel);
 
-            var tpl = Text("FolderNameTemplate", "PH.Set.FolderTemplate", _s.FolderNameTemplate, panel);
+            var tpl = Text("FolderNameTemplate", "PH.Set.FolderTemplate", _settings.FolderNameTemplate, panel);
             var preview = new TextBlock { Foreground = PhUi.Brush("TextSubtle"), Margin = new Thickness(220, 0, 0, 4), FontSize = 11 };
             panel.Children.Add(preview);
-            var code = Text("CodeTemplate", "PH.Set.CodeTemplate", _s.CodeTemplate, panel);
+            var code = Text("CodeTemplate", "PH.Set.CodeTemplate", _settings.CodeTemplate, panel);
             Action refresh = delegate
             {
                 var sample = new PhProject { Code = PhNaming.Next(code.Text, new PhProject(), new string[0], 1, null), Name = L.T("PH.Set.SampleName"),
@@ -125,12 +125,12 @@ namespace Sofa.ProjectHub
             panel.Children.Add(new TextBlock { Text = L.T("PH.Set.TokensHelp"), Foreground = PhUi.Brush("TextSubtle"),
                 TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(220, 0, 0, 6) });
 
-            Multi("SubFolders", "PH.Set.SubFolders", _s.SubFolders, panel, 110);
+            Multi("SubFolders", "PH.Set.SubFolders", _settings.SubFolders, panel, 110);
 
             panel.Children.Add(PhUi.Header(L.T("PH.Set.Source")));
             Combo("ProjectSource", "PH.Set.SourceMode", PhOption.Of<PhProjectSource>("PH.Set.Sources.", null),
-                _s.ProjectSource, panel);
-            Text("DashboardExePath", "PH.Set.DashboardExe", _s.DashboardExePath, panel, 480);
+                _settings.ProjectSource, panel);
+            Text("DashboardExePath", "PH.Set.DashboardExe", _settings.DashboardExePath, panel, 480);
             return PhUi.Scroll(panel);
         }
 
@@ -248,7 +248,7 @@ namespace Sofa.ProjectHub
         private void RefreshPresetCombo(string current = null)
         {
             if (_defaultPreset == null) return;
-            current = current ?? (_defaultPreset.SelectedItem as PhOption)?.Value ?? _s.DefaultPreset;
+            current = current ?? (_defaultPreset.SelectedItem as PhOption)?.Value ?? _settings.DefaultPreset;
             var options = new List<PhOption> { new PhOption { Value = "", Text = L.T("PH.Dlg.NoPreset") } }
                 .Concat(_presets.Select(p => new PhOption { Value = p.Name, Text = p.Name })).ToList();
             _defaultPreset.ItemsSource = options;
@@ -288,8 +288,8 @@ namespace Sofa.ProjectHub
 
             var panel = new StackPanel();
             panel.Children.Add(PhUi.Help(L.T("PH.Set.RolesHelp")));
-            Combo("DefaultRole", "PH.Set.DefaultRole", PhOption.Of<PhRole>("PH.Role.", new[] { default(PhRole) }.Concat(PhRoles.Assignable)), _s.DefaultRole, panel);
-            Check("VaultAdminsAreAdmins", "PH.Set.VaultAdmins", _s.VaultAdminsAreAdmins, panel);
+            Combo("DefaultRole", "PH.Set.DefaultRole", PhOption.Of<PhRole>("PH.Role.", new[] { default(PhRole) }.Concat(PhRoles.Assignable)), _settings.DefaultRole, panel);
+            Check("VaultAdminsAreAdmins", "PH.Set.VaultAdmins", _settings.VaultAdminsAreAdmins, panel);
             panel.Children.Add(bar);
             var page = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
             DockPanel.SetDock(panel, Dock.Top);
@@ -318,14 +318,14 @@ namespace Sofa.ProjectHub
             panel.Children.Add(formats);
 
             panel.Children.Add(PhUi.Header(L.T("PH.Set.Status")));
-            Combo("OutputMatch", "PH.Set.Match", PhOption.Of<PhOutputMatch>("PH.Set.MatchMode.", null), _s.OutputMatch, panel);
-            Text("StaleToleranceSeconds", "PH.Set.Tolerance", _s.StaleToleranceSeconds.ToString(), panel, 80);
+            Combo("OutputMatch", "PH.Set.Match", PhOption.Of<PhOutputMatch>("PH.Set.MatchMode.", null), _settings.OutputMatch, panel);
+            Text("StaleToleranceSeconds", "PH.Set.Tolerance", _settings.StaleToleranceSeconds.ToString(), panel, 80);
 
             panel.Children.Add(PhUi.Header(L.T("PH.Set.Publish")));
-            Check("LinkOutputsToSource", "PH.Set.Link", _s.LinkOutputsToSource, panel);
-            Text("CopyVariablesToOutput", "PH.Set.CopyVars", string.Join("; ", _s.CopyVariablesToOutput), panel, 480);
-            Text("OutputCheckInComment", "PH.Set.OutComment", _s.OutputCheckInComment, panel, 480);
-            Text("SolidWorksProgId", "PH.Set.ProgId", _s.SolidWorksProgId, panel, 260);
+            Check("LinkOutputsToSource", "PH.Set.Link", _settings.LinkOutputsToSource, panel);
+            Text("CopyVariablesToOutput", "PH.Set.CopyVars", string.Join("; ", _settings.CopyVariablesToOutput), panel, 480);
+            Text("OutputCheckInComment", "PH.Set.OutComment", _settings.OutputCheckInComment, panel, 480);
+            Text("SolidWorksProgId", "PH.Set.ProgId", _settings.SolidWorksProgId, panel, 260);
             return PhUi.Scroll(panel);
         }
 
@@ -338,7 +338,7 @@ namespace Sofa.ProjectHub
 
             var panel = new StackPanel();
             panel.Children.Add(PhUi.Help(L.T("PH.Set.BomHelp")));
-            Text("ConfigFallbacks", "PH.Set.Configs", string.Join("; ", _s.ConfigFallbacks), panel, 360);
+            Text("ConfigFallbacks", "PH.Set.Configs", string.Join("; ", _settings.ConfigFallbacks), panel, 360);
             panel.Children.Add(Toolbar(_bom, grid));
             var page = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
             DockPanel.SetDock(panel, Dock.Top);
@@ -350,7 +350,7 @@ namespace Sofa.ProjectHub
         // ---------------------------------------------------------------- SQL
         private UIElement SqlTab()
         {
-            var sql = _s.Sql;
+            var sql = _settings.Sql;
             var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
             panel.Children.Add(PhUi.Help(L.T("PH.Set.SqlHelp")));
             Check("SqlEnabled", "PH.Set.SqlEnabled", sql.Enabled, panel);
@@ -393,7 +393,7 @@ namespace Sofa.ProjectHub
 
             var panel = new StackPanel();
             panel.Children.Add(PhUi.Help(L.T("PH.Set.SwHelp")));
-            Text("CheckInComment", "PH.Set.CheckInComment", _s.CheckInComment, panel, 320);
+            Text("CheckInComment", "PH.Set.CheckInComment", _settings.CheckInComment, panel, 320);
             var bar = Toolbar(_templates, grid);
             bar.Children.Add(PhUi.Tool(L.T("PH.Set.BrowseTemplate"), delegate
             {
@@ -412,14 +412,14 @@ namespace Sofa.ProjectHub
         // ------------------------------------------------------------------ SQL actions
         private PhSqlSettings SqlFromForm()
         {
-            int timeout; int.TryParse(T("SqlTimeout"), out timeout);
+            int timeout; int.TryParse(TextOf("SqlTimeout"), out timeout);
             return new PhSqlSettings
             {
-                Enabled = B("SqlEnabled"), Server = T("SqlServer").Trim(), Database = T("SqlDatabase").Trim(),
-                IntegratedSecurity = B("SqlIntegrated"), User = T("SqlUser").Trim(),
-                PasswordProtected = _s.Sql.PasswordProtected,
-                UsesPassphrase = B("SqlUsesPassphrase"),
-                RegisterOnCreate = B("SqlRegister"), SaveScans = B("SqlSaveScans"),
+                Enabled = IsChecked("SqlEnabled"), Server = TextOf("SqlServer").Trim(), Database = TextOf("SqlDatabase").Trim(),
+                IntegratedSecurity = IsChecked("SqlIntegrated"), User = TextOf("SqlUser").Trim(),
+                PasswordProtected = _settings.Sql.PasswordProtected,
+                UsesPassphrase = IsChecked("SqlUsesPassphrase"),
+                RegisterOnCreate = IsChecked("SqlRegister"), SaveScans = IsChecked("SqlSaveScans"),
                 ConnectTimeout = timeout > 0 ? timeout : 10
             };
         }
@@ -441,7 +441,7 @@ namespace Sofa.ProjectHub
             if (string.IsNullOrWhiteSpace(sql.Server) || string.IsNullOrWhiteSpace(sql.Database))
             { Msg.Warn(L.T("PH.Set.SqlIncomplete")); return; }
             var repo = new PhRepository(PhSql.ConnectionString(sql, FormPassword(sql)));
-            Mouse(delegate
+            WithWaitCursor(delegate
             {
                 var version = repo.Test();
                 if (schema) repo.EnsureSchema();
@@ -472,24 +472,24 @@ namespace Sofa.ProjectHub
                 IntegratedSecurity = ask.Checked("integrated"), User = ask["user"],
                 ConnectTimeout = sql.ConnectTimeout
             };
-            Mouse(delegate
+            WithWaitCursor(delegate
             {
                 var generated = PhRepository.Install(PhSql.ConnectionString(admin, ask["password"], "master"),
                     sql.Database, ask["login"].Trim(), ask.Checked("reset"));
 
                 if (!string.IsNullOrEmpty(generated))
                 {
-                    ((CheckBox)_c["SqlIntegrated"]).IsChecked = false;
-                    ((TextBox)_c["SqlUser"]).Text = ask["login"].Trim();
+                    ((CheckBox)_controls["SqlIntegrated"]).IsChecked = false;
+                    ((TextBox)_controls["SqlUser"]).Text = ask["login"].Trim();
                     _sqlPassword.Password = generated;
                 }
-                ((CheckBox)_c["SqlEnabled"]).IsChecked = true;
+                ((CheckBox)_controls["SqlEnabled"]).IsChecked = true;
                 Msg.Info(L.T(string.IsNullOrEmpty(generated) ? "PH.Set.SqlInstalled" : "PH.Set.SqlInstalledLogin"));
             });
         }
 
         // Shows the busy pointer while the work runs and reports any failure.
-        private void Mouse(Action work)
+        private void WithWaitCursor(Action work)
         {
             var previous = Cursor;
             Cursor = Cursors.Wait;
@@ -515,7 +515,7 @@ namespace Sofa.ProjectHub
             var path = FormDialog.PickOpen(null, L.T("Common.ProfileFilter") + "|*.json");
             if (path == null) return;
             var imported = PhSettings.Normalize(Sofa.Core.Settings.SettingsStore.Import<PhSettings>(path));
-            if (string.IsNullOrEmpty(imported.Sql.PasswordProtected)) imported.Sql.PasswordProtected = _s.Sql.PasswordProtected;
+            if (string.IsNullOrEmpty(imported.Sql.PasswordProtected)) imported.Sql.PasswordProtected = _settings.Sql.PasswordProtected;
             Result = imported;
             Msg.Info(L.T("PH.Set.Imported"));
             DialogResult = true;
@@ -531,22 +531,22 @@ namespace Sofa.ProjectHub
             }
 
             CommitRules();
-            var s = validateSecrets ? _s : _s.Clone();
-            s.ProjectRoots = Lines(T("ProjectRoots"));
-            s.RootChildrenAreProjects = B("RootChildrenAreProjects");
-            s.RestrictCreateToRoots = B("RestrictCreateToRoots");
-            s.FolderNameTemplate = T("FolderNameTemplate").Trim();
-            s.CodeTemplate = T("CodeTemplate").Trim();
-            s.SubFolders = Lines(T("SubFolders"));
-            s.ProjectSource = V("ProjectSource");
-            s.DashboardExePath = T("DashboardExePath").Trim();
+            var s = validateSecrets ? _settings : _settings.Clone();
+            s.ProjectRoots = Lines(TextOf("ProjectRoots"));
+            s.RootChildrenAreProjects = IsChecked("RootChildrenAreProjects");
+            s.RestrictCreateToRoots = IsChecked("RestrictCreateToRoots");
+            s.FolderNameTemplate = TextOf("FolderNameTemplate").Trim();
+            s.CodeTemplate = TextOf("CodeTemplate").Trim();
+            s.SubFolders = Lines(TextOf("SubFolders"));
+            s.ProjectSource = ValueOf("ProjectSource");
+            s.DashboardExePath = TextOf("DashboardExePath").Trim();
 
             s.CardFields = _fields.Where(f => !string.IsNullOrWhiteSpace(f.Key)).ToList();
             s.PermissionPresets = _presets.Where(p => !string.IsNullOrWhiteSpace(p.Name)).ToList();
             s.DefaultPreset = (_defaultPreset.SelectedItem as PhOption)?.Value ?? "";
             s.Roles = _roles.Where(r => !string.IsNullOrWhiteSpace(r.Owner)).ToList();
-            s.DefaultRole = V("DefaultRole");
-            s.VaultAdminsAreAdmins = B("VaultAdminsAreAdmins");
+            s.DefaultRole = ValueOf("DefaultRole");
+            s.VaultAdminsAreAdmins = IsChecked("VaultAdminsAreAdmins");
 
             s.OutputFormats = _formats.Where(f => !string.IsNullOrWhiteSpace(f.Name)).ToList();
             foreach (var f in s.OutputFormats)
@@ -555,24 +555,24 @@ namespace Sofa.ProjectHub
                 f.AlternateExtensions = f.AlternateExtensions.Select(PhOutputRules.NormalizeExt).Where(x => x.Length > 0).ToList();
                 f.SourceExtensions = f.SourceExtensions.Select(PhOutputRules.NormalizeExt).Where(x => x.Length > 0).ToList();
             }
-            s.OutputMatch = V("OutputMatch");
-            int stale; s.StaleToleranceSeconds = int.TryParse(T("StaleToleranceSeconds"), out stale) && stale >= 0 ? stale : 60;
-            s.LinkOutputsToSource = B("LinkOutputsToSource");
-            s.CopyVariablesToOutput = SplitList(T("CopyVariablesToOutput"));
-            s.OutputCheckInComment = T("OutputCheckInComment");
-            s.SolidWorksProgId = T("SolidWorksProgId").Trim();
+            s.OutputMatch = ValueOf("OutputMatch");
+            int stale; s.StaleToleranceSeconds = int.TryParse(TextOf("StaleToleranceSeconds"), out stale) && stale >= 0 ? stale : 60;
+            s.LinkOutputsToSource = IsChecked("LinkOutputsToSource");
+            s.CopyVariablesToOutput = SplitList(TextOf("CopyVariablesToOutput"));
+            s.OutputCheckInComment = TextOf("OutputCheckInComment");
+            s.SolidWorksProgId = TextOf("SolidWorksProgId").Trim();
 
             s.BomColumns = _bom.Where(b => !string.IsNullOrWhiteSpace(b.Variable)).ToList();
-            s.ConfigFallbacks = T("ConfigFallbacks").Split(';').Select(x => x.Trim()).ToList();
+            s.ConfigFallbacks = TextOf("ConfigFallbacks").Split(';').Select(x => x.Trim()).ToList();
             if (s.ConfigFallbacks.All(x => x.Length == 0)) s.ConfigFallbacks = new List<string> { "@", "" };
 
             s.NewFileTemplates = _templates.Where(t => !string.IsNullOrWhiteSpace(t.Name)).ToList();
-            s.CheckInComment = T("CheckInComment");
+            s.CheckInComment = TextOf("CheckInComment");
 
             var sql = SqlFromForm();
             var password = _sqlPassword.Password;
             var passphrase = _sqlPassphrase.Password;
-            var authMethodChanged = sql.UsesPassphrase != _s.Sql.UsesPassphrase
+            var authMethodChanged = sql.UsesPassphrase != _settings.Sql.UsesPassphrase
                 || (sql.UsesPassphrase && passphrase.Length > 0);
             if (!sql.IntegratedSecurity && validateSecrets)
             {
@@ -582,7 +582,7 @@ namespace Sofa.ProjectHub
                 {
                     Msg.Warn(L.T("PH.Set.SqlPassphraseNeeded")); return null;
                 }
-                if (password.Length == 0 && authMethodChanged && !string.IsNullOrEmpty(_s.Sql.PasswordProtected))
+                if (password.Length == 0 && authMethodChanged && !string.IsNullOrEmpty(_settings.Sql.PasswordProtected))
                 {
                     // The secret was sealed with the old method; the password must be retyped so
                     // it can be sealed again.
@@ -599,21 +599,21 @@ namespace Sofa.ProjectHub
         }
 
         // ----------------------------------------------------------------- helpers
-        private bool B(string key) { var cb = _c[key] as CheckBox; return cb != null && cb.IsChecked == true; }
-        private string T(string key) { var tb = _c[key] as TextBox; return tb == null ? "" : tb.Text; }
-        private string V(string key) { var cb = _c[key] as ComboBox; return cb == null ? "" : ((cb.SelectedItem as PhOption) == null ? "" : ((PhOption)cb.SelectedItem).Value); }
+        private bool IsChecked(string key) { var cb = _controls[key] as CheckBox; return cb != null && cb.IsChecked == true; }
+        private string TextOf(string key) { var tb = _controls[key] as TextBox; return tb == null ? "" : tb.Text; }
+        private string ValueOf(string key) { var cb = _controls[key] as ComboBox; return cb == null ? "" : ((cb.SelectedItem as PhOption) == null ? "" : ((PhOption)cb.SelectedItem).Value); }
 
         private CheckBox Check(string key, string label, bool value, Panel host)
         {
             var cb = new CheckBox { Content = L.T(label), IsChecked = value, Margin = new Thickness(0, 4, 0, 4) };
-            _c[key] = cb; host.Children.Add(cb);
+            _controls[key] = cb; host.Children.Add(cb);
             return cb;
         }
 
         private TextBox Text(string key, string label, string value, Panel host, double width = 320)
         {
             var tb = new TextBox { Text = value ?? "", Width = width, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-            _c[key] = tb;
+            _controls[key] = tb;
             host.Children.Add(PhUi.Row(L.T(label), tb, 220));
             return tb;
         }
@@ -623,7 +623,7 @@ namespace Sofa.ProjectHub
             var tb = new TextBox { Text = string.Join(Environment.NewLine, lines ?? new string[0]),
                 Width = 480, Height = height, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalContentAlignment = VerticalAlignment.Top };
-            _c[key] = tb;
+            _controls[key] = tb;
             var row = PhUi.Row(L.T(label), tb, 220);
             ((TextBlock)row.Children[0]).VerticalAlignment = VerticalAlignment.Top;
             host.Children.Add(row);
@@ -634,7 +634,7 @@ namespace Sofa.ProjectHub
         {
             var cb = new ComboBox { ItemsSource = options, Width = 260, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
             cb.SelectedItem = options.FirstOrDefault(o => string.Equals(o.Value, value, StringComparison.OrdinalIgnoreCase)) ?? options.FirstOrDefault();
-            _c[key] = cb;
+            _controls[key] = cb;
             host.Children.Add(PhUi.Row(L.T(label), cb, 220));
             return cb;
         }
