@@ -31,8 +31,8 @@ namespace Sofa.ProjectHub
                     n.Configuration ?? "", n.State ?? "", n.Revision ?? "", n.Version,
                     n.VersionDate.HasValue ? (object)n.VersionDate.Value : "", n.CheckedOutBy ?? ""
                 };
-                row.AddRange(columns.Select(c => (object)n.Value(c.Variable)));
-                row.AddRange(formats.Select(f => (object)StateText(n.GetOutput(f.Name))));
+                row.AddRange(columns.Select(c => n.Value(c.Variable)));
+                row.AddRange(formats.Select(f => StateText(n.GetOutput(f.Name))));
                 row.Add(n.InProject ? "" : L.T("PH.OutsideProject"));
                 row.Add(n.Path ?? "");
                 bom.AppendRow(row.ToArray());

@@ -73,7 +73,7 @@ namespace Sofa.ProjectHub
                 case PhFieldKind.User:
                 case PhFieldKind.List:
                     var combo = new ComboBox { IsEditable = true, Width = 300,
-                        ItemsSource = f.KindEnum == PhFieldKind.User ? (IEnumerable<string>)(users ?? new List<string>()) : f.Values };
+                        ItemsSource = f.KindEnum == PhFieldKind.User ? (users ?? new List<string>()) : f.Values };
                     combo.Text = value;
                     _readers[f] = () => combo.Text;
                     return combo;
