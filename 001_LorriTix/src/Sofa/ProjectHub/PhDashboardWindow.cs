@@ -78,18 +78,18 @@ namespace Sofa.ProjectHub
             Closed += (_, __) => _prefs.Save();
         }
 
-        private PhSettings S { get { return _ctx?.Settings ?? PhSettings.Normalize(new PhSettings()); } }
+        private PhSettings Settings { get { return _ctx?.Settings ?? PhSettings.Normalize(new PhSettings()); } }
 
         private UIElement Build()
         {
-            DockPanel root = new DockPanel { Background = PhUi.Brush("Surface"), LastChildFill = false };
+            DockPanel header = new DockPanel { Background = PhUi.Brush("Surface"), LastChildFill = false };
 
             StackPanel titleBox = new StackPanel { Margin = new Thickness(16, 10, 16, 10) };
             titleBox.Children.Add(new TextBlock { Text = "ProjectHub", FontSize = 18, FontWeight = FontWeights.SemiBold,
                 Foreground = PhUi.Brush("Primary") });
             string desc = _ctx == null ? T("PH.Dash.NotConnected") : _ctx.VaultName + "  ·  " + _ctx.UserName + "  ·  " + _ctx.Access.RoleText;
             titleBox.Children.Add(new TextBlock { Text = desc, Foreground = PhUi.Brush("TextMuted"), ToolTip = (_ctx != null ? _ctx.Access.SourceText : null) });
-            root.Children.Add(titleBox);
+            header.Children.Add(titleBox);
 
             WrapPanel toolBox = new WrapPanel { Margin = new Thickness(0, 12, 12, 6), VerticalAlignment = VerticalAlignment.Center };
             toolBox.Children.Add(Track(_manage, PhUi.Button(T("PH.Dash.NewProject"), NewProject, "PrimaryButton")));
@@ -97,7 +97,7 @@ namespace Sofa.ProjectHub
             toolBox.Children.Add(PhUi.Button(T("Common.Refresh"), delegate { LoadProjects(_project != null ? _project.FolderId : 0); }));
             toolBox.Children.Add(Track(_adminOnly, PhUi.Button(T("Common.Settings"), OpenSettings)));
             DockPanel.SetDock(toolBox, Dock.Right);
-            root.Children.Add(toolBox);
+            header.Children.Add(toolBox);
 
             DockPanel left = new DockPanel { Width = 320, Margin = new Thickness(12, 12, 6, 12) };
             StackPanel leftHead = new StackPanel();
@@ -146,7 +146,7 @@ namespace Sofa.ProjectHub
             info.Children.Add(infoText);
             infoCard.Child = info;
 
-            DockPanel grid = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
+            DockPanel gridBar = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
             _onlyProblems.Content = T("PH.Dash.OnlyProblems");
             _onlyProblems.IsChecked = _prefs.OnlyProblems;
             _onlyProblems.Click += delegate { _prefs.OnlyProblems = _onlyProblems.IsChecked == true; RebuildVisible(); };
@@ -159,7 +159,7 @@ namespace Sofa.ProjectHub
             gridLeft.Children.Add(PhUi.Tool(T("PH.Dash.ExpandAll"), delegate { SetExpanded(true); }));
             gridLeft.Children.Add(PhUi.Tool(T("PH.Dash.CollapseAll"), delegate { SetExpanded(false); }));
             gridLeft.Children.Add(PhUi.Tool(T("PH.Dash.Excel"), ExportExcel));
-            grid.Children.Add(gridLeft);
+            gridBar.Children.Add(gridLeft);
             StackPanel generate = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             generate.Children.Add(Track(_generate, new TextBlock { Text = T("PH.Dash.Formats"), VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0), Foreground = PhUi.Brush("TextMuted") }));
@@ -167,14 +167,14 @@ namespace Sofa.ProjectHub
             generate.Children.Add(Track(_generate, PhUi.Tool(T("PH.Dash.GenerateChecked"), delegate { Generate(false); })));
             generate.Children.Add(Track(_generate, PhUi.Button(T("PH.Dash.GenerateProblems"), delegate { Generate(true); }, "PrimaryButton")));
             DockPanel.SetDock(generate, Dock.Right);
-            grid.Children.Insert(0, generate);
+            gridBar.Children.Insert(0, generate);
             ConfigureGrid();
 
             DockPanel right = new DockPanel { Margin = new Thickness(6, 12, 12, 12) };
             DockPanel.SetDock(infoCard, Dock.Top);
             right.Children.Add(infoCard);
-            DockPanel.SetDock(grid, Dock.Top);
-            right.Children.Add(grid);
+            DockPanel.SetDock(gridBar, Dock.Top);
+            right.Children.Add(gridBar);
             DockPanel.SetDock(_summary, Dock.Bottom);
             right.Children.Add(_summary);
             right.Children.Add(_grid);
@@ -192,8 +192,8 @@ namespace Sofa.ProjectHub
             content.Children.Add(_detail);
 
             DockPanel shell = new DockPanel { Background = PhUi.Brush("SurfaceMuted") };
-            DockPanel.SetDock(root, Dock.Top);
-            shell.Children.Add(root);
+            DockPanel.SetDock(header, Dock.Top);
+            shell.Children.Add(header);
             DockPanel.SetDock(statusBar, Dock.Bottom);
             shell.Children.Add(statusBar);
             shell.Children.Add(content);
@@ -287,7 +287,7 @@ namespace Sofa.ProjectHub
             _formatChecks.Children.Clear();
 
             int vi = 0;
-            foreach (PhBomColumn c in S.BomColumns.Where(delegate(PhBomColumn x) { return !string.IsNullOrWhiteSpace(x.Variable); }))
+            foreach (PhBomColumn c in Settings.BomColumns.Where(delegate(PhBomColumn x) { return !string.IsNullOrWhiteSpace(x.Variable); }))
             {
                 DataGridTextColumn col = Text(c.Display, "Vals[" + vi + "]", 110);
                 _dynamicColumns.Add(col);
@@ -300,7 +300,7 @@ namespace Sofa.ProjectHub
             }
 
             int oi = 0;
-            foreach (PhOutputFormat f in S.ActiveFormats)
+            foreach (PhOutputFormat f in Settings.ActiveFormats)
             {
                 int i = oi++;
                 string path = "Cells[" + i + "]";
@@ -449,7 +449,7 @@ namespace Sofa.ProjectHub
             // Fields marked ShowInList are shown here, except Code and Name, which already appear
             // in the title. Date values that cannot be parsed are shown as raw text rather than
             // dropped.
-            IEnumerable<string> parts = S.CardFields
+            IEnumerable<string> parts = Settings.CardFields
                 .Where(delegate(PhCardField f) { return f.ShowInList && !string.Equals(f.Key, "Code", StringComparison.OrdinalIgnoreCase) && !string.Equals(f.Key, "Name", StringComparison.OrdinalIgnoreCase); })
                 .Select(delegate(PhCardField f) { return (f: f, v: p.Get(f.Key)); })
                 .Where(delegate((PhCardField f, string v) x) { return !string.IsNullOrEmpty(x.v); })
@@ -458,7 +458,7 @@ namespace Sofa.ProjectHub
             // are marked are skipped here so they do not appear twice.
             foreach (string key in new[] { "Manager", "StartDate", "DueDate", "Status" })
             {
-                PhCardField f = S.Field(key);
+                PhCardField f = Settings.Field(key);
                 if (f == null || f.ShowInList) continue;
                 string v = p.Get(key);
                 if (!string.IsNullOrEmpty(v)) parts = parts.Concat(new[] { f.Display + ": " + (f.KindEnum == PhFieldKind.Date ? (PhDates.Parse(v) == null ? v : ((DateTime)PhDates.Parse(v)).ToString("d", Sofa.Core.Localization.L.Culture)) : v) });
@@ -487,7 +487,7 @@ namespace Sofa.ProjectHub
             PhProject project = _project;
             JobRunner.Run(F("PH.Dash.Scanning", project.DisplayName), delegate(JobContext job)
             {
-                PhBomScanner scanner = new PhBomScanner(_ctx.Vault, S, project,
+                PhBomScanner scanner = new PhBomScanner(_ctx.Vault, Settings, project,
                     delegate(string name) { job.SetCurrent(name); }, job.Check, true);
                 root = scanner.Build();
                 count = scanner.FileCount;
@@ -499,8 +499,8 @@ namespace Sofa.ProjectHub
             _root = root;
             PhProjects.SaveScan(_ctx, project, root);
 
-            List<PhOutputFormat> formats = S.ActiveFormats.ToList();
-            List<PhBomColumn> values = S.BomColumns.Where(delegate(PhBomColumn c) { return !string.IsNullOrWhiteSpace(c.Variable); }).ToList();
+            List<PhOutputFormat> formats = Settings.ActiveFormats.ToList();
+            List<PhBomColumn> values = Settings.BomColumns.Where(delegate(PhBomColumn c) { return !string.IsNullOrWhiteSpace(c.Variable); }).ToList();
             // A row's toggle callback rebuilds the visible list. SetExpanded sets _bulkToggle so
             // that changing many rows causes one rebuild at the end, not one per row.
             _rootRow = new PhBomRow(root, null, formats, values, delegate(PhBomRow _) { if (!_bulkToggle) RebuildVisible(); });
@@ -626,7 +626,7 @@ namespace Sofa.ProjectHub
 
         private void NewProject()
         {
-            List<EPDM.Interop.epdm.IEdmFolder5> roots = PhProjects.Roots(_ctx.Vault, S);
+            List<EPDM.Interop.epdm.IEdmFolder5> roots = PhProjects.Roots(_ctx.Vault, Settings);
             if (roots.Count == 0) { Msg.Warn(T("PH.Err.NoRoots")); return; }
             EPDM.Interop.epdm.IEdmFolder5 parent;
             // With a single root, the picker is skipped. With several, a cancelled pick leaves
@@ -647,7 +647,7 @@ namespace Sofa.ProjectHub
 
         private void AdoptFolder()
         {
-            List<EPDM.Interop.epdm.IEdmFolder5> roots = PhProjects.Roots(_ctx.Vault, S);
+            List<EPDM.Interop.epdm.IEdmFolder5> roots = PhProjects.Roots(_ctx.Vault, Settings);
             // Folders already known as projects are left out, so only folders not yet adopted are
             // offered.
             HashSet<int> known = new HashSet<int>(_all.Select(delegate(PhProject p) { return p.FolderId; }));
@@ -668,7 +668,7 @@ namespace Sofa.ProjectHub
         {
             if (_project == null) return;
             // The dialog edits a clone. If it is cancelled, the current project is left unchanged.
-            PhProjectDialog dialog = new PhProjectDialog(S, _project.Clone(), PhDialogMode.Edit,
+            PhProjectDialog dialog = new PhProjectDialog(Settings, _project.Clone(), PhDialogMode.Edit,
                 PhVault.UserNames(_ctx.Vault), null, null);
             if (!dialog.ShowDialogOwned(Handle()).GetValueOrDefault()) return;
             PhProject project = dialog.Project;
@@ -694,9 +694,9 @@ namespace Sofa.ProjectHub
         private void ApplyPermissions()
         {
             if (_project == null) return;
-            if (S.PermissionPresets.Count == 0) { Msg.Info(T("PH.Dash.NoPresets")); return; }
+            if (Settings.PermissionPresets.Count == 0) { Msg.Info(T("PH.Dash.NoPresets")); return; }
             PhPermissionPreset preset = PhListPicker.Pick(T("PH.Dash.PickPreset"), T("PH.Dash.PickPresetHelp"),
-                S.PermissionPresets.ToList(), Handle()) as PhPermissionPreset;
+                Settings.PermissionPresets.ToList(), Handle()) as PhPermissionPreset;
             if (preset == null) return;
             List<string> warnings = PhPermissions.Apply(_ctx.Vault, _project, preset);
             PhCommands.ShowWarnings(T("PH.Msg.PermissionsApplied"), warnings);
@@ -733,7 +733,7 @@ namespace Sofa.ProjectHub
             if (_project == null || _root == null) { Msg.Info(T("PH.Dash.ScanFirst")); return; }
             string path = FormDialog.PickSave(SafeFileName(_project.DisplayName) + "-BOM.xlsx", T("Common.ExcelFilter") + "|*.xlsx");
             if (path == null) return;
-            PhExcel.Export(path, _project, _root, S);
+            PhExcel.Export(path, _project, _root, Settings);
             if (Msg.Confirm(T("PH.Dash.ExcelDone"))) System.Diagnostics.Process.Start(path);
         }
 
