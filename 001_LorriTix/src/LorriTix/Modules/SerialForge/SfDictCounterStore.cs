@@ -202,7 +202,7 @@ namespace LorriTix.Modules.SerialForge
         /// </summary>
         public List<SfCounterInfo> List()
         {
-            var outp = new List<SfCounterInfo>();
+            var result = new List<SfCounterInfo>();
             foreach (var kv in _d.Find("m|"))
             {
                 // Find matches substrings, so the prefix is checked again here.
@@ -211,9 +211,9 @@ namespace LorriTix.Modules.SerialForge
                 long max;
                 // Keys that do not split into exactly counter and scope are skipped.
                 if (p.Length == 2 && long.TryParse(kv.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out max))
-                    outp.Add(new SfCounterInfo { Counter = Unesc(p[0]), Scope = Unesc(p[1]), Max = max, Count = -1 });
+                    result.Add(new SfCounterInfo { Counter = Unesc(p[0]), Scope = Unesc(p[1]), Max = max, Count = -1 });
             }
-            return outp.OrderBy(x => x.Counter).ThenBy(x => x.Scope).ToList();
+            return result.OrderBy(x => x.Counter).ThenBy(x => x.Scope).ToList();
         }
 
         public List<long> UsedNumbers(string c, string s)

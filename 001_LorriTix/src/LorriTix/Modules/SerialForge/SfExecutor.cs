@@ -196,8 +196,8 @@ namespace LorriTix.Modules.SerialForge
             {
                 string local = f.GetLocalPath(folderId);
                 if (!string.IsNullOrEmpty(local) && File.Exists(local)) return;
-                object zOut = 0; object zFolder = folderId;
-                f.GetFileCopy(_wnd, ref zOut, ref zFolder, 0, null);
+                object version = 0; object pathOrFolderId = folderId;
+                f.GetFileCopy(_wnd, ref version, ref pathOrFolderId, 0, null);
             }
             catch (Exception ex)
             {

@@ -35,19 +35,19 @@ namespace LorriTix.Modules.SerialForge
         public static string DecryptPassword(SfSqlSettings sql, string vaultName)
         {
             if (sql.WindowsAuth || string.IsNullOrEmpty(sql.PasswordEnc)) return "";
-            string method = null;
+            string passphrase = null;
             // When the machine passphrase is required but absent, this fails loudly instead of
             // trying to decrypt with only the vault name.
             if (sql.UseMachinePassphrase)
             {
-                method = MachinePassphrase();
-                if (string.IsNullOrEmpty(method))
+                passphrase = MachinePassphrase();
+                if (string.IsNullOrEmpty(passphrase))
                     throw new InvalidOperationException(
                         @"SerialForge: machine passphrase missing (HKLM\SOFTWARE\VeltaVio\SerialForge\Passphrase)");
             }
             // The vault name is always passed to decryption, so a password stored under one vault
             // name does not decrypt under another.
-            return SfCrypto.Decrypt(sql.PasswordEnc, vaultName, method);
+            return SfCrypto.Decrypt(sql.PasswordEnc, vaultName, passphrase);
         }
 
         /// <summary>
@@ -184,8 +184,8 @@ namespace LorriTix.Modules.SerialForge
                 EPDM.Interop.epdm.IEdmPos5 p = vm.GetFirstVariablePosition();
                 while (p != null && !p.IsNull)
                 {
-                    EPDM.Interop.epdm.IEdmVariable5 var = vm.GetNextVariable(p);
-                    if (var != null) list.Add(var.Name);
+                    EPDM.Interop.epdm.IEdmVariable5 variable = vm.GetNextVariable(p);
+                    if (variable != null) list.Add(variable.Name);
                 }
             }
             catch (Exception ex) { Log.Warn("Değişken listesi okunamadı: " + ex.Message); }

@@ -50,9 +50,9 @@ namespace LorriTix.Modules.SerialForge
         public IEnumerable<KeyValuePair<string, string>> Find(string keySubstring)
         {
             string sub = keySubstring ?? "";
-            string db = ServerSearchable(sub);
+            string serverPart = ServerSearchable(sub);
             var hits = new List<KeyValuePair<string, string>>();
-            IEdmPos5 pos = db.Length > 0 ? D.StringFindKeys(db) : D.StringGetFirstPosition();
+            IEdmPos5 pos = serverPart.Length > 0 ? D.StringFindKeys(serverPart) : D.StringGetFirstPosition();
             while (pos != null && !pos.IsNull)
             {
                 string key, val; D.StringGetNextAssoc(pos, out key, out val);
