@@ -59,7 +59,7 @@ namespace LorriTix.Modules.SerialForge
         private readonly Dictionary<string, HashSet<long>> _used =
             new Dictionary<string, HashSet<long>>(StringComparer.Ordinal);
 
-        private static string K(string c, string s) { return c + "\u0001" + s; }
+        private static string Key(string c, string s) { return c + "\u0001" + s; }
 
         public string Describe() { return "memory"; }
         public bool CanRelease { get { return true; } }
@@ -69,8 +69,8 @@ namespace LorriTix.Modules.SerialForge
         private HashSet<long> Set(string c, string s)
         {
             // Reads also create an empty entry, so IsUsed and Peek can grow the dictionary.
-            if (!_used.TryGetValue(K(c, s), out HashSet<long> set))
-                _used[K(c, s)] = set = new HashSet<long>();
+            if (!_used.TryGetValue(Key(c, s), out HashSet<long> set))
+                _used[Key(c, s)] = set = new HashSet<long>();
             return set;
         }
 

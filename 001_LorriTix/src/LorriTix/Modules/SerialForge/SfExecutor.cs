@@ -35,14 +35,14 @@ namespace LorriTix.Modules.SerialForge
         private const int UnlockIgnoreRefs = 128;
 
         private readonly IEdmVault5 _v;
-        private readonly SfOptions _o;
+        private readonly SfOptions _options;
         private readonly int _wnd;
         private int _myId = -1;
 
         public SfExecutor(IEdmVault5 vault, SfOptions options, int parentWnd)
         {
             _v = vault;
-            _o = options ?? new SfOptions();
+            _options = options ?? new SfOptions();
             _wnd = parentWnd;
         }
 
@@ -169,7 +169,7 @@ namespace LorriTix.Modules.SerialForge
             if (f.IsLocked && !LockedByMe(f))
                 throw new InvalidOperationException(L.F("SF.Exec.LockedBy", f.Name, SafeUser(f)));
 
-            if (_o.GetLocalCopyBeforeRename && folderId > 0)
+            if (_options.GetLocalCopyBeforeRename && folderId > 0)
             {
                 EnsureLocalCopy(f, folderId);
             }
@@ -207,7 +207,7 @@ namespace LorriTix.Modules.SerialForge
 
         private void Retry(Action a, string item, string what)
         {
-            int attempts = Math.Max(1, _o.LockRetries);
+            int attempts = Math.Max(1, _options.LockRetries);
             for (int n = 1; ; n++)
             {
                 try { a(); return; }
@@ -216,7 +216,7 @@ namespace LorriTix.Modules.SerialForge
                     uint code = unchecked((uint)ex.ErrorCode);
                     if (code == E_PERMISSION || code == E_LOCKED_BY_OTHER || n >= attempts) throw;
                     Log.Warn("SerialForge " + what + " deneme " + n + "/" + attempts + " (" + item + "): " + PdmFiles.Describe(ex));
-                    Thread.Sleep(Math.Max(50, _o.RetryDelayMs));
+                    Thread.Sleep(Math.Max(50, _options.RetryDelayMs));
                 }
             }
         }
@@ -290,7 +290,7 @@ namespace LorriTix.Modules.SerialForge
 
         private void CheckIn(IEdmFile5 file)
         {
-            string comment = string.IsNullOrWhiteSpace(_o.CheckInComment) ? "SerialForge" : _o.CheckInComment;
+            string comment = string.IsNullOrWhiteSpace(_options.CheckInComment) ? "SerialForge" : _options.CheckInComment;
             try { Retry(delegate { file.UnlockFile(_wnd, comment, 0); }, file.Name, "UnlockFile"); }
             catch (COMException ex)
             {
@@ -304,7 +304,7 @@ namespace LorriTix.Modules.SerialForge
             {
                 try { file.Refresh(); } catch { }
                 if (!file.IsLocked) return;
-                Thread.Sleep(Math.Max(50, _o.RetryDelayMs));
+                Thread.Sleep(Math.Max(50, _options.RetryDelayMs));
             }
             if (file.IsLocked) throw new InvalidOperationException(L.F("SF.Exec.StillLocked", file.Name));
         }

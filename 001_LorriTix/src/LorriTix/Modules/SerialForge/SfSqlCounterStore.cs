@@ -34,7 +34,7 @@ namespace LorriTix.Modules.SerialForge
             _schema = ValidSchema(schema);
         }
 
-        string T { get { return "[" + _schema + "].[SfNumbers]"; } }
+        string Table { get { return "[" + _schema + "].[SfNumbers]"; } }
 
         /// <summary>Schema, T-SQL komutlarına doğrudan gömüleceği için
         /// çalışma başında tek seferlik doğrulanır (deterministic gate).</summary>
@@ -200,14 +200,14 @@ IF @mode = 0
     SELECT @n = MIN(c.N) FROM (
         SELECT @start AS N
         UNION ALL
-        SELECT Number + @step FROM " + T + @" WITH (HOLDLOCK)
+        SELECT Number + @step FROM " + Table + @" WITH (HOLDLOCK)
         WHERE CounterName = @c AND ScopeKey = @s AND Number >= @start AND (Number - @start) % @step = 0
     ) c
-    WHERE NOT EXISTS (SELECT 1 FROM " + T + @" x WHERE x.CounterName = @c AND x.ScopeKey = @s AND x.Number = c.N);
+    WHERE NOT EXISTS (SELECT 1 FROM " + Table + @" x WHERE x.CounterName = @c AND x.ScopeKey = @s AND x.Number = c.N);
 ELSE
     SELECT @n = CASE WHEN MAX(Number) >= @start THEN MAX(Number) + @step ELSE @start END
-    FROM " + T + @" WITH (HOLDLOCK) WHERE CounterName = @c AND ScopeKey = @s;
-INSERT INTO " + T + @" (CounterName, ScopeKey, Number, Label, Source, CreatedBy) VALUES (@c, @s, @n, @label, 0, @user);
+    FROM " + Table + @" WITH (HOLDLOCK) WHERE CounterName = @c AND ScopeKey = @s;
+INSERT INTO " + Table + @" (CounterName, ScopeKey, Number, Label, Source, CreatedBy) VALUES (@c, @s, @n, @label, 0, @user);
 SELECT @n;";
             // Retries cover deadlock (1205) and duplicate key (2627, 2601), with waits of 100,
             // 200, 300 and 400 ms. The fifth failure, and any other error, propagates.
@@ -268,10 +268,10 @@ SELECT @n;";
             // This is the same candidate logic as Allocate, but with no lock or transaction. The
             // value is only a preview, and a concurrent allocation can take it first.
             string sql = r.Mode == SfAllocMode.FirstFree
-                ? @"SELECT MIN(c.N) FROM (SELECT @start AS N UNION ALL SELECT Number + @step FROM " + T + @"
+                ? @"SELECT MIN(c.N) FROM (SELECT @start AS N UNION ALL SELECT Number + @step FROM " + Table + @"
                      WHERE CounterName = @c AND ScopeKey = @s AND Number >= @start AND (Number - @start) % @step = 0) c
-                     WHERE NOT EXISTS (SELECT 1 FROM " + T + @" x WHERE x.CounterName = @c AND x.ScopeKey = @s AND x.Number = c.N)"
-                : @"SELECT CASE WHEN MAX(Number) >= @start THEN MAX(Number) + @step ELSE @start END FROM " + T + @" WHERE CounterName = @c AND ScopeKey = @s";
+                     WHERE NOT EXISTS (SELECT 1 FROM " + Table + @" x WHERE x.CounterName = @c AND x.ScopeKey = @s AND x.Number = c.N)"
+                : @"SELECT CASE WHEN MAX(Number) >= @start THEN MAX(Number) + @step ELSE @start END FROM " + Table + @" WHERE CounterName = @c AND ScopeKey = @s";
             // When the table is missing, the first number would be start, so it is returned
             // without creating anything.
             if (!TableExists()) return r.Start;
@@ -291,7 +291,7 @@ SELECT @n;";
             if (!TableExists()) return false;
             using (var cn = Open())
             using (var cmd = new SqlCommand(
-                "SELECT COUNT(*) FROM " + T + " WHERE CounterName = @c AND ScopeKey = @s AND Number = @n", cn))
+                "SELECT COUNT(*) FROM " + Table + " WHERE CounterName = @c AND ScopeKey = @s AND Number = @n", cn))
             {
                 AddKey(cmd, counter, scope);
                 cmd.Parameters.AddWithValue("@n", n);
@@ -306,7 +306,7 @@ SELECT @n;";
             // it was the highest.
             using (var cn = Open())
             using (var cmd = new SqlCommand(
-                "DELETE FROM " + T + " WHERE CounterName = @c AND ScopeKey = @s AND Number = @n", cn))
+                "DELETE FROM " + Table + " WHERE CounterName = @c AND ScopeKey = @s AND Number = @n", cn))
             {
                 AddKey(cmd, counter, scope);
                 cmd.Parameters.AddWithValue("@n", n);
@@ -319,8 +319,8 @@ SELECT @n;";
             EnsureReady();
             using (var cn = Open())
             using (var cmd = new SqlCommand(
-                @"IF NOT EXISTS (SELECT 1 FROM " + T + @" WITH (UPDLOCK, HOLDLOCK) WHERE CounterName = @c AND ScopeKey = @s AND Number = @n)
-BEGIN INSERT INTO " + T + @" (CounterName, ScopeKey, Number, Label, Source, CreatedBy) VALUES (@c, @s, @n, @label, 1, @user); SELECT 1; END
+                @"IF NOT EXISTS (SELECT 1 FROM " + Table + @" WITH (UPDLOCK, HOLDLOCK) WHERE CounterName = @c AND ScopeKey = @s AND Number = @n)
+BEGIN INSERT INTO " + Table + @" (CounterName, ScopeKey, Number, Label, Source, CreatedBy) VALUES (@c, @s, @n, @label, 1, @user); SELECT 1; END
 ELSE SELECT 0;", cn))
             {
                 AddKey(cmd, counter, scope);
@@ -338,7 +338,7 @@ ELSE SELECT 0;", cn))
             if (!TableExists()) return null;
             using (var cn = Open())
             using (var cmd = new SqlCommand(
-                "SELECT MAX(Number) FROM " + T + " WHERE CounterName = @c AND ScopeKey = @s", cn))
+                "SELECT MAX(Number) FROM " + Table + " WHERE CounterName = @c AND ScopeKey = @s", cn))
             {
                 AddKey(cmd, counter, scope);
                 object o = cmd.ExecuteScalar();
@@ -352,7 +352,7 @@ ELSE SELECT 0;", cn))
             if (!TableExists()) return res;
             using (var cn = Open())
             using (var cmd = new SqlCommand(
-                "SELECT CounterName, ScopeKey, MAX(Number), COUNT(*) FROM " + T + " GROUP BY CounterName, ScopeKey ORDER BY CounterName, ScopeKey", cn))
+                "SELECT CounterName, ScopeKey, MAX(Number), COUNT(*) FROM " + Table + " GROUP BY CounterName, ScopeKey ORDER BY CounterName, ScopeKey", cn))
             using (var rd = cmd.ExecuteReader())
                 while (rd.Read())
                     res.Add(new SfCounterInfo { Counter = rd.GetString(0), Scope = rd.GetString(1), Max = rd.GetInt64(2), Count = rd.GetInt32(3) });
