@@ -107,10 +107,9 @@ namespace LorriTix.Modules.SerialForge
             long cand = Candidate(r);
             for (int probe = 0; probe < MaxProbe; probe++)
             {
-                string v;
                 // TryGet skips occupied numbers cheaply. TryAdd decides any race, and the loser
                 // moves on by one step.
-                if (!_d.TryGet(ClaimKey(r.Counter, r.Scope, cand), out v)
+                if (!_d.TryGet(ClaimKey(r.Counter, r.Scope, cand), out _)
                     && _d.TryAdd(ClaimKey(r.Counter, r.Scope, cand), Stamp(r.User, r.Label)))
                 {
                     RaiseMax(r.Counter, r.Scope, cand);
@@ -162,9 +161,8 @@ namespace LorriTix.Modules.SerialForge
             long cand = Candidate(r);
             for (int probe = 0; probe < MaxProbe; probe++)
             {
-                string v;
                 // This writes nothing, so the number may be taken by someone else before Allocate.
-                if (!_d.TryGet(ClaimKey(r.Counter, r.Scope, cand), out v)) return cand;
+                if (!_d.TryGet(ClaimKey(r.Counter, r.Scope, cand), out _)) return cand;
                 cand += step;
             }
             return cand; // pathological; caller re-checks on allocate anyway
@@ -172,8 +170,7 @@ namespace LorriTix.Modules.SerialForge
 
         public bool IsUsed(string c, string s, long n)
         {
-            string v;
-            return _d.TryGet(ClaimKey(c, s, n), out v);
+            return _d.TryGet(ClaimKey(c, s, n), out _);
         }
 
         public void Release(string c, string s, long n)

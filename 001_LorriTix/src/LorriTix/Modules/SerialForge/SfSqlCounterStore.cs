@@ -260,7 +260,7 @@ SELECT @n;";
         static object Trunc(string s, int max)
         {
             if (s == null) return DBNull.Value;
-            return s.Length <= max ? (object)s : s.Substring(0, max);
+            return s.Length <= max ? s : s.Substring(0, max);
         }
 
         public long? Peek(SfAllocRequest r)
