@@ -23,7 +23,7 @@ namespace LorriTix.Modules.SerialForge {
             string T(string tr, string en) { return turkish ? tr : en; }
             // A non-zero Version marks the settings as initialised, so Normalize keeps them
             // instead of replacing them with this example.
-            var s = new SfSettings { Version = 1 };
+            var s = new SfSettings { Version = SfSettings.CurrentVersion };
 
             // Each pattern's Name becomes a capture key: a folder "PRJ-007" binds Project =
             // "PRJ-007", which the {Project} placeholder and Captured conditions read.
@@ -153,7 +153,7 @@ namespace LorriTix.Modules.SerialForge {
         public static void Save(ISettingsBackend backend, SfSettings s) {
             // Stamping Version 1 keeps saved settings from being mistaken for first-run ones on
             // the next Load.
-            s.Version = 1;
+            s.Version = SfSettings.CurrentVersion;
             SettingsStore.Save<SfSettings>(backend, SettingsName, s);
         }
 
