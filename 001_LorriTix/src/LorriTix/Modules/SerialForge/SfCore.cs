@@ -50,7 +50,7 @@ namespace LorriTix.Modules.SerialForge
 
     #endregion
 
-    #region File-model abstractions (FileCheck seam)
+    #region File-model abstractions
 
     /// <summary>Dosya modeli soyutlaması — SolidWorks'ten bağımsız test için.</summary>
     internal interface ISfFolder

@@ -11,7 +11,7 @@ using System.Linq;
 internal sealed class SfNamingEngine
 {
     private readonly SfSettings _s;
-    private readonly ISfCounterStore _store;          // Generated / SqlShared
+    private readonly ISfCounterStore _store;          // VaultDictionary / SqlServer
     private readonly ISfCounterStore? _serial;        // PDM serial (when used)
     private readonly ISfVaultQuery? _vault;
     private readonly Dictionary<string, string> _typeCodes;
